@@ -1,0 +1,27 @@
+using DatabaseCore;
+
+namespace AlleTo;
+
+/// <summary>
+/// Database manager with local connection capabilities.
+/// <see cref="AllowDoubleQuotedStrings"/> enables SQLite's legacy handling of
+/// double-quoted string literals on the current connection.
+/// </summary>
+internal sealed class ClientDbManager : DBManager
+{
+    private SQLitePCL.sqlite3 configured;
+
+    public void AllowDoubleQuotedStrings()
+    {
+        var db = dbConnection?.GetConnection().Handle;
+        if (db is null || db == configured) return;
+        foreach (var key in new[] { 1013, 1014 }) // DBCONFIG_DQS_DML, DBCONFIG_DQS_DDL
+        {
+            var rc = SQLitePCL.raw.sqlite3_db_config(db, key, 1, out _);
+            if (rc != 0)
+                throw new InvalidOperationException(
+                    $"Could not enable double-quoted string literals on the AlnoTro database (SQLite error {rc}).");
+        }
+        configured = db;
+    }
+}

@@ -1,0 +1,3 @@
+namespace TalleRix.Services;
+
+public enum LoginOutcome { Success, Invalid, Error }

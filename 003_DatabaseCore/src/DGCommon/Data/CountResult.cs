@@ -1,0 +1,7 @@
+namespace DatabaseCore
+{
+    public class CountResult
+    {
+        public int Count { set; get; }
+    }
+}

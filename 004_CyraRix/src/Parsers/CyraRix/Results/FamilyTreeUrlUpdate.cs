@@ -1,0 +1,3 @@
+namespace CyraRix;
+
+public sealed record FamilyTreeUrlUpdate(string Psid, string MatchProfileId, string Url);

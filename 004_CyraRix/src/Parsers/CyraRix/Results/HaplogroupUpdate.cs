@@ -1,0 +1,3 @@
+namespace CyraRix;
+
+public sealed record HaplogroupUpdate(string Psid, string ProfileId, string Maternal, string Paternal);

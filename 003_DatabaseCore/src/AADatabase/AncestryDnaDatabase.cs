@@ -1,4 +1,4 @@
-using DNAGedcom.Logging;
+using AlnoTro.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -96,8 +96,8 @@ namespace DatabaseCore
 		private static readonly ConcurrentDictionary<string, bool> _schemaVerifiedPaths =
 			new ConcurrentDictionary<string, bool>();
 
-		private static readonly (string table, string[] criticalColumns,
-			Func<SQLiteAsyncConnection, Task> buildTable)[] CriticalSchema =
+		private static readonly (string Table, string[] Columns,
+			Func<SQLiteAsyncConnection, Task> Fix)[] CriticalSchema =
 			[
 				("DNA_Kits", ["role"],
 					c => c.CreateTableAsync<DNA_Kits>()),

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using SQLite;
 using System.Globalization;
-using AlnoTro;
 using System.Data.SQLite;
 using AlnoTro.Logging;
 

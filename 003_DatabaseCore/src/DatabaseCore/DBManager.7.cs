@@ -1,16 +1,10 @@
-using CreateAlnoTroData;
-using DataModels;
 using AlnoTro.Logging;
-using ETB1900CommHub;
-using ETB1900CommHub.model;
-using ETBData;
 using Newtonsoft.Json;
 using SQLite;
 using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using static ETB1900CommHub.DBError;
 
 namespace DatabaseCore
 {

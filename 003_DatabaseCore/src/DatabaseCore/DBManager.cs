@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using DNAGedcom.Logging;
+using AlnoTro.Logging;
 using Newtonsoft.Json;
 
 namespace DatabaseCore
@@ -180,7 +180,7 @@ namespace DatabaseCore
                         await dbConnection.CreateIndexAsync(indexName: "IDX_FTDNA_ICW12", tableName: "FTDNA_ICW2", columnNames: new[] { "eKitKit" });
                         await dbConnection.CreateIndexAsync(indexName: "IDX_FTDNA_ICW22", tableName: "FTDNA_ICW2", columnNames: new[] { "eKitMatch1" });
                         await dbConnection.CreateIndexAsync(indexName: "IDX_FTDNA_ICW32", tableName: "FTDNA_ICW2", columnNames: new[] { "eKitMatch2" });
-                        await EnsureUniqueIndexAsync("FTDNA_ICW2", new[] { "eKitKit", "eKitMatch1", "eKitMatch2" }, desiredIndexName: "IDX_FTDNA_ICW_RRI2", manageIndexNames: new[] { "IDX_FTDNA_ICW_RRI2" });
+                        await EnsureUniqueIndexAsync("FTDNA_ICW2", new[] { "eKitKit", "eKitMatch1", "eKitMatch2" }, uniqueIndexName: "IDX_FTDNA_ICW_RRI2", indexesToDrop: new[] { "IDX_FTDNA_ICW_RRI2" });
 
                         await dbConnection.CreateTableAsync<FTDNA_Tree>();
                         await dbConnection.CreateIndexAsync(indexName: "IDX_FTDNA_Tree", tableName: "FTDNA_Tree", columnNames: new[] { "personKitNum" });
@@ -278,7 +278,7 @@ namespace DatabaseCore
                         await dbConnection.CreateTableAsync<GM_ICW>();
                         await dbConnection.CreateIndexAsync(indexName: "IDX_GM_ICWa", tableName: "GM_ICW", columnNames: new[] { "kita", "kitb" });
                         await dbConnection.CreateIndexAsync(indexName: "IDX_GM_ICWb", tableName: "GM_ICW", columnNames: new[] { "kitb", "kita" });
-                        await EnsureUniqueIndexAsync("GM_ICW", new[] { "kita", "kitb" }, desiredIndexName: "IDX_GM_ICWa", manageIndexNames: new[] { "IDX_GM_ICWa" });
+                        await EnsureUniqueIndexAsync("GM_ICW", new[] { "kita", "kitb" }, uniqueIndexName: "IDX_GM_ICWa", indexesToDrop: new[] { "IDX_GM_ICWa" });
 
                         // Migrate legacy GM_Kit that lacks an Id column (old key: kit_num text only).
                         // If detected, rename it to GM_Kit_legacy so CreateTableAsync<GM_Kit>() can
@@ -314,7 +314,7 @@ namespace DatabaseCore
                         await dbConnection.CreateTableAsync<GM_Kit>();
                         await dbConnection.CreateIndexAsync(indexName: "IDX_GM_KIT", tableName: "GM_Kit", columnNames: new[] { "kit_num" });
                         await dbConnection.CreateIndexAsync(indexName: "IDX_GM_Kit_WTNameID", tableName: "GM_Kit", columnNames: new[] { "WTNameID" });
-                        await EnsureUniqueIndexAsync("GM_Kit", new[] { "kit_num" }, desiredIndexName: "IDX_GM_KIT", manageIndexNames: new[] { "IDX_GM_KIT" }, uniqueTargetColumns: new[]
+                        await EnsureUniqueIndexAsync("GM_Kit", new[] { "kit_num" }, uniqueIndexName: "IDX_GM_KIT", indexesToDrop: new[] { "IDX_GM_KIT" }, coalesceColumns: new[]
                         {"name", "sex", "email", "mtHaplo", "YHaplo", "WTNameID", "id_ged", "Source"});
 
                         // Restore legacy GM_Kit rows into the rebuilt table, then drop the _legacy

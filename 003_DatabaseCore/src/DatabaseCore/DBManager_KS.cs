@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DNAGedcom.Logging;
+using AlnoTro.Logging;
 
 
 namespace DatabaseCore
@@ -245,6 +245,28 @@ namespace DatabaseCore
             await AppendServiceKitsIfPresentAsync(results, "Genomelink", "Genomelink_Matches", genomelinkQuery);
 
             return results;
+        }
+
+        /// <summary>
+        /// Adds the kits that sql finds when tableName exists; a failed query is logged per company.
+        /// </summary>
+        private async Task AppendServiceKitsIfPresentAsync(List<KSKit> results, string company, string tableName, string sql)
+        {
+            try
+            {
+                var exists = await dbConnection.ExecuteScalarAsync<int>(
+                    "SELECT count(*) FROM sqlite_master WHERE type='table' AND name=?", tableName);
+                if (exists > 0)
+                    results.AddRange(await dbConnection.QueryAsync<KSKit>(sql));
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.Database, $"KSLoadKits: {company} query failed", "KSLoadKits");
+            }
         }
 
         /// <summary>

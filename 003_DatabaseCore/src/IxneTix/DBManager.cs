@@ -11,7 +11,7 @@ using DatabaseCore;
 using System.Text;
 using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
-using DNAGedcom.Logging;
+using AlnoTro.Logging;
 
 namespace DatabaseCore
 {
@@ -52,7 +52,7 @@ namespace DatabaseCore
             }
             catch (Exception ex)
             {
-                DNAGedcom.Logging.AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.Database, "Error rebuilding kit summaries");
+                AlnoTro.Logging.AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.Database, "Error rebuilding kit summaries");
             }
         }
 
@@ -145,7 +145,7 @@ namespace DatabaseCore
             }
             catch (Exception ex)
             {
-                DNAGedcom.Logging.AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.Database, ex.Message, "DatabaseOperation");
+                AlnoTro.Logging.AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.Database, ex.Message, "DatabaseOperation");
             }
             return new List<KSSurname>();
         }
@@ -208,7 +208,7 @@ namespace DatabaseCore
             }
             catch (Exception ex)
             {
-                DNAGedcom.Logging.AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.Database, ex.Message, "DatabaseOperation");
+                AlnoTro.Logging.AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.Database, ex.Message, "DatabaseOperation");
             }
             return new List<KSName>();
         }
@@ -272,7 +272,7 @@ namespace DatabaseCore
             }
             catch (Exception ex)
             {
-                DNAGedcom.Logging.AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.Database, ex.Message, "DatabaseOperation");
+                AlnoTro.Logging.AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.Database, ex.Message, "DatabaseOperation");
             }
             return new List<KSName>();
         }
@@ -348,7 +348,7 @@ namespace DatabaseCore
             }
             catch (Exception ex)
             {
-                DNAGedcom.Logging.AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.Database, ex.Message, "DatabaseOperation");
+                AlnoTro.Logging.AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.Database, ex.Message, "DatabaseOperation");
             }
             return new List<KSTree>();
         }

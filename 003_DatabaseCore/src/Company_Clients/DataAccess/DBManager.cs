@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using SQLite;
-using DNAGedcom.Logging;
+using AlnoTro.Logging;
 
 namespace DatabaseCore
 {

@@ -62,12 +62,12 @@ namespace DatabaseCore
                 INNER JOIN Ancestry_matchTrees t ON t.matchid = mg.matchGuid
                 LEFT JOIN Ancestry_MatchProfile mp ON mp.matchGuid = mg.matchGuid
                 WHERE mg.testGuid = ?
-                  AND IFNULL(t.given, '') = '" + sl(person.Name) + @"'
-                  AND IFNULL(t.surname, '') = '" + sl(person.Surname) + @"'
-                  AND IFNULL(t.birthdate, '') = '" + sl(person.BirthDate) + @"'
-                  AND IFNULL(t.deathdate, '') = '" + sl(person.DeathDate) + @"'
-                  AND IFNULL(t.birthplace, '') = '" + sl(person.BirthPlace) + @"'
-                  AND IFNULL(t.deathplace, '') = '" + sl(person.DeathPlace) + @"'
+                  AND IFNULL(t.given, '') = '" + EscapeLiteral(person.Name) + @"'
+                  AND IFNULL(t.surname, '') = '" + EscapeLiteral(person.Surname) + @"'
+                  AND IFNULL(t.birthdate, '') = '" + EscapeLiteral(person.BirthDate) + @"'
+                  AND IFNULL(t.deathdate, '') = '" + EscapeLiteral(person.DeathDate) + @"'
+                  AND IFNULL(t.birthplace, '') = '" + EscapeLiteral(person.BirthPlace) + @"'
+                  AND IFNULL(t.deathplace, '') = '" + EscapeLiteral(person.DeathPlace) + @"'
                 ORDER BY mg.sharedCentimorgans DESC";
 
                 return await dbConnection.QueryAsync<CommonAncestorMatchInfo>(q, testGuid);
@@ -99,12 +99,12 @@ namespace DatabaseCore
                 INNER JOIN DGTree dt ON dt.source='FTDNA' AND dt.matchID = m.eKit2
                 INNER JOIN DGIndividual di ON di.treeid = dt.Id AND di.source='FTDNA'
                 WHERE m.eKit1 = ?
-                  AND IFNULL(di.given, '') = '" + sm(person.Name) + @"'
-                  AND IFNULL(di.surname, '') = '" + sm(person.Surname) + @"'
-                  AND IFNULL(di.birthdate, '') = '" + sm(person.BirthDate) + @"'
-                  AND IFNULL(di.deathdate, '') = '" + sm(person.DeathDate) + @"'
-                  AND IFNULL(di.birthplace, '') = '" + sm(person.BirthPlace) + @"'
-                  AND IFNULL(di.deathplace, '') = '" + sm(person.DeathPlace) + @"'
+                  AND IFNULL(di.given, '') = '" + EscapeSqlString(person.Name) + @"'
+                  AND IFNULL(di.surname, '') = '" + EscapeSqlString(person.Surname) + @"'
+                  AND IFNULL(di.birthdate, '') = '" + EscapeSqlString(person.BirthDate) + @"'
+                  AND IFNULL(di.deathdate, '') = '" + EscapeSqlString(person.DeathDate) + @"'
+                  AND IFNULL(di.birthplace, '') = '" + EscapeSqlString(person.BirthPlace) + @"'
+                  AND IFNULL(di.deathplace, '') = '" + EscapeSqlString(person.DeathPlace) + @"'
                 ORDER BY m.totalCM DESC";
                 return await dbConnection.QueryAsync<CommonAncestorMatchInfo>(q, testGuid);
             }
@@ -128,10 +128,10 @@ namespace DatabaseCore
                 FROM MH_Match m
                 INNER JOIN MH_Ancestors a ON a.matchid = m.matchid
                 WHERE m.testid = ?
-                  AND IFNULL(a.given, '') = '" + sn(person.Name) + @"'
-                  AND IFNULL(a.surname, '') = '" + sn(person.Surname) + @"'
-                  AND IFNULL(a.birthdate, '') = '" + sn(person.BirthDate) + @"'
-                  AND IFNULL(a.deathdate, '') = '" + sn(person.DeathDate) + @"'
+                  AND IFNULL(a.given, '') = '" + EscapeSqlValue(person.Name) + @"'
+                  AND IFNULL(a.surname, '') = '" + EscapeSqlValue(person.Surname) + @"'
+                  AND IFNULL(a.birthdate, '') = '" + EscapeSqlValue(person.BirthDate) + @"'
+                  AND IFNULL(a.deathdate, '') = '" + EscapeSqlValue(person.DeathDate) + @"'
                 ORDER BY m.totalCM DESC";
                 return await dbConnection.QueryAsync<CommonAncestorMatchInfo>(q, testGuid);
             }
@@ -157,10 +157,10 @@ namespace DatabaseCore
                 INNER JOIN DGTree dt ON dt.source='WikiTree' AND dt.treeid = gk.WTNameID
                 INNER JOIN DGIndividual di ON di.treeid = dt.Id AND di.source='WikiTree'
                 WHERE gm.kita = ?
-                  AND IFNULL(di.given, '') = '" + so(person.Name) + @"'
-                  AND IFNULL(di.surname, '') = '" + so(person.Surname) + @"'
-                  AND IFNULL(di.birthdate, '') = '" + so(person.BirthDate) + @"'
-                  AND IFNULL(di.deathdate, '') = '" + so(person.DeathDate) + @"'
+                  AND IFNULL(di.given, '') = '" + EscapeSqlText(person.Name) + @"'
+                  AND IFNULL(di.surname, '') = '" + EscapeSqlText(person.Surname) + @"'
+                  AND IFNULL(di.birthdate, '') = '" + EscapeSqlText(person.BirthDate) + @"'
+                  AND IFNULL(di.deathdate, '') = '" + EscapeSqlText(person.DeathDate) + @"'
                 GROUP BY gm.kitb
                 ORDER BY MAX(gm.shared) DESC";
                 return await dbConnection.QueryAsync<CommonAncestorMatchInfo>(q, testGuid);

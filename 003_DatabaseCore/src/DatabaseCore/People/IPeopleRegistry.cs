@@ -6,6 +6,17 @@ using System.Threading.Tasks;
 
 namespace DatabaseCore.People
 {
+    // The People registry the application resolves through PeopleRegistryProvider;
+    // PeopleRegistryBase holds its default members.
+    public interface IPeopleRegistry
+    {
+    }
+
+    // Match facts of a person; none are recorded yet.
+    public class PersonMatchFacts
+    {
+    }
+
     // Resolves the People registry on demand through a source the application sets.
     public static class PeopleRegistryProvider
     {
@@ -155,17 +166,17 @@ namespace DatabaseCore.People
         public virtual Task<List<DNA_Person>> SearchPersonsExcluding(string nameFilter, string excludePersonGuid) =>
             Task.FromResult(new List<DNA_Person>());
         public virtual Task<bool> HasAnyPersons() => Task.FromResult(false);
-        public virtual Task<int> ImportKitsAsPersons(List<DatabaseCore.Kits.DNA_Kits> kits) =>
+        public virtual Task<int> ImportKitsAsPersons(List<DNA_Kits> kits) =>
             throw NotYet(nameof(ImportKitsAsPersons));
         public virtual Task<int> ImportMatchesAsPersons(List<MatchImportRow> matches, System.Action<int, int>? onProgress = null) =>
             throw NotYet(nameof(ImportMatchesAsPersons));
-        public virtual Task<int> ImportRelationshipsFromTree(List<DatabaseCore.Ancestry.Ancestry_matchTrees> treePersons, string sourceName, System.Action<int, int>? onProgress = null) =>
+        public virtual Task<int> ImportRelationshipsFromTree(List<Ancestry_matchTrees> treePersons, string sourceName, System.Action<int, int>? onProgress = null) =>
             throw NotYet(nameof(ImportRelationshipsFromTree));
-        public virtual Task<int> ImportRelationshipsFromDGIndividuals(List<DatabaseCore.Gedmatch.DGIndividual> individuals, string sourceName, System.Action<int, int>? onProgress = null) =>
+        public virtual Task<int> ImportRelationshipsFromDGIndividuals(List<DGIndividual> individuals, string sourceName, System.Action<int, int>? onProgress = null) =>
             throw NotYet(nameof(ImportRelationshipsFromDGIndividuals));
-        public virtual Task<string> EnsureGedcomPersonGuid(int treeId, DatabaseCore.Gedmatch.DGIndividual ind, string sourceName) =>
+        public virtual Task<string> EnsureGedcomPersonGuid(int treeId, DGIndividual ind, string sourceName) =>
             throw NotYet(nameof(EnsureGedcomPersonGuid));
-        public virtual Task<(int New, int Enriched, int Links, int Skipped)> SyncGedcomTreeToPersons(int treeId, string sourceName, List<DatabaseCore.Gedmatch.DGIndividual> individuals, System.Action<int, int>? onProgress = null) =>
+        public virtual Task<(int New, int Enriched, int Links, int Skipped)> SyncGedcomTreeToPersons(int treeId, string sourceName, List<DGIndividual> individuals, System.Action<int, int>? onProgress = null) =>
             throw NotYet(nameof(SyncGedcomTreeToPersons));
         public virtual Task AssignTreeToKit(string kitGuid, string company, string treeSource, int treeId, string? sourceKitGuid, string? notes) =>
             throw NotYet(nameof(AssignTreeToKit));

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using SQLite;
 
-using DNAGedcom.Logging;
+using AlnoTro.Logging;
 
 namespace DatabaseCore
 {
@@ -269,8 +269,8 @@ namespace DatabaseCore
             catch (OperationCanceledException) { throw; }
             catch (Exception e)
             {
-                DNAGedcom.Logging.AppInsightsLogger.LogWarning(
-                    DNAGedcom.Logging.AppInsightsLogger.ServiceArea.Database,
+                AlnoTro.Logging.AppInsightsLogger.LogWarning(
+                    AlnoTro.Logging.AppInsightsLogger.ServiceArea.Database,
                     "WikiTree slug migration failed: " + e.Message,
                     "MigrateWikiTreeIdsToSlugs");
             }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DNAGedcom.Logging;
+using AlnoTro.Logging;
 namespace DatabaseCore
 {
     public partial class DBManager

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using DatabaseCore.Common;
 using SQLite;
 
 namespace DatabaseCore.People
@@ -53,10 +52,10 @@ namespace DatabaseCore.People
         // ========================================================================
         // Kit / People / Matches sync -- no-op in Gather mode.
         // ========================================================================
-        public override Task<(int matchesSynced, int matchesRemoved, int peopleSynced, int peopleRemoved)>
+        public override Task<(int New, int Enriched, int Links, int Skipped)>
             SyncGedcomTreeToPersons(int treeId, string sourceName,
                                    List<DGIndividual> individuals,
-                                   Action<int, int> onProgress = null)
+                                   Action<int, int>? onProgress = null)
         {
             // Gather mode: return zeros so callers treat the operation as a
             // no-op rather than a failure.

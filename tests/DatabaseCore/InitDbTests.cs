@@ -44,7 +44,7 @@ public class InitDbTests
             var names = new HashSet<string>();
             using (var r = cmd.ExecuteReader())
                 while (r.Read()) names.Add(r.GetString(0));
-            Assert.Empty(Tables.Where(t => !names.Contains(t)));
+            Assert.Subset(names, Tables.ToHashSet());
         }
 
         var again = await Open(dir);

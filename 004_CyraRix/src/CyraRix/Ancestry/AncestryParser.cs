@@ -954,7 +954,7 @@ public sealed class AncestryParser : IVendorParser
     private static decimal Dec(JToken? t) => t?.Type switch
     {
         JTokenType.Float or JTokenType.Integer => (decimal)t!,
-        JTokenType.String => decimal.TryParse((string?)t, out var d) ? d : 0,
+        JTokenType.String => decimal.TryParse((string?)t, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0,
         _ => 0
     };
 

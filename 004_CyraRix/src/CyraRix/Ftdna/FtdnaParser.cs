@@ -407,7 +407,7 @@ public sealed class FtdnaParser : IVendorParser
 
 	private static string JoinSurnames(JToken? surnames) =>
 		surnames is JArray joined
-			? string.Join(" / ", joined.Select(t => (string?)t["surname"] ?? t.ToString()).Where(s => s.Length > 0))
+			? string.Join(" / ", joined.Select(t => (string?)(t as JObject)?["surname"] ?? t.ToString()).Where(s => s.Length > 0))
 			: string.Empty;
 
 	private ParsedCapture? ParseChromosome(string body)
@@ -429,7 +429,7 @@ public sealed class FtdnaParser : IVendorParser
 			_ = int.TryParse((string?)segment["startPosition"] ?? "0", out int start);
 			_ = int.TryParse((string?)segment["endPosition"] ?? "0", out int end);
 			_ = int.TryParse((string?)segment["numberOfSnps"] ?? "0", out int snps);
-			_ = decimal.TryParse((string?)segment["centimorgans"] ?? "0", out decimal cm);
+			_ = decimal.TryParse((string?)segment["centimorgans"] ?? "0", NumberStyles.Number, CultureInfo.InvariantCulture, out decimal cm);
 			if ((string?)segment["eKit"] is { Length: > 0 } segmentEkit)
 			{
 				rows.Add(new FTDNA_Chromo2

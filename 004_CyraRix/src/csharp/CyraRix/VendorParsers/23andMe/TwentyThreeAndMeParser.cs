@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DatabaseCore;
-using CyraRix.Vendors;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -269,7 +268,7 @@ public sealed class TwentyThreeAndMeParser : IVendorParser
 
 	private ParsedCapture? ParseIcw(string url, string body)
 	{
-		var parts = Parts(url);
+		var parts = Parts(url.Split('?')[0]);
 		if (parts.Length < 6) return null;
 		var psid = parts[3];
 		var ehid = parts[5];                         // .../relatives_in_common/<otherehid>/

@@ -45,7 +45,7 @@ public class ParserTests
             "Ancestry/EthnicitySegments Ancestry_EthnicitySegment,Ancestry_EthnicitySegment [testGuid]");
 
         var match = p[3].Rows.OfType<Ancestry_matchGroups>().Single();
-        Assert.Equal((Samples.M, 123.4m, "note text"), (match.matchGuid, match.sharedCentimorgans, match.note));
+        Assert.Equal((Samples.M, 850.5m, "note text"), (match.matchGuid, match.sharedCentimorgans, match.note));
         Assert.Equal("Brick wall", p[3].Rows.OfType<DNA_Tag>().Single().name);
         Assert.Equal(Samples.T, p[8].Rows.OfType<DNA_Kits>().Single().guid);
         var ethnicity = (AncestryMatchEthnicity)p[5].Rows[0];

@@ -40,7 +40,7 @@ public static class Samples
         Response($"https://www.ancestry.com/api/dna/matches/{T}/user/subject", """{"name":"Me"}"""),
         Response(AncList + $"kinship/{T}", """{"PPPGCS":"2nd cousin once removed"}"""),
         Response(AncList + $"tags/{T}", """{"9":{"label":"Brick wall"}}"""),
-        Response(AncList + $"matchList/{T}?page=1", """{"totalPages":3,"matchList":[{"sampleId":"%M%","createdDate":1700000000000,"matchClusterCode":"p1","relationship":{"sharedCentimorgans":123.4,"confidence":0.9,"numSharedSegments":7,"meiosis":5},"tags":{"1":true,"3":"note text","9":true}}]}"""),
+        Response(AncList + $"matchList/{T}?page=1", """{"totalPages":3,"matchList":[{"sampleId":"%M%","createdDate":1700000000000,"matchClusterCode":"p1","relationship":{"sharedCentimorgans":850.5,"confidence":0.9,"numSharedSegments":7,"meiosis":5},"tags":{"1":true,"3":"note text","9":true}}]}"""),
         Response(AncList + $"matchList/{T}/with/{M}/sharedMatches", """{"isLastPage":true,"matchList":[{"sampleId":"%G%","relationship":{"matchInCommon":{"meiosis":6,"confidence":0.5,"sharedCentimorgans":40.2,"numSharedSegments":3}}}]}"""),
         Response(AncService + $"ethnicityComparison/{T}/with/{M}", """{"ethnicityComparisons":[{"key":"r01","regionDisplayName":"Scotland","sampleEthnicity":{"macroRegionKey":"eu"},"macroRegionDisplayName":"Europe","version":3,"matchPercent":12}]}"""),
         Response(AncService + $"sharedJourneys/{T}/with/{M}", """{"journeys":[{"id":"j1","displayName":"Settlers"}]}"""),

@@ -44,7 +44,7 @@ public sealed class AlnoTroWriter : IAsyncDisposable
         Directory.CreateDirectory(dbFolder);
         var manager = new ClientDbManager();
         manager.ExportDir = dbFolder;
-        if (!await manager.InitDB(dbName, create_new: true))
+        if (!await manager.InitDB(dbName, init: true))
         {
             var reason = manager.ErrorMessages.Count > 0
                 ? manager.ErrorMessages[^1] : "unknown error";

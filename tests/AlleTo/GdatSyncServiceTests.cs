@@ -1,0 +1,60 @@
+using AlleTo;
+using Tests.CyraRix;
+
+namespace Tests.AlleTo;
+
+public class GdatSyncServiceTests
+{
+    [Fact]
+    public async Task Scan_create_sync_and_sync_again()
+    {
+        using var dir = new TempDir();
+        await AlnoTroWriterTests.Write(dir, Samples.Ftdna, Samples.MyHeritage, Samples.LivingDna, Samples.Ancestry);
+        var client = dir.File("client.db");
+        var gdat = dir.File("family.gdat");
+        var sync = new GdatSyncService();
+
+        var kits = await sync.GetCapturedKitsAsync(client);
+        Assert.Equal(new[] { "MyHeritage:D-" + Samples.T, "FTDNA:ENC1", "Ancestry:" + Samples.T, "LivingDNA:BC1" },
+            kits.Select(k => k.Vendor + ":" + k.Key));
+        Assert.Equal("Me", kits.Single(k => k.Vendor == "FTDNA").Name);
+
+        var id = await sync.CreateProfileAsync(gdat, "Ada Lovelace");
+        Assert.Equal(id, Assert.Single(await sync.GetProfilesAsync(gdat)).Id);
+
+        var chosen = kits.Where(k => k.Vendor is "FTDNA" or "MyHeritage").ToList();
+        var first = await sync.SyncAsync(gdat, id, client, chosen);
+        Assert.True(first.Succeeded, first.Error);
+        Assert.True(File.Exists(first.BackupPath));
+        Assert.Equal("FTDNA 1/1/1/2 MyHeritage 1/1/1/2", Tallies(first));
+        Assert.Equal(new[] { (2, "ENC1"), (6, "D-" + Samples.T) },
+            (await sync.GetProfileKitKeysAsync(gdat, id)).Select(k => (k.Source, k.Key)));
+
+        var again = await sync.SyncAsync(gdat, id, client, chosen);
+        Assert.Equal("FTDNA 0/1/1/2 MyHeritage 0/1/1/2", Tallies(again));
+        Assert.Equal(2L, dir.Count("family.gdat", "dna_match"));
+        Assert.Equal(2L, dir.Count("family.gdat", "person"));
+        Assert.Equal(2L, dir.Count("family.gdat", "kit_key"));
+    }
+
+    static string Tallies(Gdat.Core.Import.ImportResult r)
+        => string.Join(" ", r.Tallies.Select(t => $"{t.Source} {t.PeopleCreated}/{t.MatchesLinked}/{t.Segments}/{t.Icws}"));
+
+    [Fact]
+    public async Task A_file_that_is_not_GDAT_fails_clearly()
+    {
+        using var dir = new TempDir();
+        File.WriteAllText(dir.File("notes.txt"), "not a database, just some text that is long enough to be read");
+        var sync = new GdatSyncService();
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => sync.GetProfilesAsync(dir.File("notes.txt")));
+        var id = await sync.CreateProfileAsync(dir.File("family.gdat"), "Ada");
+        dir.Scalar("other.db", "create table t (x)");
+        await Assert.ThrowsAsync<InvalidDataException>(() => sync.GetProfilesAsync(dir.File("other.db")));
+
+        var result = await sync.SyncAsync(dir.File("family.gdat"), id, dir.File("notes.txt"),
+            new[] { new CapturedKit(2, "FTDNA", "ENC1", null) });
+        Assert.False(result.Succeeded);
+        Assert.Contains("notes.txt", result.Error);
+    }
+}

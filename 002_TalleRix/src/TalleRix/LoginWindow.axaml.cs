@@ -26,7 +26,7 @@ public partial class LoginWindow : Window
 
         // The saved username is always pre-filled; the "don't ask again" checkbox
         // only shows for the automatic prompt at startup.
-        UserBox.Text = settings.AlnoTroUsername;
+        UserBox.Text = settings.DnaGedcomUsername;
         DontAskCheck.IsVisible = askedAtStartup;
         DontAskCheck.IsChecked = settings.SkipLogin;
 
@@ -55,7 +55,7 @@ public partial class LoginWindow : Window
                                               KeepSignedInCheck.IsChecked == true);
 
         SignInButton.IsEnabled = true;
-        if (result.Outcome == AccountOutcome.Success)
+        if (result.Outcome == LoginOutcome.Success)
         {
             Close(true);
         }

@@ -79,6 +79,8 @@ public partial class MainWindow : Window
         account = new AccountService(settings);
         account.Changed += (_, _) => Dispatcher.UIThread.Post(RefreshAccountUi);
         Loaded += MainWindow_Loaded;
+        licenseKey = ResolveLicenseKey();
+        SettingsResetBanner.IsVisible = AppSettings.LoadProblem != null;
     }
 
     private async void MainWindow_Loaded(object? sender, RoutedEventArgs e)
@@ -88,7 +90,7 @@ public partial class MainWindow : Window
         SetBrowsingEnabled(true);
         await InitCapturePipelineAsync();
         // restore the last session's tabs, in the same order
-        if (settings.OpenTabs.Count == 0) CreateTab(); else
+        if (settings.OpenTabs.Count == 0) CreateTab(DefaultUrl); else
             foreach (var url in settings.OpenTabs) CreateTab(url);
         StatusText.Text = ReadyText;
         _ = InitAccountAsync();
@@ -167,7 +169,7 @@ public partial class MainWindow : Window
         var oldEngine = engine;
         if (oldEngine == null) return;
 
-        var urls = tabs.Select(t => t.Browser.Url).Where(u => !string.IsNullOrEmpty(u)).ToList();
+        var urls = OpenTabUrls();
         var active = activeTab == null ? 0 : Math.Max(0, tabs.IndexOf(activeTab));
 
         batchCts?.Cancel();
@@ -200,6 +202,8 @@ public partial class MainWindow : Window
 
         SetBrowsingEnabled(true);
     }
+
+    private List<string> OpenTabUrls() => tabs.Select(t => t.Browser.Url).Where(u => !string.IsNullOrEmpty(u)).ToList();
 
     private static async Task ClearHttpCacheAsync(IEngine engine)
     {
@@ -366,8 +370,8 @@ public partial class MainWindow : Window
         var registry = new VendorParserRegistry(parsers);
         registry.ParseFailed += (_, e) =>
         {
-            Telemetry.ParseFailed(e.Vendor, e.EndpointKind, e.Reason);
-            Dispatcher.UIThread.Post(() => StatusText.Text = $"Parse failed: {e.EndpointKind} — {e.Reason}");
+            Telemetry.ParseFailed(e.Vendor, EndpointShape.Of(e.Url), e.Message);
+            Dispatcher.UIThread.Post(() => StatusText.Text = $"Parse failed: {EndpointShape.Of(e.Url)} — {e.Message}");
         };
         registry.RowsDropped += (_, report) =>
         {
@@ -401,7 +405,7 @@ public partial class MainWindow : Window
             writer = null;
         }
 
-        if (settings.WriteToAlnoTro)
+        if (settings.WriteToDnaGedcom)
         {
             // Re-armed per pipeline so a force-close on the new catalog isn't shadowed by the
             // flag left set against the one this restart just replaced.
@@ -419,7 +423,7 @@ public partial class MainWindow : Window
         writerRetry?.Stop();
         writerRetry = null;
 
-        var newWriter = new AlnoTroWriter(settings.AlnoTroDbFolder, settings.AlnoTroDbName);
+        var newWriter = new AlnoTroWriter(settings.DnaGedcomDbFolder, settings.DnaGedcomDbName);
         try
         {
             await newWriter.InitAsync();
@@ -543,18 +547,18 @@ public partial class MainWindow : Window
 
     private async void GdatSyncButton_Click(object? sender, RoutedEventArgs e)
     {
-        var dbPath = writer?.DbPath ?? Path.Combine(settings.AlnoTroDbFolder, settings.AlnoTroDbName);
+        var dbPath = writer?.DbPath ?? Path.Combine(settings.DnaGedcomDbFolder, settings.DnaGedcomDbName);
         await new GdatSyncWindow(settings, dbPath).ShowDialog(this);
     }
 
     private async void SettingsButton_Click(object? sender, RoutedEventArgs e)
     {
-        var databaseBefore = Path.Combine(settings.AlnoTroDbFolder, settings.AlnoTroDbName);
+        var databaseBefore = Path.Combine(settings.DnaGedcomDbFolder, settings.DnaGedcomDbName);
         var window = new SettingsWindow(settings);
         await window.ShowDialog(this);
         if (!window.Saved) return;
 
-        var databaseAfter = Path.Combine(settings.AlnoTroDbFolder, settings.AlnoTroDbName);
+        var databaseAfter = Path.Combine(settings.DnaGedcomDbFolder, settings.DnaGedcomDbName);
         if (engine == null || SettingsWindow.SamePath(databaseBefore, databaseAfter))
         {
             await InitCapturePipelineAsync();
@@ -862,6 +866,12 @@ public partial class MainWindow : Window
     {
         periodicTimer?.Stop();
         batchCts?.Cancel();
+        if (engine != null)
+        {
+            // The next start opens the same tabs again.
+            settings.OpenTabs = OpenTabUrls();
+            settings.Save();
+        }
         captureService?.Dispose();
         foreach (var tab in tabs) tab.Browser.Dispose();
         engine?.Dispose();

@@ -15,6 +15,26 @@ public partial class SettingsWindow : Window
 
     public SettingsWindow() : this(new AppSettings()) { }
 
+    public SettingsWindow(AppSettings settings)
+    {
+        this.settings = settings;
+        InitializeComponent();
+        WriteToAlnoTroCheck.IsChecked = settings.WriteToDnaGedcom;
+        DbFolderBox.Text = settings.DnaGedcomDbFolder;
+        DbNameBox.Text = settings.DnaGedcomDbName;
+        GdatPathBox.Text = settings.GdatDbPath;
+        MyHeritageCheck.IsChecked = settings.EnableMyHeritage;
+        TwentyThreeCheck.IsChecked = settings.Enable23andMe;
+        FtdnaCheck.IsChecked = settings.EnableFtdna;
+        AncestryCheck.IsChecked = settings.EnableAncestry;
+        GedMatchCheck.IsChecked = settings.EnableGedMatch;
+        GenomelinkCheck.IsChecked = settings.EnableGenomelink;
+        LivingDnaCheck.IsChecked = settings.EnableLivingDna;
+        SendDiagnosticsCheck.IsChecked = settings.SendDiagnostics;
+        VersionText.Text = AppInfo.VersionLabel;
+        RefreshDbHints();
+    }
+
     // Updates the target/Client hints as the folder or file name is typed (#8/#10).
     private void DbTarget_Changed(object? sender, TextChangedEventArgs e) => RefreshDbHints();
 
@@ -155,9 +175,9 @@ public partial class SettingsWindow : Window
 
     private void Save_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        settings.WriteToAlnoTro = WriteToAlnoTroCheck.IsChecked == true;
-        settings.AlnoTroDbFolder = DbFolderBox.Text?.Trim() is { Length: > 0 } f ? f : settings.AlnoTroDbFolder;
-        settings.AlnoTroDbName = DbNameBox.Text?.Trim() is { Length: > 0 } nm ? nm : settings.AlnoTroDbName;
+        settings.WriteToDnaGedcom = WriteToAlnoTroCheck.IsChecked == true;
+        settings.DnaGedcomDbFolder = DbFolderBox.Text?.Trim() is { Length: > 0 } f ? f : settings.DnaGedcomDbFolder;
+        settings.DnaGedcomDbName = DbNameBox.Text?.Trim() is { Length: > 0 } nm ? nm : settings.DnaGedcomDbName;
         settings.GdatDbPath = GdatPathBox.Text?.Trim() is { Length: > 0 } g ? g : null;
         settings.EnableMyHeritage = MyHeritageCheck.IsChecked == true;
         settings.Enable23andMe = TwentyThreeCheck.IsChecked == true;

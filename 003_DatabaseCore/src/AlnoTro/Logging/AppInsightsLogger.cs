@@ -44,6 +44,11 @@ namespace AlnoTro.Logging
         private static int _databaseFatalRaised;
         private static DateTime _lastVersionLogDay;
 
+        /// <summary>Whether anything is sent: the user's Send diagnostics choice.</summary>
+        public static bool Enabled { get; set; } = true;
+
+        private static TelemetryClient? Sender => Enabled ? Client.Value : null;
+
         /// <summary>Raised with the reason when a database error fatal to the open database is logged.</summary>
         public static Action<string>? OnDatabaseFatal { get; set; }
 
@@ -68,7 +73,7 @@ namespace AlnoTro.Logging
             props["Message"] = message;
             foreach (var p in properties)
                 props[p.Key] = Convert.ToString(p.Value) ?? "";
-            Client.Value?.TrackException(ex, props);
+            Sender?.TrackException(ex, props);
 
             var fatal = FatalReason(ex);
             if (fatal != null && Interlocked.Exchange(ref _databaseFatalRaised, 1) == 0)
@@ -86,6 +91,16 @@ namespace AlnoTro.Logging
             LogInfo(ServiceArea.General, "Running version " + version, "DailyVersion");
         }
 
+        /// <summary>Sends what is queued, waiting at most the timeout.</summary>
+        public static void Flush(TimeSpan timeout)
+        {
+            if (!Client.IsValueCreated || Client.Value == null)
+                return;
+            using var cts = new CancellationTokenSource(timeout);
+            try { Client.Value.FlushAsync(cts.Token).Wait(timeout); }
+            catch (AggregateException) { /* not sent in time */ }
+        }
+
         private static string? FatalReason(Exception? ex)
         {
             for (; ex != null; ex = ex.InnerException)
@@ -96,7 +111,7 @@ namespace AlnoTro.Logging
         }
 
         private static void Trace(SeverityLevel level, ServiceArea area, string message, string operation)
-            => Client.Value?.TrackTrace(message, level, Properties(area, operation));
+            => Sender?.TrackTrace(message, level, Properties(area, operation));
 
         private static Dictionary<string, string> Properties(ServiceArea area, string? operation) => new()
         {

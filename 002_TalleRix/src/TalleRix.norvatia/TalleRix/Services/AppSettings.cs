@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 
@@ -39,6 +40,9 @@ public sealed class AppSettings
     /// <summary>URLs for batch capture, one per line.</summary>
     public string BatchUrls { get; set; } = "";
     public int BatchWaitSeconds { get; set; } = 10;
+
+    /// <summary>The URLs of the tabs open when the window last closed, in order.</summary>
+    public List<string> OpenTabs { get; set; } = new();
 
     internal static string? SettingsPathOverride { get; set; }
 

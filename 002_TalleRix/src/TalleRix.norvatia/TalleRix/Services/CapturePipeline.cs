@@ -25,7 +25,7 @@ public sealed class CapturePipeline
     private readonly ConcurrentDictionary<string, byte> loggedShapes = new();   // endpoints logged, once each per session
 
     /// <summary>Null while no database write is wanted or possible.</summary>
-    public DnaGedcomWriter? Writer { get; set; }
+    public AlnoTroWriter? Writer { get; set; }
 
     /// <summary>Raised for every capture that was recognized and kept.</summary>
     public event EventHandler<RecognizedCapture>? Recognized;
@@ -95,8 +95,8 @@ public sealed class CapturePipeline
         var shape = EndpointShape.Of(url);
         var outcome = parsed is null ? "not stored" : $"{parsed.EndpointKind}, {parsed.Rows.Count} rows";
         if (loggedShapes.TryAdd($"{shape}|{parsed is null}", 0))
-            DNAGedcom.Logging.AppInsightsLogger.LogInfo(
-                DNAGedcom.Logging.AppInsightsLogger.ServiceArea.Browser,
+            AlnoTro.Logging.AppInsightsLogger.LogInfo(
+                AlnoTro.Logging.AppInsightsLogger.ServiceArea.Browser,
                 $"Endpoint {shape}: {outcome}; body {BodyShape(body)}", "Capture.Endpoint");
     }
 

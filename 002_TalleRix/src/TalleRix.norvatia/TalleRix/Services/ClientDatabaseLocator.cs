@@ -20,7 +20,7 @@ public static class ClientDatabaseLocator
     /// The folder and file name the client is configured to use, or null when either has not been
     /// configured or its settings file cannot be read.
     /// </returns>
-    public static (string folder, string name)? Find()
+    public static (string Folder, string Name)? Find()
     {
         try
         {

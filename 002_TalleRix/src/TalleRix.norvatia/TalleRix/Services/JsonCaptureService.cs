@@ -7,7 +7,6 @@ using DotNetBrowser.Handlers;
 using DotNetBrowser.Net;
 using DotNetBrowser.Net.Events;
 using DotNetBrowser.Net.Handlers;
-using DotNetBrowser.Util;
 
 namespace TalleRix.Services;
 

@@ -12,6 +12,7 @@ using Tests.CyraRix;
 namespace Tests.TalleRix;
 
 /// <summary>The windows' jobs, as a user works them, on the headless platform.</summary>
+[Collection("Settings file")]
 public class WindowTests : IDisposable
 {
     private readonly TempDir dir = new();

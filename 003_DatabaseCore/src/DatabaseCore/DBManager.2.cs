@@ -288,6 +288,7 @@ namespace DatabaseCore
                         if (sliderActive) sql += " and cast(ifnull(dnashared, \"0 % \") as float) * 7440 >= " + minCm.ToString() + " and cast(ifnull(dnashared, \"0 % \") as float) * 7440 <= " + maxCm.ToString();
                         break;
 
+                    case "Gedmatch":
                     case "GEDmatch":
                     case "Genesis":
                         sql = "select kitb as MatchID, name as Name, shared as SharedCM" +
@@ -380,6 +381,7 @@ namespace DatabaseCore
                               " and totalCMf >= " + minCm + " and totalCMf < " + maxCm;
                         break;
 
+                    case "Gedmatch":
                     case "GEDmatch":
                     case "Genesis":
                         sql = @"select distinct m.kitb as MatchID, ifnull(surname, '') as Surname, ifnull(given, ' ') as Given, BirthDate, DeathDate
@@ -445,6 +447,7 @@ namespace DatabaseCore
                                                " and m1.totalcMf >= " + minCm.ToString() + " and m1.totalcMf <= " + maxCm.ToString() + " and m2.totalcMf >= " + minCm.ToString() + " and m2.totalcMf <= " + maxCm.ToString();
                         break;
 
+                    case "Gedmatch":
                     case "GEDmatch":
                     case "Genesis":
                         sql = @"select distinct i.kita as MatchID, i.kitb as ICWID, i.totalCM as ICWSharedCM
@@ -553,6 +556,7 @@ namespace DatabaseCore
                               ", familyTreeUrl as TreeURL, null as MatchURL from FTDNA_Matches2 where eKit1 = ?";
                         break;
 
+                    case "Gedmatch":
                     case "GEDmatch":
                     case "Genesis":
                         sql = "select kitb as MatchID, name as Name, shared as SharedCM" +
@@ -604,6 +608,7 @@ namespace DatabaseCore
                                                where i.eKitKit = ? and cast(m1.totalcM as decimal) >= " + minCm.ToString() + " and cast(m1.totalcM as decimal) <= " + maxCm.ToString() + " and cast(m2.totalcM as decimal) >= " + minCm.ToString() + " and cast(m2.totalcM as decimal) <= " + maxCm.ToString();
                         break;
 
+                    case "Gedmatch":
                     case "GEDmatch":
                     case "Genesis":
                         sql = @"select distinct i.kita as MatchID, i.kitb as ICWID

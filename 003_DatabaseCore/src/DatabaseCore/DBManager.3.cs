@@ -30,6 +30,7 @@ namespace DatabaseCore
                         selectString = "select eKit2 as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cmFloat as cM, snpsI as SNPS from FTDNA_Chromo2 where eKit1 = ?  and cmfloat >= " + minCm.ToString() + " and cmfloat <= " + maxCm.ToString() + " union select eKit1 as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cmFloat as cM, snpsI as SNPS from FTDNA_Chromo2 where eKit2 = ?  and cmfloat >= " + minCm.ToString() + " and cmfloat <= " + maxCm.ToString();
                         args = new object[] { guid, guid };
                         break;
+                    case ("Gedmatch"):
                     case ("GEDmatch"):
                     case ("Genesis"):
                         selectString = @"select distinct KitID, chromosome, start, end,cm, snps
@@ -400,6 +401,7 @@ namespace DatabaseCore
                 }
                 else
                 {
+                    dk.Id = found_tag.Id;
                     dk.created_date = found_tag.created_date;
                     await dbConnection.UpdateAsync(dk);
                 }
@@ -840,11 +842,11 @@ namespace DatabaseCore
         public async Task MHClearChromosome(string guid)
         {
             //clear chromosome data
-            string selectString = "delete from MH_Chromo where guid in (select matchguid from MH_MATCH where substring(guid,9,38) = ?) and icwid in (select matchguid from Ancestry_matchGroups where testGuid = ?)";
-            await dbConnection.ExecuteAsync(selectString, guid, guid);
+            string selectString = "delete from MH_Chromo where guid in (select guid from MH_MATCH where testid = ?)";
+            await dbConnection.ExecuteAsync(selectString, guid);
 
             //clear chromoRunDate
-            selectString = "update MH_MATCH set chromoRunDate=null where testGuid = ?";
+            selectString = "update MH_MATCH set chromoRunDate=null where testid = ?";
             await dbConnection.ExecuteAsync(selectString, guid);
         }
 
@@ -855,7 +857,7 @@ namespace DatabaseCore
         public async Task MHClearICW(string guid)
         {
             //clear icwRunDate
-            string selectString = "update MH_MATCH set icwRunDate=null where testGuid = ?";
+            string selectString = "update MH_MATCH set icwRunDate=null where testid = ?";
             await dbConnection.ExecuteAsync(selectString, guid);
         }
 
@@ -866,22 +868,22 @@ namespace DatabaseCore
         public async Task MHClearTriag(string guid)
         {
             //clear trigRunDate
-            string selectString = "update MH_MATCH set triagRunDate=null where testGuid = ?";
+            string selectString = "update MH_MATCH set triagRunDate=null where testid = ?";
             await dbConnection.ExecuteAsync(selectString, guid);
         }
 
         /// <summary>
-        /// clear tree list from Ancestry_matchTrees and reset the treeRunDate
+        /// clear tree list from MH_Ancestors and reset the treeRunDate
         /// </summary>
         /// <param name="guid">test guid</param>
         public async Task MHClearTrees(string guid)
         {
             //clear tree data
-            string selectString = "delete from Ancestry_matchTrees where matchid in (select matchguid from MH_MATCH where substring(guid,9,38) = ?)";
+            string selectString = "delete from MH_Ancestors where matchid in (select guid from MH_MATCH where testid = ?)";
             await dbConnection.ExecuteAsync(selectString, guid);
 
             //clear treeRunDate
-            selectString = "update MH_MATCH set treeRunDate=null where testGuid = ?";
+            selectString = "update MH_MATCH set treeRunDate=null where testid = ?";
             await dbConnection.ExecuteAsync(selectString, guid);
         }
 

@@ -186,6 +186,8 @@ namespace DatabaseCore
         public int? meiosis { get; set; }
 
         public int? numSharedSegments { get; set; }
+
+        public string GF_Sync { get; set; }
     }
 
     public class Ancestry_Locations

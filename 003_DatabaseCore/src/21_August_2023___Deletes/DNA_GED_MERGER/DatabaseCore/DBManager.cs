@@ -292,7 +292,10 @@ namespace DatabaseCore
                 string dateStr = await dbConnection.ExecuteScalarAsync<string>(sQuery);
                 if (string.IsNullOrEmpty(dateStr)) return false;
                 if (maxAgeDays <= 0) return true; // unlimited TTL
-                if (!DateTime.TryParse(dateStr, out DateTime cached)) return true;
+                // DGTree.UpdateDate is a DateTime stored as ticks.
+                DateTime cached;
+                if (long.TryParse(dateStr, out long ticks)) cached = new DateTime(ticks);
+                else if (!DateTime.TryParse(dateStr, out cached)) return true;
                 return ((DateTime.Now - cached).TotalDays <= maxAgeDays);
             }
             catch (OperationCanceledException) { throw; }

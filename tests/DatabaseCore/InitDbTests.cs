@@ -22,7 +22,7 @@ public class InitDbTests
         "MeAnd23W_Relatives", "MeAnd23W_Shares", "MeAnd23W_Triag", "Settings",
     };
 
-    static async Task<DBManager> Open(TempDir dir, string name = "client.db")
+    internal static async Task<DBManager> Open(TempDir dir, string name = "client.db")
     {
         var db = new DBManager { ExportDir = dir.Path };
         Assert.True(await db.InitDB(name, init: true), string.Join("\n", db.ErrorMessages));

@@ -8,7 +8,7 @@ namespace DatabaseCore
     public class Ancestry_matchGroups
     {
         [PrimaryKey, AutoIncrement]
-        public int Id { get; set; }
+        public int? Id { get; set; }
 
         public string testGuid { get; set; }
         public string matchGuid { get; set; }
@@ -111,7 +111,7 @@ namespace DatabaseCore
     public class Ancestry_MatchProfile
     {
         [PrimaryKey, AutoIncrement]
-        public int Id { get; set; }
+        public int? Id { get; set; }
 
         public string matchGuid { get; set; }
         public string matchName { get; set; }

@@ -85,4 +85,32 @@ public class InitDbTests
         Assert.Equal("Ada Lovelace", Assert.Single(rows).name);
         await db.CloseDB();
     }
+
+    [Fact]
+    public async Task A_file_that_is_not_a_database_raises_OnDatabaseFatal_once_until_reset()
+    {
+        using var dir = new TempDir();
+        File.WriteAllText(dir.File("client.db"), new string('x', 4096));
+        var reasons = new List<string>();
+        AlnoTro.Logging.AppInsightsLogger.ResetDatabaseFatalTracking();
+        AlnoTro.Logging.AppInsightsLogger.OnDatabaseFatal = reasons.Add;
+        try
+        {
+            for (var i = 0; i < 2; i++)
+            {
+                var db = new DBManager { ExportDir = dir.Path };
+                Assert.False(await db.InitDB("client.db", init: true));
+                await db.CloseDB();
+            }
+            Assert.Equal(new[] { "file is not a database" }, reasons);
+
+            AlnoTro.Logging.AppInsightsLogger.ResetDatabaseFatalTracking();
+            Assert.False(await new DBManager { ExportDir = dir.Path }.InitDB("client.db", init: true));
+            Assert.Equal(2, reasons.Count);
+        }
+        finally
+        {
+            AlnoTro.Logging.AppInsightsLogger.OnDatabaseFatal = null;
+        }
+    }
 }

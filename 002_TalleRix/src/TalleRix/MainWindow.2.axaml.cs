@@ -370,8 +370,9 @@ public partial class MainWindow : Window
         var registry = new VendorParserRegistry(parsers);
         registry.ParseFailed += (_, e) =>
         {
-            Telemetry.ParseFailed(e.Vendor, EndpointShape.Of(e.Url), e.Message);
-            Dispatcher.UIThread.Post(() => StatusText.Text = $"Parse failed: {EndpointShape.Of(e.Url)} — {e.Message}");
+            var endpointKind = EndpointShape.Of(e.Url);
+            Telemetry.ParseFailed(e.Vendor, endpointKind, e.Message);
+            Dispatcher.UIThread.Post(() => StatusText.Text = $"Parse failed: {endpointKind} — {e.Message}");
         };
         registry.RowsDropped += (_, report) =>
         {

@@ -9,13 +9,14 @@ public class GdatSyncServiceTests
     public async Task Scan_create_sync_and_sync_again()
     {
         using var dir = new TempDir();
-        await AlnoTroWriterTests.Write(dir, Samples.Ftdna, Samples.MyHeritage, Samples.LivingDna, Samples.Ancestry);
+        await AlnoTroWriterTests.Write(dir, Samples.Ftdna, Samples.MyHeritage, Samples.LivingDna, Samples.Ancestry,
+            Samples.TwentyThreeAndMe);
         var client = dir.File("client.db");
         var gdat = dir.File("family.gdat");
         var sync = new GdatSyncService();
 
         var kits = await sync.GetCapturedKitsAsync(client);
-        Assert.Equal(new[] { "MyHeritage:D-" + Samples.T, "FTDNA:ENC1", "Ancestry:" + Samples.T, "LivingDNA:BC1" },
+        Assert.Equal(new[] { "MyHeritage:D-" + Samples.T, "23andMe:" + Samples.P, "FTDNA:ENC1", "Ancestry:" + Samples.T, "LivingDNA:BC1" },
             kits.Select(k => k.Vendor + ":" + k.Key));
         Assert.Equal("Me", kits.Single(k => k.Vendor == "FTDNA").Name);
 
@@ -35,6 +36,12 @@ public class GdatSyncServiceTests
         Assert.Equal(2L, dir.Count("family.gdat", "dna_match"));
         Assert.Equal(2L, dir.Count("family.gdat", "person"));
         Assert.Equal(2L, dir.Count("family.gdat", "kit_key"));
+
+        var others = await sync.SyncAsync(gdat, id, client, kits.Where(k => k.Vendor is "Ancestry" or "23andMe").ToList());
+        Assert.True(others.Succeeded, others.Error);
+        Assert.Equal("N", dir.Scalar("family.gdat", $"select name from person where source = 5 and external_id = '{Samples.M}'"));
+        Assert.Equal(0.012 * 7440, (double)dir.Scalar("family.gdat", "select shared_cm from dna_match where source = 1"), 3);
+        Assert.Equal(0.01 * 7440, (double)dir.Scalar("family.gdat", "select shared_cm from icw where source = 1"), 3);
     }
 
     static string Tallies(Gdat.Core.Import.ImportResult r)

@@ -44,8 +44,9 @@ public class LibraryTests
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
-        var login = await db.Add_DNALogin(new DNA_Login { company = "Ancestry", username = "ada" });
-        Assert.Equal(login, await db.Add_DNALogin(new DNA_Login { company = "Ancestry", username = "ada" }));
+        var login = await db.Add_DNALogin(new DNA_Login { company = "Ancestry", username = "Alice@Example.com" });
+        Assert.NotEqual(0, login);
+        Assert.Equal(login, await db.Add_DNALogin(new DNA_Login { company = "Ancestry", username = "Alice@Example.com" }));
 
         var tag = new DNA_Tag { company = "Ancestry", matchguid = M, testguid = T, name = "Brick wall", created_date = "2024-01-01" };
         await db.Add_DNATag(tag);
@@ -237,7 +238,12 @@ public class LibraryTests
         var db = await InitDbTests.Open(dir);
         Assert.Equal((true, null), await db.CheckAndRepairIntegrityAsync());
         await db.AnalyzeDatabase();
+        await db.ExecuteQuery("with recursive c(i) as (select 1 union all select i + 1 from c where i < 200) "
+            + "insert into DNA_Kits (company, guid, name) select 'X', i, hex(zeroblob(2000)) from c");
+        await db.ExecuteQuery("delete from DNA_Kits");
+        Assert.NotEqual(0, await db.ExecuteScalar("PRAGMA freelist_count"));
         await db.RefreshDB();
+        Assert.Equal(0, await db.ExecuteScalar("PRAGMA freelist_count"));
         await db.CloseDB();
 
         var maintenance = new DBManager { ExportDir = dir.Path };

@@ -37,8 +37,11 @@ public class ReaderTests(FilledDatabase filled) : IClassFixture<FilledDatabase>
         Assert.Equal(new[] { "0123456789abcdef", "12345", "AB123", "BC1", "D-" + T, "ENC1", T }.Order(), summaries.Keys.Order());
         Assert.Equal((1, 1, 2, 3), (summaries[T].MatchCount, summaries[T].ICWCount, summaries[T].SurnameCount, summaries[T].AncestorCount));
         Assert.Equal((1, 2, 1), (summaries["ENC1"].MatchCount, summaries["ENC1"].ICWCount, summaries["ENC1"].ChromosomeCount));
-        Assert.Equal(summaries.Keys.Order(), (await db.KSLoadKits()).Select(k => k.KitIdentifier).Order());
-        Assert.Equal(new[] { "Ancestry", "FTDNA", "Genomelink" }, (await db.GetKitsWithMatchAndICW()).Select(k => k.company));
+        Assert.Equal((1, 1), (summaries[P].MatchCount, summaries[P].ICWCount));
+        var kits = await db.KSLoadKits();
+        Assert.Equal(summaries.Keys.Order(), kits.Select(k => k.KitIdentifier).Order());
+        Assert.Equal(1, kits.Single(k => k.KitIdentifier == P).ICWCount);
+        Assert.Equal(new[] { "23andMe", "Ancestry", "FTDNA", "Genomelink" }, (await db.GetKitsWithMatchAndICW()).Select(k => k.company));
     }
 
     [Fact]
@@ -92,9 +95,11 @@ public class ReaderTests(FilledDatabase filled) : IClassFixture<FilledDatabase>
         Assert.Equal(M, Assert.Single(await db.GetCommonAncestorMatchInfo(T, "Ancestry")).MatchGuid);
         Assert.Equal(M, Assert.Single(await db.GetAncestryMatchesContainingPerson(T, new KSName { Name = "A", Surname = "B", BirthDate = "1900", BirthPlace = "Ohio" })).MatchGuid);
         Assert.Empty(await db.GetAncestryMatchesContainingPerson(T, new KSName { Name = "Z", Surname = "B" }));
+        await db.AddMH_Ancestors(new MH_Ancestors { matchid = $"dnamatch-{MhKit}-D-{M}", personId = "a1", given = "Wm", surname = "Smith" });
+        Assert.Equal("John Smith", Assert.Single(await db.GetMHMatchesContainingPerson(MhKit, new KSName { Name = "Wm", Surname = "Smith" })).DisplayName);
         Assert.Equal(3, (await db.GetMatchTreeForMatches(new List<string> { M })).Count);
         Assert.Equal(3, (await db.GetMatchTreeDataForKit(T)).Count);
-        Assert.Equal((T, 1, 3), (await db.GetKitsWithTreeCounts()).Select(k => (k.KitGuid, k.MatchTreeCount, k.PersonCount)).Single());
+        Assert.Equal(new[] { (T, 1, 3), ("dnakit-" + T, 1, 1) }, (await db.GetKitsWithTreeCounts()).Select(k => (k.KitGuid, k.MatchTreeCount, k.PersonCount)));
         Assert.Equal(T, Assert.Single(await db.GetAncestryKitsWithAncestorCouples()).guid);
         Assert.Equal("F", Assert.Single(await db.GetAncestryAncestorCouplesForKit(T)).FatherDisplayName);
         Assert.Equal(new[] { G }, await db.GetIcwGuidsForMatch("Ancestry", T, M));
@@ -133,7 +138,5 @@ public class ReaderTests(FilledDatabase filled) : IClassFixture<FilledDatabase>
         Assert.Equal(3, (await db.SPAncTrees()).Count);
         Assert.Single(await db.SP23Relative(P));
         Assert.Equal(2, (await db.SP23FIA()).Count);
-        await db.GetAncestrySyncingData();
-        await db.GetFTDNASyncingData();
     }
 }

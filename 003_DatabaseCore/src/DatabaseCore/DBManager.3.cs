@@ -356,7 +356,7 @@ namespace DatabaseCore
             try
             {
                 //generate select statement
-                selectString = "select * from DNA_Login where company=? and username =? limit 1";
+                selectString = "select * from DNA_Login where company=? and lower(username) =? limit 1";
                 List<DNA_Login> found = await dbConnection.QueryAsync<DNA_Login>(selectString, dk.company, dk.username.ToLower());
                 if (found.Count > 0)
                 {
@@ -373,7 +373,7 @@ namespace DatabaseCore
             await dbConnection.InsertAsync(dk);
             //read the newly created record
             //generate select statement
-            selectString = "select * from DNA_Login where company=? and username =? limit 1";
+            selectString = "select * from DNA_Login where company=? and lower(username) =? limit 1";
             RetVal = await dbConnection.QueryAsync<DNA_Login>(selectString, dk.company, dk.username.ToLower());
             if (RetVal.Count > 0)
             {

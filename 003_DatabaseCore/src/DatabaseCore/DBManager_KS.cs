@@ -153,9 +153,9 @@ namespace DatabaseCore
                         group by psid
                     ) t on m.psid = t.psid
                     left join (
-                        select id1, count(*) as ICWCount
-                        from MeAnd23W_ICW group by id1
-                    ) i on m.psid = i.id1
+                        select r.psid, count(*) as ICWCount
+                        from MeAnd23W_ICW w join (select distinct psid, ehid from MeAnd23W_Relatives) r on r.ehid = w.id1 group by r.psid
+                    ) i on m.psid = i.psid
                     left join (
                         select ShareID, count(distinct ShareID1) as ChromosomeCount
                         from MeAnd23W_FIANew group by ShareID
@@ -472,9 +472,9 @@ namespace DatabaseCore
                             group by psid
                         ) t on m.psid = t.psid
                         left join (
-                            select id1, count(*) as ICWCount
-                            from MeAnd23W_ICW where id1 = ?1 group by id1
-                        ) i on m.psid = i.id1
+                            select ?1 as psid, count(*) as ICWCount
+                            from MeAnd23W_ICW where id1 in (select ehid from MeAnd23W_Relatives where psid = ?1)
+                        ) i on m.psid = i.psid
                         left join (
                             select ShareID, count(distinct ShareID1) as ChromosomeCount
                             from MeAnd23W_FIANew where ShareID = ?1 group by ShareID

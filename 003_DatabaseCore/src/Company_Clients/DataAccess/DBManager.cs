@@ -275,7 +275,8 @@ namespace DatabaseCore
         {
             try {
                 await ResetDB();
-                await dbConnection.ExecuteAsync("PRAGMA writable_schema=ON; VACUUM;");
+                await dbConnection.ExecuteAsync("PRAGMA writable_schema=ON;");
+                await dbConnection.ExecuteAsync("VACUUM;");
                 await ResetDB();
             }
             catch (OperationCanceledException) { throw; }

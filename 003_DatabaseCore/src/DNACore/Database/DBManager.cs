@@ -126,7 +126,7 @@ namespace DatabaseCore
                     m.num_segments AS SharedSegments,
                     m.estimated_relationship AS PredictedRelationship
                 FROM MH_Match m
-                INNER JOIN MH_Ancestors a ON a.matchid = m.matchid
+                INNER JOIN MH_Ancestors a ON a.matchid = m.guid
                 WHERE m.testid = ?
                   AND IFNULL(a.given, '') = '" + EscapeSqlValue(person.Name) + @"'
                   AND IFNULL(a.surname, '') = '" + EscapeSqlValue(person.Surname) + @"'

@@ -44,6 +44,21 @@ public class GdatSyncServiceTests
         Assert.Equal(0.01 * 7440, (double)dir.Scalar("family.gdat", "select shared_cm from icw where source = 1"), 3);
     }
 
+    [Fact]
+    public async Task Two_kits_of_one_vendor_both_bring_their_matches()
+    {
+        using var dir = new TempDir();
+        var ft = Samples.Ftdna;
+        await AlnoTroWriterTests.Write(dir, ft, new[] { ft[0] with { Body = ft[0].Body.Replace("ENC1", "ENC2") },
+            ft[1] with { Body = ft[1].Body.Replace("\"E2\"", "\"E5\"") } });
+        var sync = new GdatSyncService();
+        var id = await sync.CreateProfileAsync(dir.File("family.gdat"), "Ada");
+
+        var result = await sync.SyncAsync(dir.File("family.gdat"), id, dir.File("client.db"),
+            await sync.GetCapturedKitsAsync(dir.File("client.db")));
+        Assert.Equal("FTDNA 2/2/1/2", Tallies(result));
+    }
+
     static string Tallies(Gdat.Core.Import.ImportResult r)
         => string.Join(" ", r.Tallies.Select(t => $"{t.Source} {t.PeopleCreated}/{t.MatchesLinked}/{t.Segments}/{t.Icws}"));
 

@@ -99,7 +99,7 @@ public sealed class GdatSyncService
         await using var db = await GdatDatabase.OpenAsync(gdatDbPath, cancellationToken: ct);
 
         var keySetBySource = selectedKits.GroupBy(k => k.Source)
-            .ToDictionary(g => g.Key, g => g.First().Key);
+            .ToDictionary(g => g.Key, g => g.Select(k => k.Key).ToHashSet());
 
         var options = new ImportOptions
         {

@@ -1,5 +1,6 @@
 using DatabaseCore;
 using DatabaseCore.People;
+using Newtonsoft.Json.Linq;
 using Tests.AlleTo;
 using static Tests.CyraRix.Samples;
 
@@ -52,6 +53,9 @@ public class LibraryTests
         await db.Add_DNATag(tag);
         await db.Add_DNATag(new DNA_Tag { company = "Ancestry", matchguid = M, testguid = T, name = "Brick wall", created_date = "2025-06-01" });
         Assert.Equal("2024-01-01", Assert.Single(await db.QueryAsync<DNA_Tag>("select * from DNA_Tag")).created_date);
+        for (var i = 0; i < 2; i++)
+            await db.AddMatchItem(new MeAnd23W_Matches { Name = "Ann \"Nan\" Lee" });
+        Assert.Single(await db.GetMatchData());
 
         await db.SetKitBirthYear("Ancestry", T, 1950);
         Assert.Null(await db.GetKitBirthYear("Ancestry", T));
@@ -167,7 +171,7 @@ public class LibraryTests
     public async Task J24_GF_Sync_hands_out_unsynced_rows_once()
     {
         using var dir = new TempDir();
-        await AlnoTroWriterTests.Write(dir, MyHeritage, Ancestry);
+        await AlnoTroWriterTests.Write(dir, MyHeritage, Ancestry, Ftdna);
         var db = await InitDbTests.Open(dir);
         // A second Ancestry match that is the first one's shared match.
         await db.AddGroupItem(new Ancestry_matchGroups { testGuid = T, matchGuid = G, sharedCentimorgans = 30.5m });
@@ -177,6 +181,15 @@ public class LibraryTests
         foreach (var row in icw)
             await db.AncestryICWGF_Sync(row.Id!.Value);
         Assert.Empty(await db.GetAncestryICWDataForGuid(T));
+        // Rows captured again after their sync, in the same year, are handed out again.
+        await db.ExecuteQuery("update Ancestry_ICW set GF_Sync = '2026-03-01', created_date = '2026-03-02'");
+        Assert.Equal(2, (await db.GetAncestryICWDataForGuid(T)).Count);
+        await db.ExecuteQuery($"update Ancestry_matchGroups set GF_Sync = '2026-03-01', created_date = '2026-03-02' where matchGuid = '{G}'");
+        Assert.Contains(G, (await db.GetAncestryMatchDataForGuid(T)).Select(m => m.matchGuid));
+
+        var segment = Assert.Single(await db.GetFTDNAChromoDataForGuid("123456"));
+        await db.FTDNAChromoGF_Sync(segment.Id);
+        Assert.Empty(await db.GetFTDNAChromoDataForGuid("123456"));
 
         var mh = Assert.Single(await db.GetMHMatchDataForGuid(MhKit));
         await db.MHMatchGF_Sync(mh.Id);
@@ -200,6 +213,10 @@ public class LibraryTests
         Assert.Empty(await db.SPMHChromo());
         var mh = Assert.Single(await db.SPMHMatch());
         Assert.Equal((null, null), (mh.chromoRunDate, mh.icwRunDate));
+
+        await db.ExecuteQuery("insert into FTDNA_Matches2 (eKit1, eKit2, icw_date) values ('ENC9', 'E2', 5)");
+        await db.ResetFTDNA("ENC1");
+        Assert.Equal(5, await db.ExecuteScalar("select icw_date from FTDNA_Matches2 where eKit1 = 'ENC9'"));
 
         await db.FTDNAClearChromosome("ENC1");
         Assert.Empty(await db.QueryAsync<FTDNA_Chromo2>("select * from FTDNA_Chromo2"));
@@ -229,6 +246,22 @@ public class LibraryTests
         var exported = File.ReadAllLines(dir.File("kits2.csv"));
         Assert.Equal("company,guid,name", exported[0]);
         Assert.Contains("ENC1", exported[1]);
+
+        // A column of another declared type is written, not left empty.
+        dir.Scalar("client.db", "create table Extra (cm decimal, seen datetime); insert into Extra values (12.5, '2024-01-01')");
+        new ExportCSV(dir.Path, "client.db").ExportToCSVfile(dir.File("extra.csv"), "select cm, seen from Extra");
+        Assert.Equal("12.5,2024-01-01", File.ReadAllLines(dir.File("extra.csv"))[1]);
+    }
+
+    [Fact]
+    public async Task Ancestry_tree_data_saves_and_reports_a_bad_item()
+    {
+        using var dir = new TempDir();
+        var db = await InitDbTests.Open(dir);
+        await db.AncestrySaveTreeDataAsync(JArray.Parse($$"""[{"testGuid":"{{T}}","treeSize":10}]"""));
+        Assert.Equal(10, Assert.Single(await db.QueryAsync<Ancestry_TreeData>("select * from Ancestry_TreeData")).TreeSize);
+        await Assert.ThrowsAnyAsync<Exception>(() => db.AncestrySaveTreeDataAsync(JArray.Parse("""[{"treeSize":3}]""")));
+        await db.CloseDB();
     }
 
     [Fact]
@@ -274,5 +307,9 @@ public class LibraryTests
         Assert.True(DoubleMetaphone.AreLikelyVariants("Schmidt", "Smith"));
         Assert.False(DoubleMetaphone.AreLikelyVariants("Smith", "Jones"));
         Assert.False(DoubleMetaphone.AreLikelyVariants("123", "456"));
+        // CH after a vowel is K before L R N M B H F V W, else X (K); SCH before ER or EN is X (SK).
+        Assert.Equal(("LKNR", "LKNR"), DoubleMetaphone.Compute("Lechner"));
+        Assert.Equal(("MXT", "MKT"), DoubleMetaphone.Compute("Machado"));
+        Assert.Equal(("XNK", "SKNK"), DoubleMetaphone.Compute("Schenk"));
     }
 }

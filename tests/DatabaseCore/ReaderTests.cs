@@ -1,3 +1,4 @@
+using System.Globalization;
 using DatabaseCore;
 using Tests.AlleTo;
 using Tests.CyraRix;
@@ -62,6 +63,24 @@ public class ReaderTests(FilledDatabase filled) : IClassFixture<FilledDatabase>
         Assert.Equal(("CD456", 7.5m), (await db.GetCMAChromo("AB123", "Gedmatch", 0, 9999)).Select(c => (c.KitID, c.cM)).Single());
         Assert.Equal("E2", Assert.Single(await db.GetCMAChromo("ENC1", "FTDNA", 0, 9999)).KitID);
         Assert.False(await db.HasAnyCMAICW("AB123"));
+        Assert.Empty(await db.GetCMAChromo(P, "23andMe", 100, 9999));
+
+        // Fractional cM bounds read and write the same under a German culture.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Single(await db.GetCMAChromo("AB123", "Gedmatch", 7.25m, 7.75m));
+            Assert.Single(await db.GetCLMatch("ENC1", "FTDNA", 55.1m, 55.3m, ""));
+            Assert.Single(await db.GetMH_Matches(MhKit, 55.25m, 55.75m));
+            await db.MH_UpdateICW($"dnamatch-D-{T}-D-{M}", 7.5m);
+            await db.MH_UpdateICWcM($"dnamatch-D-{T}-D-{M}", 9.25m);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        Assert.Equal(9.25m, Assert.Single(await db.SPMHMatch()).icwcMlow);
 
         var cb = Assert.Single(await db.GetCBMatches("Gedmatch", new List<string> { "1" }));
         Assert.Equal(("AB123", "John", 1), (cb.KitID, cb.Name, cb.Chromo.Count));
@@ -78,6 +97,7 @@ public class ReaderTests(FilledDatabase filled) : IClassFixture<FilledDatabase>
         Assert.Equal(7, (await db.KSLoadKitList()).Count);
 
         Assert.Equal(("N", 50.5m), (await db.GetAncestryMatchDataForGuid(T, "B", "A")).Select(m => (m.Name, m.SharedCM)).Single());
+        Assert.Single(await db.GetAncestryMatchDataForGuid(T, "B", null));
         Assert.Equal("hello world", Assert.Single(await db.GetMHMatchDataForGuid_KS(MhKit)).Notes);
         Assert.Equal("E2", Assert.Single(await db.GetFTDNAMatchDataForGuid_KS("ENC1")).MatchId);
         Assert.Equal("BC2", Assert.Single(await db.GetLivingDNAMatchDataForGuid_KS("BC1")).MatchId);
@@ -95,6 +115,8 @@ public class ReaderTests(FilledDatabase filled) : IClassFixture<FilledDatabase>
         Assert.Equal(M, Assert.Single(await db.GetCommonAncestorMatchInfo(T, "Ancestry")).MatchGuid);
         Assert.Equal(M, Assert.Single(await db.GetAncestryMatchesContainingPerson(T, new KSName { Name = "A", Surname = "B", BirthDate = "1900", BirthPlace = "Ohio" })).MatchGuid);
         Assert.Empty(await db.GetAncestryMatchesContainingPerson(T, new KSName { Name = "Z", Surname = "B" }));
+        // Empty fields of the person match any value.
+        Assert.Equal(M, Assert.Single(await db.GetAncestryMatchesContainingPerson(T, new KSName { Name = "A", Surname = "B" })).MatchGuid);
         await db.AddMH_Ancestors(new MH_Ancestors { matchid = $"dnamatch-{MhKit}-D-{M}", personId = "a1", given = "Wm", surname = "Smith" });
         Assert.Equal("John Smith", Assert.Single(await db.GetMHMatchesContainingPerson(MhKit, new KSName { Name = "Wm", Surname = "Smith" })).DisplayName);
         Assert.Equal(3, (await db.GetMatchTreeForMatches(new List<string> { M })).Count);

@@ -31,6 +31,12 @@ public class RuleTests
         Assert.Equal(("Ann Lee", 50.5m, 4, 7, 0.8f, "p1", "2nd cousin", "123", "2024-01-01", true, true),
             (m.matchTestDisplayName, m.sharedCentimorgans, m.sharedSegment, m.meiosisValue, m.confidence, m.parentCluster,
              m.groupName, m.treeId, m.icwRunDate, m.paternal, m.commonAncestor));
+
+        // The batch save keeps phasing and run state, and a batch that names a match twice loses nothing.
+        await db.ExecuteQuery($"update Ancestry_matchGroups set matchRunDate = '2024-02-02', fetchedSegmentInfo = 1 where matchGuid = '{M}'");
+        await db.AddGroupItemsAsync(new() { new() { testGuid = T, matchGuid = M, sharedCentimorgans = 50m }, new() { testGuid = T, matchGuid = M, sharedCentimorgans = 50m } });
+        m = Assert.Single(await db.SPAncGroups(), r => r.matchGuid == M);
+        Assert.Equal(("p1", true, "2024-02-02", true), (m.parentCluster, m.paternal, m.matchRunDate, m.fetchedSegmentInfo));
         await db.CloseDB();
     }
 
@@ -67,12 +73,16 @@ public class RuleTests
         await db.ExecuteQuery("insert into GM_Kit (kit_num, name, email) values ('AB123', 'Ada', '')");
         await db.ExecuteQuery("insert into GM_ICW (kita, kitb, totalCM) values ('AB123', 'CD456', 12.5)");
         await db.ExecuteQuery("insert into GM_ICW (kita, kitb, totalCM) values ('AB123', 'CD456', 12.5)");
+        // Tree people without a person id are not duplicates of each other.
+        await db.ExecuteQuery($"insert into Ancestry_matchTrees (matchid, given) values ('{M}', 'A')");
+        await db.ExecuteQuery($"insert into Ancestry_matchTrees (matchid, given) values ('{M}', 'B')");
         await db.CloseDB();
 
         db = await InitDbTests.Open(dir);
         var kit = Assert.Single(await db.SPGMKit());
         Assert.Equal(("Ada", "ada@example.com"), (kit.name, kit.email));
         Assert.Single(await db.SPGMICW());
+        Assert.Equal(2, (await db.SPAncTrees()).Count);
         Assert.Equal(1, await db.ExecuteScalar("select count(*) from sqlite_master where name = 'IDX_GM_KIT' and sql like '%UNIQUE%'"));
         await db.CloseDB();
     }

@@ -156,7 +156,7 @@ namespace DatabaseCore
                 await dbConnection.ExecuteAsync("update AncestryAncestorCouple set TestGuid = upper(TestGuid) where TestGuid <> upper(TestGuid)");
                 await dbConnection.ExecuteAsync("update AncestryAncestorCouple set MatchGuid = upper(MatchGuid) where MatchGuid <> upper(MatchGuid)");
 
-                await dbConnection.ExecuteAsync("DELETE FROM Ancestry_matchTrees WHERE Id NOT IN (SELECT MAX(Id) FROM Ancestry_matchTrees GROUP BY UPPER(matchid), personId)");
+                await dbConnection.ExecuteAsync("DELETE FROM Ancestry_matchTrees WHERE personId IS NOT NULL AND Id NOT IN (SELECT MAX(Id) FROM Ancestry_matchTrees WHERE personId IS NOT NULL GROUP BY UPPER(matchid), personId)");
 
                 await dbConnection.ExecuteAsync("update Ancestry_matchTrees set matchid = upper(matchid) where matchid <> upper(matchid)");
 
@@ -190,7 +190,7 @@ namespace DatabaseCore
             try
             {
                 // Keep only the newest tree row per match and person
-                await dbConnection.ExecuteAsync("DELETE FROM Ancestry_matchTrees WHERE Id NOT IN (SELECT MAX(Id) FROM Ancestry_matchTrees GROUP BY matchid, personId)");
+                await dbConnection.ExecuteAsync("DELETE FROM Ancestry_matchTrees WHERE personId IS NOT NULL AND Id NOT IN (SELECT MAX(Id) FROM Ancestry_matchTrees WHERE personId IS NOT NULL GROUP BY matchid, personId)");
                 // remove older ancestors
                 await dbConnection.ExecuteAsync("DELETE FROM AncestryAncestorCouple WHERE Id NOT IN (SELECT MAX(Id) FROM AncestryAncestorCouple GROUP BY TestGuid, MatchGuid)");
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using SQLite;
@@ -268,7 +269,7 @@ namespace DatabaseCore
                                       from ancestry_matchgroups mg left join Ancestry_MatchProfile mp on mp.matchGuid = mg.matchguid left join Ancestry_TreeData t on mg.matchguid = t.TestGuid
                                       where mg.testguid=upper(?)";
                         }
-                        if (sliderActive) sql += " and sharedCentimorgans >= " + minCm.ToString() + " and sharedCentimorgans <= " + maxCm.ToString();
+                        if (sliderActive) sql += " and sharedCentimorgans >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and sharedCentimorgans <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
 
                     case "FTDNA":
@@ -276,7 +277,7 @@ namespace DatabaseCore
                               ", familyTreeUrl as TreeURL, null as MatchURL, 0 as SharedSegments, 0 as LongestBlock, 0 as TreeSize, null as Starred, null as HasHint" +
                               ", 0 as Paternal, 0 as Maternal" +
                               " from FTDNA_Matches2 where ekit1 = ?";
-                        if (sliderActive) sql += " and totalCMf >= " + minCm.ToString() + " and totalCMf <= " + maxCm.ToString();
+                        if (sliderActive) sql += " and totalCMf >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and totalCMf <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
 
                     case "23andMe":
@@ -285,7 +286,7 @@ namespace DatabaseCore
                               ", 0 as SharedSegments, 0 as LongestBlock, 0 as TreeSize, null as Starred, null as HasHint" +
                               ", CASE WHEN patsid='True' THEN 1 ELSE 0 END as Paternal, CASE WHEN matside='True' THEN 1 ELSE 0 END as Maternal" +
                               " from MeAnd23W_Relatives where psid = ?";
-                        if (sliderActive) sql += " and cast(ifnull(dnashared, \"0 % \") as float) * 7440 >= " + minCm.ToString() + " and cast(ifnull(dnashared, \"0 % \") as float) * 7440 <= " + maxCm.ToString();
+                        if (sliderActive) sql += " and cast(ifnull(dnashared, \"0 % \") as float) * 7440 >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(ifnull(dnashared, \"0 % \") as float) * 7440 <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
 
                     case "Gedmatch":
@@ -296,7 +297,7 @@ namespace DatabaseCore
                               ", 0 as SharedSegments, 0 as LongestBlock, 0 as TreeSize, null as Starred, null as HasHint" +
                               ", 0 as Paternal, 0 as Maternal" +
                               " from GM_Match m inner join GM_Kit k on k.kit_num=m.kitb where kita = ?";
-                        if (sliderActive) sql += " and shared >= " + minCm.ToString() + " and shared <= " + maxCm.ToString();
+                        if (sliderActive) sql += " and shared >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and shared <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
 
                     case "MyHeritage":
@@ -305,7 +306,7 @@ namespace DatabaseCore
                               ", num_segments as SharedSegments, largestCM as LongestBlock, tree_size as TreeSize, null as Starred, null as HasHint" +
                               ", 0 as Paternal, 0 as Maternal" +
                               " from MH_Match where testid = ?";
-                        if (sliderActive) sql += " and totalCM >= " + minCm.ToString() + " and totalCM <= " + maxCm.ToString();
+                        if (sliderActive) sql += " and totalCM >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and totalCM <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                 }
 
@@ -435,8 +436,8 @@ namespace DatabaseCore
                                             from Ancestry_ICW a2
                                             left join Ancestry_ICW a3 on a2.matchid = a3.icwid and a2.icwid = a3.matchid
                                             where a3.matchid is null) icw on mgm.matchguid = icw.matchid
-                                            INNER join ancestry_matchgroups mgi on mgi.matchguid = icw.icwid and mgi.testguid = mgm.testguid and mgi.sharedCentimorgans >= " + minCm.ToString() + " and mgi.sharedCentimorgans <= " + maxCm.ToString();
-                        sql += " where mgm.testguid = ? and mgm.sharedCentimorgans >= " + minCm.ToString() + " and mgm.sharedCentimorgans <= " + maxCm.ToString();
+                                            INNER join ancestry_matchgroups mgi on mgi.matchguid = icw.icwid and mgi.testguid = mgm.testguid and mgi.sharedCentimorgans >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and mgi.sharedCentimorgans <= " + maxCm.ToString(CultureInfo.InvariantCulture);
+                        sql += " where mgm.testguid = ? and mgm.sharedCentimorgans >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and mgm.sharedCentimorgans <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
 
                     case "FTDNA":
@@ -444,7 +445,7 @@ namespace DatabaseCore
                                                join FTDNA_Matches2 m1 on m1.ekit2 = i.eKitMatch1
                                                join FTDNA_Matches2 m2 on m2.ekit2 = i.eKitMatch2
                                                where i.ekitkit = ?" +
-                                               " and m1.totalcMf >= " + minCm.ToString() + " and m1.totalcMf <= " + maxCm.ToString() + " and m2.totalcMf >= " + minCm.ToString() + " and m2.totalcMf <= " + maxCm.ToString();
+                                               " and m1.totalcMf >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and m1.totalcMf <= " + maxCm.ToString(CultureInfo.InvariantCulture) + " and m2.totalcMf >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and m2.totalcMf <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
 
                     case "Gedmatch":
@@ -452,8 +453,8 @@ namespace DatabaseCore
                     case "Genesis":
                         sql = @"select distinct i.kita as MatchID, i.kitb as ICWID, i.totalCM as ICWSharedCM
                                             from (select distinct i.kita, i.kitb, i.totalCM from GM_Match ma INNER JOIN GM_ICW i on ma.kitb=i.kita
-                                                and ma.shared >= " + minCm.ToString() + " and ma.shared <= " + maxCm.ToString() +
-                                                " where ma.kita = ?1) i inner join GM_Match mb on mb.kitb=i.kitb and mb.kita=?1 and mb.shared >= " + minCm.ToString() + " and mb.shared <=" + maxCm.ToString();
+                                                and ma.shared >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and ma.shared <= " + maxCm.ToString(CultureInfo.InvariantCulture) +
+                                                " where ma.kita = ?1) i inner join GM_Match mb on mb.kitb=i.kitb and mb.kita=?1 and mb.shared >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and mb.shared <=" + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
 
                     case "23andMe":
@@ -471,7 +472,7 @@ namespace DatabaseCore
                                                from MH_ICW i
                                                join MH_Match m1 on m1.matchid = i.id1
                                                join MH_Match m2 on m2.matchid = i.id2
-                                               where m1.testid = ?1 and cast(m1.totalcM as decimal) >= " + minCm.ToString() + " and cast(m1.totalcM as decimal) <= " + maxCm.ToString() + "   and m2.testid = ?1 and cast(m2.totalcM as decimal) >= " + minCm.ToString() + " and cast(m2.totalcM as decimal) <= " + maxCm.ToString();
+                                               where m1.testid = ?1 and cast(m1.totalcM as decimal) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(m1.totalcM as decimal) <= " + maxCm.ToString(CultureInfo.InvariantCulture) + "   and m2.testid = ?1 and cast(m2.totalcM as decimal) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(m2.totalcM as decimal) <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                 }
 
@@ -605,7 +606,7 @@ namespace DatabaseCore
                                                from FTDNA_ICW2 i
                                                join FTDNA_Matches2 m1 on m1.eKit2 = i.eKitMatch1
                                                join FTDNA_Matches2 m2 on m2.eKit2 = i.eKitMatch2
-                                               where i.eKitKit = ? and cast(m1.totalcM as decimal) >= " + minCm.ToString() + " and cast(m1.totalcM as decimal) <= " + maxCm.ToString() + " and cast(m2.totalcM as decimal) >= " + minCm.ToString() + " and cast(m2.totalcM as decimal) <= " + maxCm.ToString();
+                                               where i.eKitKit = ? and cast(m1.totalcM as decimal) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(m1.totalcM as decimal) <= " + maxCm.ToString(CultureInfo.InvariantCulture) + " and cast(m2.totalcM as decimal) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(m2.totalcM as decimal) <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
 
                     case "Gedmatch":
@@ -613,8 +614,8 @@ namespace DatabaseCore
                     case "Genesis":
                         sql = @"select distinct i.kita as MatchID, i.kitb as ICWID
                                             from (select distinct i.kita, i.kitb from GM_Match ma INNER JOIN GM_ICW i on ma.kitb=i.kita
-                                                and ma.shared >= " + minCm.ToString() + " and ma.shared <= " + maxCm.ToString() +
-                                                " where ma.kita = ?1) i inner join GM_Match mb on mb.kitb=i.kitb and mb.kita=?1 and mb.shared >= " + minCm.ToString() + " and mb.shared <=" + maxCm.ToString();
+                                                and ma.shared >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and ma.shared <= " + maxCm.ToString(CultureInfo.InvariantCulture) +
+                                                " where ma.kita = ?1) i inner join GM_Match mb on mb.kitb=i.kitb and mb.kita=?1 and mb.shared >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and mb.shared <=" + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
 
                     case "23andMe":
@@ -632,7 +633,7 @@ namespace DatabaseCore
                                                from MH_ICW i
                                                join MH_Match m1 on m1.matchid = i.id1
                                                join MH_Match m2 on m2.matchid = i.id2
-                                               where m1.testid = ?1 and cast(m1.totalcM as decimal) >= " + minCm.ToString() + " and cast(m1.totalcM as decimal) <= " + maxCm.ToString() + "   and m2.testid = ?1 and cast(m2.totalcM as decimal) >= " + minCm.ToString() + " and cast(m2.totalcM as decimal) <= " + maxCm.ToString();
+                                               where m1.testid = ?1 and cast(m1.totalcM as decimal) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(m1.totalcM as decimal) <= " + maxCm.ToString(CultureInfo.InvariantCulture) + "   and m2.testid = ?1 and cast(m2.totalcM as decimal) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(m2.totalcM as decimal) <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                 }
 

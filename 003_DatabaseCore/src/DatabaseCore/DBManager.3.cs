@@ -2,6 +2,7 @@ using AlnoTro.Logging;
 using SQLite;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -27,7 +28,7 @@ namespace DatabaseCore
                 switch (company)
                 {
                     case ("FTDNA"):
-                        selectString = "select eKit2 as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cmFloat as cM, snpsI as SNPS from FTDNA_Chromo2 where eKit1 = ?  and cmfloat >= " + minCm.ToString() + " and cmfloat <= " + maxCm.ToString() + " union select eKit1 as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cmFloat as cM, snpsI as SNPS from FTDNA_Chromo2 where eKit2 = ?  and cmfloat >= " + minCm.ToString() + " and cmfloat <= " + maxCm.ToString();
+                        selectString = "select eKit2 as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cmFloat as cM, snpsI as SNPS from FTDNA_Chromo2 where eKit1 = ?  and cmfloat >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cmfloat <= " + maxCm.ToString(CultureInfo.InvariantCulture) + " union select eKit1 as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cmFloat as cM, snpsI as SNPS from FTDNA_Chromo2 where eKit2 = ?  and cmfloat >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cmfloat <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         args = new object[] { guid, guid };
                         break;
                     case ("Gedmatch"):
@@ -36,7 +37,7 @@ namespace DatabaseCore
                         selectString = @"select distinct KitID, chromosome, start, end,cm, snps
                             from(
                             select kitb as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cm as cM, snps as SNPS
-                            from GM_Segment where kita = ? and cm >= "+minCm.ToString()+" and cm <= "+maxCm.ToString() +@"  UNION select kita as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cm as cM, snps as SNPS from GM_Segment where kitb = ? and cm >= "+minCm.ToString()+" and cm <= "+maxCm.ToString() +")";
+                            from GM_Segment where kita = ? and cm >= "+minCm.ToString(CultureInfo.InvariantCulture)+" and cm <= "+maxCm.ToString(CultureInfo.InvariantCulture) +@"  UNION select kita as KitID, chromosome as Chromosome, p1 as Start, p2 as End, cm as cM, snps as SNPS from GM_Segment where kitb = ? and cm >= "+minCm.ToString(CultureInfo.InvariantCulture)+" and cm <= "+maxCm.ToString(CultureInfo.InvariantCulture) +")";
                         args = new object[] { guid, guid };
                         break;
                     case ("23andMe"):
@@ -44,11 +45,11 @@ namespace DatabaseCore
                             from(
                             select f.shareid as KitID, case when chromosome='X' then 23 else chromosome end as Chromosome, startpoint as Start, endpoint as End, GeneticDistance as cM, snps as SNPS
                             from meand23w_relatives r inner join meand23w_fianew f on f.shareid1=r.psid and f.shareid=r.ehid
-                            where r.psid=? and ifnull(ehid,'') <> '') a";
+                            where r.psid=? and ifnull(ehid,'') <> '' and cast(GeneticDistance as float) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(GeneticDistance as float) <= " + maxCm.ToString(CultureInfo.InvariantCulture) + ") a";
                         args = new object[] { guid };
                         break;
                     case ("MyHeritage"):
-                        selectString = "select guid2 as KitID, chromosome as Chromosome, start as Start, end as End, cm as cM, snps as SNPS from MH_Chromo where guid1 = ?  and cast(cm as float) >= " + minCm.ToString() + " and cast(cm as float) <= " + maxCm.ToString() + " union select guid1 as KitID, chromosome as Chromosome, start as Start, end as End, cm as cM, snps as SNPS from MH_Chromo where guid2 = ?  and cast(cm as float) >= " + minCm.ToString() + " and cast(cm as float) <= " + maxCm.ToString();
+                        selectString = "select guid2 as KitID, chromosome as Chromosome, start as Start, end as End, cm as cM, snps as SNPS from MH_Chromo where guid1 = ?  and cast(cm as float) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(cm as float) <= " + maxCm.ToString(CultureInfo.InvariantCulture) + " union select guid1 as KitID, chromosome as Chromosome, start as Start, end as End, cm as cM, snps as SNPS from MH_Chromo where guid2 = ?  and cast(cm as float) >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and cast(cm as float) <= " + maxCm.ToString(CultureInfo.InvariantCulture);
                         args = new object[] { guid, guid };
                         break;
                 }
@@ -623,13 +624,13 @@ namespace DatabaseCore
 
         public async Task MH_UpdateICW(string guid, decimal cmLow)
         {
-            string selectString = "update MH_Match set icwRunDate=date('now'), icwcMlow = " + cmLow.ToString() + " where guid=?";
+            string selectString = "update MH_Match set icwRunDate=date('now'), icwcMlow = " + cmLow.ToString(CultureInfo.InvariantCulture) + " where guid=?";
             await dbConnection.ExecuteAsync(selectString, guid);
         }
 
         public async Task MH_UpdateICWcM(string guid, decimal cmLow)
         {
-            string selectString = "update MH_Match set icwcMlow = " + cmLow.ToString() + " where guid=?";
+            string selectString = "update MH_Match set icwcMlow = " + cmLow.ToString(CultureInfo.InvariantCulture) + " where guid=?";
             await dbConnection.ExecuteAsync(selectString, guid);
         }
 
@@ -709,7 +710,7 @@ namespace DatabaseCore
         {
             try
             {
-                var selectString = $"select * from MH_Match where testid=? and totalCM >= {mincM} and totalCM <= {maxcM} order by totalCM desc";
+                var selectString = FormattableString.Invariant($"select * from MH_Match where testid=? and totalCM >= {mincM} and totalCM <= {maxcM} order by totalCM desc");
                 return await dbConnection.QueryAsync<MH_Match>(selectString, testId);
             }
             catch
@@ -1028,7 +1029,7 @@ namespace DatabaseCore
         /// <returns></returns>
         public async Task<List<Ancestry_matchGroups>> GetAncestryMatchDataForGuid(string guid)
         {
-            string selectString = "select * from Ancestry_matchGroups where testGuid = ? and (GF_Sync is null or cast(GF_Sync as date) < cast(created_date as date)) order by sharedCentimorgans desc";
+            string selectString = "select * from Ancestry_matchGroups where testGuid = ? and (GF_Sync is null or date(GF_Sync) < date(created_date)) order by sharedCentimorgans desc";
 
             return await dbConnection.QueryAsync<Ancestry_matchGroups>(selectString, guid);
         }

@@ -49,7 +49,7 @@ namespace DatabaseCore
                 }
             } catch (Exception)
             {
-
+                throw;
             }
         }
 

@@ -195,7 +195,7 @@ namespace DatabaseCore
 
             try
             {
-                string query = "select COUNT(*) from MeAnd23W_Matches where Name=? limit 1";
+                string query = "select COUNT(*) from MeAnd23W_Matches where replace(Name, '\"', '')=? limit 1";
 
                 int exists = await dbConnection.ExecuteScalarAsync<int>(query, strName);
                 if (exists > 0)

@@ -17,7 +17,7 @@ namespace DatabaseCore
             var args = new List<object>();
             if (!string.IsNullOrEmpty(surname) || !string.IsNullOrEmpty(given))
             {
-                filter = "join Ancestry_matchTrees t on t.matchid = m.matchGuid where m.testguid = ? and replace(upper(t.Surname),'''','') = ? and replace(upper(t.Given),'.','') = ? group by m.matchTreeId, m.testGuid, m.matchGuid order by count(distinct t.Id) desc";
+                filter = "join Ancestry_matchTrees t on t.matchid = m.matchGuid where m.testguid = ? and ? in ('', replace(upper(t.Surname),'''','')) and ? in ('', replace(upper(t.Given),'.','')) group by m.matchTreeId, m.testGuid, m.matchGuid order by count(distinct t.Id) desc";
                 args.Add(guid);
                 args.Add((surname ?? string.Empty).ToUpper());
                 args.Add((given ?? string.Empty).ToUpper());

@@ -447,9 +447,9 @@ namespace DatabaseCore
         {
             try
             {
-                string strSql = $"update FTDNA_MATCHES2 set icw_date=null";
+                string strSql = $"update FTDNA_MATCHES2 set icw_date=null where eKit1=?";
 
-                var list = await dbConnection.QueryAsync<FTDNA_Kit>(strSql);
+                var list = await dbConnection.QueryAsync<FTDNA_Kit>(strSql, kit);
                 if (list.Count > 0)
                 {
                     return;

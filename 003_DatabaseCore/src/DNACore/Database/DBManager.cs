@@ -62,12 +62,12 @@ namespace DatabaseCore
                 INNER JOIN Ancestry_matchTrees t ON t.matchid = mg.matchGuid
                 LEFT JOIN Ancestry_MatchProfile mp ON mp.matchGuid = mg.matchGuid
                 WHERE mg.testGuid = ?
-                  AND IFNULL(t.given, '') = '" + EscapeLiteral(person.Name) + @"'
-                  AND IFNULL(t.surname, '') = '" + EscapeLiteral(person.Surname) + @"'
-                  AND IFNULL(t.birthdate, '') = '" + EscapeLiteral(person.BirthDate) + @"'
-                  AND IFNULL(t.deathdate, '') = '" + EscapeLiteral(person.DeathDate) + @"'
-                  AND IFNULL(t.birthplace, '') = '" + EscapeLiteral(person.BirthPlace) + @"'
-                  AND IFNULL(t.deathplace, '') = '" + EscapeLiteral(person.DeathPlace) + @"'
+                  AND '" + EscapeLiteral(person.Name) + @"' IN ('', IFNULL(t.given, ''))
+                  AND '" + EscapeLiteral(person.Surname) + @"' IN ('', IFNULL(t.surname, ''))
+                  AND '" + EscapeLiteral(person.BirthDate) + @"' IN ('', IFNULL(t.birthdate, ''))
+                  AND '" + EscapeLiteral(person.DeathDate) + @"' IN ('', IFNULL(t.deathdate, ''))
+                  AND '" + EscapeLiteral(person.BirthPlace) + @"' IN ('', IFNULL(t.birthplace, ''))
+                  AND '" + EscapeLiteral(person.DeathPlace) + @"' IN ('', IFNULL(t.deathplace, ''))
                 ORDER BY mg.sharedCentimorgans DESC";
 
                 return await dbConnection.QueryAsync<CommonAncestorMatchInfo>(q, testGuid);
@@ -99,12 +99,12 @@ namespace DatabaseCore
                 INNER JOIN DGTree dt ON dt.source='FTDNA' AND dt.matchID = m.eKit2
                 INNER JOIN DGIndividual di ON di.treeid = dt.Id AND di.source='FTDNA'
                 WHERE m.eKit1 = ?
-                  AND IFNULL(di.given, '') = '" + EscapeSqlString(person.Name) + @"'
-                  AND IFNULL(di.surname, '') = '" + EscapeSqlString(person.Surname) + @"'
-                  AND IFNULL(di.birthdate, '') = '" + EscapeSqlString(person.BirthDate) + @"'
-                  AND IFNULL(di.deathdate, '') = '" + EscapeSqlString(person.DeathDate) + @"'
-                  AND IFNULL(di.birthplace, '') = '" + EscapeSqlString(person.BirthPlace) + @"'
-                  AND IFNULL(di.deathplace, '') = '" + EscapeSqlString(person.DeathPlace) + @"'
+                  AND '" + EscapeSqlString(person.Name) + @"' IN ('', IFNULL(di.given, ''))
+                  AND '" + EscapeSqlString(person.Surname) + @"' IN ('', IFNULL(di.surname, ''))
+                  AND '" + EscapeSqlString(person.BirthDate) + @"' IN ('', IFNULL(di.birthdate, ''))
+                  AND '" + EscapeSqlString(person.DeathDate) + @"' IN ('', IFNULL(di.deathdate, ''))
+                  AND '" + EscapeSqlString(person.BirthPlace) + @"' IN ('', IFNULL(di.birthplace, ''))
+                  AND '" + EscapeSqlString(person.DeathPlace) + @"' IN ('', IFNULL(di.deathplace, ''))
                 ORDER BY m.totalCM DESC";
                 return await dbConnection.QueryAsync<CommonAncestorMatchInfo>(q, testGuid);
             }
@@ -128,10 +128,10 @@ namespace DatabaseCore
                 FROM MH_Match m
                 INNER JOIN MH_Ancestors a ON a.matchid = m.guid
                 WHERE m.testid = ?
-                  AND IFNULL(a.given, '') = '" + EscapeSqlValue(person.Name) + @"'
-                  AND IFNULL(a.surname, '') = '" + EscapeSqlValue(person.Surname) + @"'
-                  AND IFNULL(a.birthdate, '') = '" + EscapeSqlValue(person.BirthDate) + @"'
-                  AND IFNULL(a.deathdate, '') = '" + EscapeSqlValue(person.DeathDate) + @"'
+                  AND '" + EscapeSqlValue(person.Name) + @"' IN ('', IFNULL(a.given, ''))
+                  AND '" + EscapeSqlValue(person.Surname) + @"' IN ('', IFNULL(a.surname, ''))
+                  AND '" + EscapeSqlValue(person.BirthDate) + @"' IN ('', IFNULL(a.birthdate, ''))
+                  AND '" + EscapeSqlValue(person.DeathDate) + @"' IN ('', IFNULL(a.deathdate, ''))
                 ORDER BY m.totalCM DESC";
                 return await dbConnection.QueryAsync<CommonAncestorMatchInfo>(q, testGuid);
             }
@@ -157,10 +157,10 @@ namespace DatabaseCore
                 INNER JOIN DGTree dt ON dt.source='WikiTree' AND dt.treeid = gk.WTNameID
                 INNER JOIN DGIndividual di ON di.treeid = dt.Id AND di.source='WikiTree'
                 WHERE gm.kita = ?
-                  AND IFNULL(di.given, '') = '" + EscapeSqlText(person.Name) + @"'
-                  AND IFNULL(di.surname, '') = '" + EscapeSqlText(person.Surname) + @"'
-                  AND IFNULL(di.birthdate, '') = '" + EscapeSqlText(person.BirthDate) + @"'
-                  AND IFNULL(di.deathdate, '') = '" + EscapeSqlText(person.DeathDate) + @"'
+                  AND '" + EscapeSqlText(person.Name) + @"' IN ('', IFNULL(di.given, ''))
+                  AND '" + EscapeSqlText(person.Surname) + @"' IN ('', IFNULL(di.surname, ''))
+                  AND '" + EscapeSqlText(person.BirthDate) + @"' IN ('', IFNULL(di.birthdate, ''))
+                  AND '" + EscapeSqlText(person.DeathDate) + @"' IN ('', IFNULL(di.deathdate, ''))
                 GROUP BY gm.kitb
                 ORDER BY MAX(gm.shared) DESC";
                 return await dbConnection.QueryAsync<CommonAncestorMatchInfo>(q, testGuid);

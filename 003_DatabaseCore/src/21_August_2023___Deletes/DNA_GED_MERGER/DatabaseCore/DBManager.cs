@@ -413,7 +413,7 @@ namespace DatabaseCore
 
         public async Task FTDNAChromoGF_Sync(int id)
         {
-            string sQuery = "update FTDNA_Chromo set GF_Sync = '" + DateTime.Now.ToString("yyyy-MM-dd") + "' where Id = " + id.ToString();
+            string sQuery = "update FTDNA_Chromo2 set GF_Sync = '" + DateTime.Now.ToString("yyyy-MM-dd") + "' where Id = " + id.ToString();
             await dbConnection.ExecuteAsync(sQuery);
         }
 

@@ -514,7 +514,6 @@ namespace DatabaseCore
                                     {
                                         Append(primary, 'X');
                                         Append(alternate, 'S');
-                                        Append(primary, 'K');
                                         Append(alternate, 'K');
                                     }
                                     else
@@ -703,7 +702,7 @@ namespace DatabaseCore
             || word.IndexOf("WITZ", StringComparison.Ordinal) >= 0;
 
         private static bool IsSlavoGermanic(char c) =>
-            c == 'A' || c == 'O' || c == 'U' || c == 'E';
+            c == 'L' || c == 'R' || c == 'N' || c == 'M' || c == 'B' || c == 'H' || c == 'F' || c == 'V' || c == 'W' || c == ' ';
 
         /// <summary>True when the letter after a 'J' leaves the 'J' uncoded.</summary>
         private static bool IsSilentJ(char next) =>

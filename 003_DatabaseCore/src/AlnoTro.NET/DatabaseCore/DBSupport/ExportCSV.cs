@@ -78,7 +78,7 @@ namespace DatabaseCore
                                         data = dr.GetInt32(i).ToString();
                                     else if (dr.GetFieldType(i) == typeof(double))
                                         data = dr.GetDouble(i).ToString();
-                                    else data = dr.GetString(i);
+                                    else data = dr.GetFieldAffinity(i) == TypeAffinity.Text ? dr.GetString(i) : Convert.ToString(dr.GetValue(i));
                                 }
                                 catch // assume it was null
                                 {

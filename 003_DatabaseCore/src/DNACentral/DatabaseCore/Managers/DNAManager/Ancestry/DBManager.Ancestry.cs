@@ -99,7 +99,7 @@ namespace DatabaseCore
                                     where a3.matchid is null)
                                     icw on upper(mgm.matchguid) = upper(icw.matchid)
                                     INNER join ancestry_matchgroups mgi on upper(mgi.matchguid) = upper(icw.icwid) and upper(mgi.testguid) = upper(mgm.testguid)
-                                    where upper(mgm.testguid) = ? and (icw.GF_Sync is null or cast(icw.GF_Sync as date) < cast(icw.created_date as date))";
+                                    where upper(mgm.testguid) = ? and (icw.GF_Sync is null or date(icw.GF_Sync) < date(icw.created_date))";
             return await this.dbConnection.QueryAsync<Ancestry_ICW>(commandSQL, guid);
         }
 
@@ -571,6 +571,11 @@ namespace DatabaseCore
                         obj.icwRunDate = existing[0].icwRunDate;
                         obj.treeRunDate = existing[0].treeRunDate;
                         obj.created_date = existing[0].created_date;
+                        obj.matchRunDate = existing[0].matchRunDate;
+                        obj.fetchedSegmentInfo = obj.fetchedSegmentInfo || existing[0].fetchedSegmentInfo;
+                        obj.maternal = existing[0].maternal;
+                        obj.paternal = existing[0].paternal;
+                        if (string.IsNullOrEmpty(obj.parentCluster)) obj.parentCluster = existing[0].parentCluster;
                         if (string.IsNullOrEmpty(obj.treeId) || obj.treeId == "0") obj.treeId = existing[0].treeId;
                         if (string.IsNullOrEmpty(obj.matchTreeId) || obj.matchTreeId == "0") obj.matchTreeId = existing[0].matchTreeId;
                         obj.commonAncestor = obj.commonAncestor || existing[0].commonAncestor;
@@ -580,9 +585,8 @@ namespace DatabaseCore
                         if (string.IsNullOrEmpty(obj.subjectGender)) obj.subjectGender = existing[0].subjectGender;
                         if (string.IsNullOrEmpty(obj.matchTestAdminUcdmId)) obj.matchTestAdminUcdmId = existing[0].matchTestAdminUcdmId;
 
-                        // Remove old record to replace it
-                        await dbConnection.ExecuteAsync("DELETE FROM Ancestry_matchGroups WHERE upper(matchGuid) = ? AND upper(testGuid) = ?", 
-                            matchGuidUpper, testGuidUpper);
+                        // Replace the old record in the batch insert below
+                        obj.Id = existing[0].Id;
                     }
 
                     obj.loginUsername = this.Username;
@@ -603,7 +607,7 @@ namespace DatabaseCore
             // Batch insert all valid items at once
             if (itemsToInsertOrUpdate.Any())
             {
-                await dbConnection.InsertAllAsync(itemsToInsertOrUpdate, true);
+                await dbConnection.InsertAllAsync(itemsToInsertOrUpdate, "OR REPLACE", true);
             }
         }
 

@@ -154,6 +154,9 @@ public class ParserTests
             registry.TryParse(Samples.Ftdna[0]);
             var segment = (FTDNA_Chromo2)registry.TryParse(Samples.Ftdna[3]).Rows[0];
             Assert.Equal(7.5m, segment.cmfloat);
+            var match = (FTDNA_Matches2)registry.TryParse(Samples.Ftdna[1] with
+                { Body = Samples.Ftdna[1].Body.Replace("\"sharedDna\":\"55.2\"", "\"sharedDna\":55.2") }).Rows[0];
+            Assert.Equal((55.2m, "55.2", "20.1"), (match.totalCMf, match.totalCM, match.longestCentimorgans));
         }
         finally
         {

@@ -350,13 +350,13 @@ public sealed class FtdnaParser : IVendorParser
 	{
 		string created = System.DateTime.Now.ToString("yyyy-MM-dd");
 		int familyTreeType = (int?)result["familyTreeType"] ?? 2;
-		if (!decimal.TryParse(result["sharedDna"]?.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal totalCm) ||
+		if (!decimal.TryParse((string?)result["sharedDna"], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal totalCm) ||
 			result["eKit"] is not { } eKit || (string?)eKit is not { Length: > 0 })
 		{
 			// Without a measured shared cM and a match eKit there is no comparison at all.
 			return null;
 		}
-		decimal.TryParse(result["longestBlock"]?.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal longest);
+		decimal.TryParse((string?)result["longestBlock"], NumberStyles.Number, CultureInfo.InvariantCulture, out decimal longest);
 		string sharedTreeUrl = (string?)result["sharedTreeUrl"] ?? string.Empty;
 		string mhTreeUrl = (string?)result["mhTreeUrl"] ?? string.Empty;
 		return new DatabaseCore.FTDNA_Matches2
@@ -384,10 +384,10 @@ public sealed class FtdnaParser : IVendorParser
 			strRelationshipRange = (string?)result["relationshipRange"] ?? string.Empty,
 			strSuggestedRelationship = (string?)result["familyTreeRelationshipName"] ?? string.Empty,
 			strRelationshipName = string.Empty,
-			totalCM = totalCm.ToString(),
+			totalCM = totalCm.ToString(CultureInfo.InvariantCulture),
 			totalCMf = totalCm,
 			userSurnames = JoinSurnames(result["surnames"]),
-			longestCentimorgans = longest.ToString(),
+			longestCentimorgans = longest.ToString(CultureInfo.InvariantCulture),
 			longestCentimorgansf = longest,
 			ydnaMarkers = string.Empty,
 			mtDNAMarkers = string.Empty,

@@ -15,10 +15,10 @@ internal sealed class ClientDbManager : DBManager
     {
         var db = dbConnection?.GetConnection().Handle;
         if (db is null || db == configured) return;
-        foreach (var key in new[] { 1013, 1014 }) // DBCONFIG_DQS_DML, DBCONFIG_DQS_DDL
+        foreach (var key in new[] { SQLitePCL.raw.SQLITE_DBCONFIG_DQS_DML, SQLitePCL.raw.SQLITE_DBCONFIG_DQS_DDL })
         {
             var rc = SQLitePCL.raw.sqlite3_db_config(db, key, 1, out _);
-            if (rc != 0)
+            if (rc != SQLitePCL.raw.SQLITE_OK)
                 throw new InvalidOperationException(
                     $"Could not enable double-quoted string literals on the AlnoTro database (SQLite error {rc}).");
         }

@@ -2,8 +2,6 @@ using System.Threading.Channels;
 using DatabaseCore;
 using CyraRix;
 using CyraRix.Ancestry;
-using Gdat.Data;
-using Gdat.Import;
 
 namespace AlleTo;
 
@@ -167,10 +165,10 @@ public sealed class AlnoTroWriter : IAsyncDisposable
                 await ResolveFtdnaTreeOwnerAsync(tree);
             var treeDbId = await db!.Add_DGTree(tree);
             written++;
-            foreach (var temp in capture.Rows.OfType<DGIndividual>())
+            foreach (var individual in capture.Rows.OfType<DGIndividual>())
             {
-                temp.treeid = treeDbId;
-                await db.Add_DGIndividual(temp);
+                individual.treeid = treeDbId;
+                await db.Add_DGIndividual(individual);
                 written++;
             }
             return written;
@@ -185,12 +183,12 @@ public sealed class AlnoTroWriter : IAsyncDisposable
                 guid = kitGuid,
                 name = kitGuid,
             });
-            foreach (var temp in capture.Rows.OfType<MH_Match>())
-                temp.kitId = mhKitId;
+            foreach (var mhMatch in capture.Rows.OfType<MH_Match>())
+                mhMatch.kitId = mhKitId;
         }
 
         var painterSegs = capture.Rows.OfType<Ancestry_EthnicitySegment>().ToList();
-        if (painterSegs is { Count: > 0 })
+        if (painterSegs.Count > 0)
         {
             await db!.ReplaceAncestryEthnicitySegments(painterSegs);
             return painterSegs.Count;
@@ -203,11 +201,11 @@ public sealed class AlnoTroWriter : IAsyncDisposable
         {
             switch (row)
             {
-                case MH_Match temp:
+                case MH_Match mhMatch:
                     // Ethnicity-only captures carry null match fields — keep
                     // the existing notes rather than clobbering them with null.
-                    await PreserveMhNotesAsync(temp);
-                    await db!.AddMH_Match(temp);
+                    await PreserveMhNotesAsync(mhMatch);
+                    await db!.AddMH_Match(mhMatch);
                     written++;
                     break;
                 case MhMatchNoteUpdate noteUpdate:
@@ -215,36 +213,36 @@ public sealed class AlnoTroWriter : IAsyncDisposable
                         $"update MH_Match set notes = {Sql(noteUpdate.Notes)} " +
                         $"where guid = {Sql(noteUpdate.MatchGuid)}");
                     break;
-                case MH_Chromo temp:
-                    await db!.AddMH_Chromo(temp);
+                case MH_Chromo mhChromo:
+                    await db!.AddMH_Chromo(mhChromo);
                     written++;
                     break;
-                case MH_Triangulate temp:
-                    await db!.AddMH_Triangulation(temp);
+                case MH_Triangulate mhTriangulation:
+                    await db!.AddMH_Triangulation(mhTriangulation);
                     written++;
                     break;
-                case MH_ICW temp:
-                    await db!.AddMH_ICW(temp);
+                case MH_ICW mhIcw:
+                    await db!.AddMH_ICW(mhIcw);
                     written++;
                     break;
-                case DNA_Kits temp:
-                    await db!.Add_DNAKit(temp);
+                case DNA_Kits dnaKit:
+                    await db!.Add_DNAKit(dnaKit);
                     written++;
                     break;
                 case KitWithFallbackName kit:
                     await AddKitWithFallbackNameAsync(kit.Kit);
                     written++;
                     break;
-                case FTDNA_Matches2 temp:
-                    await db!.AddFTDNA_matchitem2(temp);
+                case FTDNA_Matches2 ftMatch:
+                    await db!.AddFTDNA_matchitem2(ftMatch);
                     written++;
                     break;
-                case FTDNA_Chromo2 temp:
-                    await db!.AddFTDNA_Chromo2(temp);
+                case FTDNA_Chromo2 ftChromo:
+                    await db!.AddFTDNA_Chromo2(ftChromo);
                     written++;
                     break;
-                case FTDNA_Tree temp:
-                    await db!.AddFTDNA_Tree(temp);
+                case FTDNA_Tree ftTree:
+                    await db!.AddFTDNA_Tree(ftTree);
                     written++;
                     break;
                 case Ancestry_matchGroups anMatch:
@@ -252,20 +250,20 @@ public sealed class AlnoTroWriter : IAsyncDisposable
                     await db!.AddGroupItem(anMatch);
                     written++;
                     break;
-                case DNA_Tag temp:
-                    await db!.Add_DNATag(temp);
+                case DNA_Tag tag:
+                    await db!.Add_DNATag(tag);
                     written++;
                     break;
-                case Ancestry_MatchProfile temp:
-                    await db!.UpsertAncestryMatchProfile(temp);
+                case Ancestry_MatchProfile anProfile:
+                    await db!.UpsertAncestryMatchProfile(anProfile);
                     written++;
                     break;
                 case AncestryCommonAncestorsUpdate anCommon:
                     await db!.SetAncestryCommonAncestorFlags(anCommon.TestGuid, anCommon.MatchGuids.ToList());
                     written += anCommon.MatchGuids.Count;
                     break;
-                case Ancestry_Profiles temp:
-                    await db!.AddAncestryProfile(temp);
+                case Ancestry_Profiles anProfiles:
+                    await db!.AddAncestryProfile(anProfiles);
                     written++;
                     break;
                 case AncestryMatchEthnicity anEth:
@@ -292,54 +290,54 @@ public sealed class AlnoTroWriter : IAsyncDisposable
                     await db!.AddSharedJourneys(anJourney.TestGuid, anJourney.MatchGuid, anJourney.Items.ToList());
                     written += anJourney.Items.Count;
                     break;
-                case GM_Kit temp:
-                    await db!.AddGM_Kit(temp);
-                    await BackfillGmKitAsync(temp);
+                case GM_Kit gmKit:
+                    await db!.AddGM_Kit(gmKit);
+                    await BackfillGmKitAsync(gmKit);
                     written++;
                     break;
-                case GM_Match temp:
-                    await db!.AddGM_Match(temp);
+                case GM_Match gmMatch:
+                    await db!.AddGM_Match(gmMatch);
                     written++;
                     break;
-                case GM_Segment temp:
-                    await db!.AddGM_Segment(temp);
+                case GM_Segment gmSegment:
+                    await db!.AddGM_Segment(gmSegment);
                     written++;
                     break;
-                case Genomelink_Matches temp:
-                    await PreserveGenomelinkKinshipAsync(temp);
-                    await db!.AddOrUpdateGenomelink_Match(temp);
+                case Genomelink_Matches glMatch:
+                    await PreserveGenomelinkKinshipAsync(glMatch);
+                    await db!.AddOrUpdateGenomelink_Match(glMatch);
                     written++;
                     break;
-                case Genomelink_ICW temp:
-                    await db!.AddOrUpdateGenomelink_ICW(temp);
+                case Genomelink_ICW glIcw:
+                    await db!.AddOrUpdateGenomelink_ICW(glIcw);
                     written++;
                     break;
-                case LivingDNA_Matches temp:
-                    await db!.AddOrUpdateLivingDNA_Match(temp);
+                case LivingDNA_Matches ldMatch:
+                    await db!.AddOrUpdateLivingDNA_Match(ldMatch);
                     written++;
                     break;
-                case LivingDNA_Segments temp:
-                    await db!.AddLivingDNA_Segment(temp);
+                case LivingDNA_Segments ldSegment:
+                    await db!.AddLivingDNA_Segment(ldSegment);
                     written++;
                     break;
-                case LivingDNA_Dashboard temp:
-                    await db!.AddLivingDNA_Dashboard(temp);
+                case LivingDNA_Dashboard ldDashboard:
+                    await db!.AddLivingDNA_Dashboard(ldDashboard);
                     written++;
                     break;
-                case MeAnd23W_ICW temp:
-                    await db!.AddM23ICW(temp);
+                case MeAnd23W_ICW meIcw:
+                    await db!.AddM23ICW(meIcw);
                     written++;
                     break;
-                case MeAnd23W_FIANew temp:
-                    await db!.AddFIAItem(temp);
+                case MeAnd23W_FIANew meFia:
+                    await db!.AddFIAItem(meFia);
                     written++;
                     break;
-                case HaplogroupUpdate temp:
-                    await db!.UpdateHaplogroups(temp.Psid, temp.ProfileId, temp.Maternal ?? "", temp.Paternal ?? "");
+                case HaplogroupUpdate haplogroups:
+                    await db!.UpdateHaplogroups(haplogroups.Psid, haplogroups.ProfileId, haplogroups.Maternal ?? "", haplogroups.Paternal ?? "");
                     written++;
                     break;
-                case FamilyTreeUrlUpdate temp:
-                    await db!.UpdateFamilyTreeUrl(temp.Psid, temp.MatchProfileId, temp.Url);
+                case FamilyTreeUrlUpdate treeUrl:
+                    await db!.UpdateFamilyTreeUrl(treeUrl.Psid, treeUrl.MatchProfileId, treeUrl.Url);
                     written++;
                     break;
                 case RelativeProfileDetailsUpdate prof:
@@ -352,16 +350,16 @@ public sealed class AlnoTroWriter : IAsyncDisposable
                         written++;
                     }
                     break;
-                case MeAnd23W_Haplo temp:
-                    await db!.AddHaploItem(temp);
+                case MeAnd23W_Haplo meHaplo:
+                    await db!.AddHaploItem(meHaplo);
                     written++;
                     break;
-                case MeAnd23W_Shares temp:
-                    await db!.AddShareItem(temp);
+                case MeAnd23W_Shares meShare:
+                    await db!.AddShareItem(meShare);
                     written++;
                     break;
-                case MeAnd23W_FamilyTree temp:
-                    await db!.AddFamilyTreeNode(temp);
+                case MeAnd23W_FamilyTree meTreeNode:
+                    await db!.AddFamilyTreeNode(meTreeNode);
                     written++;
                     break;
                 case AncestryCompositionData meComp:

@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace TalleRix.Services;
 
-/// <summary>Persisted app settings, written as JSON at %APPDATA%\DGBrowser\settings.json.</summary>
+/// <summary>Persisted app settings, written as JSON at %APPDATA%\TalleRix\settings.json.</summary>
 public sealed class AppSettings
 {
     public string GdatDbPath { get; set; }

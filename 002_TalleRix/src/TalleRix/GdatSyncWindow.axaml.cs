@@ -121,7 +121,7 @@ public partial class GdatSyncWindow : Window
             return string.IsNullOrEmpty(gdatPath)
                 ? "No kits are listed yet. Choose a GDAT file above; your captured kits appear here " +
                   "once a file and a profile are chosen. Your captured data is safe in the AlnoTro database."
-                : $"No file was found at {gdatPath}. Choose the decrypted GDAT .db file with " + "Browse…";
+                : $"No file was found at {gdatPath}. Choose the decrypted GDAT .db file with Browse…";
         if (profileCount == 0)
             return "This GDAT file has no profiles (or could not be read — see below). Create one with " +
                    "New profile… and your captured kits will be listed here.";
@@ -132,11 +132,11 @@ public partial class GdatSyncWindow : Window
     {
         var top = TopLevel.GetTopLevel(this);
         if (top == null) return;
-        var files = await top.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        var files = await top.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Choose the decrypted GDAT database",
             AllowMultiple = false,
-            FileTypeFilter = new[] { new Avalonia.Platform.Storage.FilePickerFileType("SQLite database") { Patterns = new[] { "*.db", "*.sqlite" } } },
+            FileTypeFilter = new[] { new FilePickerFileType("SQLite database") { Patterns = new[] { "*.db", "*.sqlite" } } },
         });
         if (files.Count != 1) return;
         var path = files[0].TryGetLocalPath();

@@ -408,7 +408,7 @@ public partial class MainWindow : Window
 
         if (settings.WriteToDnaGedcom)
         {
-            // Re-armed per pipeline so a force-close on the new catalog isn't shadowed by the
+            // Re-armed per pipeline so a force-close on the new database isn't shadowed by the
             // flag left set against the one this restart just replaced.
             AppInsightsLogger.ResetDatabaseFatalTracking();
             AppInsightsLogger.OnDatabaseFatal = reason => Dispatcher.UIThread.Post(() =>
@@ -417,7 +417,7 @@ public partial class MainWindow : Window
         }
     }
 
-    /// Opens the catalog for the given pipeline, retrying while it is locked, so a lock
+    /// Opens the database for the given pipeline, retrying while it is locked, so a lock
     /// held for a while must not be the end of writing.
     private async Task OpenWriterAsync(CapturePipeline forPipeline)
     {

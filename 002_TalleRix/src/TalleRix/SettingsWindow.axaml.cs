@@ -35,7 +35,7 @@ public partial class SettingsWindow : Window
         RefreshDbHints();
     }
 
-    // Updates the target/Client hints as the folder or file name is typed (#8/#10).
+    // Updates the target/Client hints as the folder or file name is typed.
     private void DbTarget_Changed(object? sender, TextChangedEventArgs e) => RefreshDbHints();
 
     private void RefreshDbHints()
@@ -108,19 +108,19 @@ public partial class SettingsWindow : Window
 
     // The Avalonia file dialogs must be handed a live folder to open, and a
     // path typed by hand need not exist yet.
-    private async Task<Avalonia.Platform.Storage.IStorageFolder?> CurrentDbFolderAsync()
+    private async Task<IStorageFolder?> CurrentDbFolderAsync()
     {
         var folder = DbFolderBox.Text?.Trim();
         return string.IsNullOrEmpty(folder) || !Directory.Exists(folder)
             ? null
-            : await Avalonia.Platform.Storage.StorageProviderExtensions.TryGetFolderFromPathAsync(StorageProvider, folder);
+            : await StorageProviderExtensions.TryGetFolderFromPathAsync(StorageProvider, folder);
     }
 
     // Each picker starts inside the folder the box already names, so Browse adjusts
     // what's there instead of opening on MyDocuments every time.
     private async void BrowseDbFolder_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        var folders = await StorageProvider.OpenFolderPickerAsync(new Avalonia.Platform.Storage.FolderPickerOpenOptions
+        var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = "Choose the AlnoTro database folder",
             SuggestedStartLocation = await CurrentDbFolderAsync(),
@@ -132,7 +132,7 @@ public partial class SettingsWindow : Window
 
     private async void BrowseDbFile_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Choose the AlnoTro database file",
             SuggestedStartLocation = await CurrentDbFolderAsync(),
@@ -141,7 +141,7 @@ public partial class SettingsWindow : Window
             // choice into the two fields it will fill in.
             FileTypeFilter = new[]
             {
-                new Avalonia.Platform.Storage.FilePickerFileType("AlnoTro database") { Patterns = new[] { "*.db" } }
+                new FilePickerFileType("AlnoTro database") { Patterns = new[] { "*.db" } }
             }
         });
         if (files.Count == 1 && files[0].TryGetLocalPath() is { } path)
@@ -157,13 +157,13 @@ public partial class SettingsWindow : Window
 
     private async void BrowseGdatFile_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        var files = await StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Choose the decrypted GDAT database",
             AllowMultiple = false,
             FileTypeFilter = new[]
             {
-                new Avalonia.Platform.Storage.FilePickerFileType("SQLite database")
+                new FilePickerFileType("SQLite database")
                 { Patterns = new[] { "*.db", "*.sqlite" } }
             }
         });

@@ -18,50 +18,43 @@ namespace DatabaseCore
 		public async Task<List<DNA_Kits>> SPMHDNAKit()
 		{
 			var mySQL = $"select * from DNA_Kits where company = 'MyHeritage'";
-			var Students = await dbConnection.QueryAsync<DNA_Kits>(mySQL);
-			return Students;
+			return await dbConnection.QueryAsync<DNA_Kits>(mySQL);
 		}
 
 		public async Task<List<MH_Match>> SPMHMatch()
 		{
 			var mySQL = $"select * from MH_Match";
-			var Students = await dbConnection.QueryAsync<MH_Match>(mySQL);
-			return Students;
+			return await dbConnection.QueryAsync<MH_Match>(mySQL);
 		}
 
 		public async Task<List<MH_ICW>> SPMHICW()
 		{
 			var mySQL = $"select * from MH_ICW";
-			var Students = await dbConnection.QueryAsync<MH_ICW>(mySQL);
-			return Students;
+			return await dbConnection.QueryAsync<MH_ICW>(mySQL);
 		}
 
 		public async Task<List<MH_Chromo>> SPMHChromo()
 		{
 			var mySQL = $"select * from MH_Chromo";
-			var Students = await dbConnection.QueryAsync<MH_Chromo>(mySQL);
-			return Students;
+			return await dbConnection.QueryAsync<MH_Chromo>(mySQL);
 		}
 
 		public async Task<List<MH_Ancestors>> SPMHAncestors()
 		{
 			var mySQL = $"select * from MH_Ancestors";
-			var Students = await dbConnection.QueryAsync<MH_Ancestors>(mySQL);
-			return Students;
+			return await dbConnection.QueryAsync<MH_Ancestors>(mySQL);
 		}
 
 		public async Task<List<MH_Tree>> SPMHTree()
 		{
 			var mySQL = $"select * from MH_Tree";
-			var Students = await dbConnection.QueryAsync<MH_Tree>(mySQL);
-			return Students;
+			return await dbConnection.QueryAsync<MH_Tree>(mySQL);
 		}
 
 		public async Task<List<MH_Triangulate>> SPMHTriangulate()
 		{
 			var mySQL = $"select * from MH_Triangulate";
-			var Students = await dbConnection.QueryAsync<MH_Triangulate>(mySQL);
-			return Students;
+			return await dbConnection.QueryAsync<MH_Triangulate>(mySQL);
 		}
 
 		public sealed class RebuildResult
@@ -141,24 +134,9 @@ namespace DatabaseCore
 					c => c.CreateTableAsync<Genomelink_ICW>()),
 			];
 
-		internal static string EscapeLiteral(string s)
-		{
-			return (s ?? string.Empty).Replace("'", "''");
-		}
-
 		// Escape a single string for embedding inside a SQLite single-quoted
 		// literal. Double any embedded single quote.
 		internal static string EscapeSqlString(string s)
-		{
-			return (s ?? string.Empty).Replace("'", "''");
-		}
-
-		internal static string EscapeSqlValue(string s)
-		{
-			return (s ?? string.Empty).Replace("'", "''");
-		}
-
-		internal static string EscapeSqlText(string s)
 		{
 			return (s ?? string.Empty).Replace("'", "''");
 		}

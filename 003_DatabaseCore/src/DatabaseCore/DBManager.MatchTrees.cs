@@ -62,12 +62,12 @@ namespace DatabaseCore
                 INNER JOIN Ancestry_matchTrees t ON t.matchid = mg.matchGuid
                 LEFT JOIN Ancestry_MatchProfile mp ON mp.matchGuid = mg.matchGuid
                 WHERE mg.testGuid = ?
-                  AND '" + EscapeLiteral(person.Name) + @"' IN ('', IFNULL(t.given, ''))
-                  AND '" + EscapeLiteral(person.Surname) + @"' IN ('', IFNULL(t.surname, ''))
-                  AND '" + EscapeLiteral(person.BirthDate) + @"' IN ('', IFNULL(t.birthdate, ''))
-                  AND '" + EscapeLiteral(person.DeathDate) + @"' IN ('', IFNULL(t.deathdate, ''))
-                  AND '" + EscapeLiteral(person.BirthPlace) + @"' IN ('', IFNULL(t.birthplace, ''))
-                  AND '" + EscapeLiteral(person.DeathPlace) + @"' IN ('', IFNULL(t.deathplace, ''))
+                  AND '" + EscapeSqlString(person.Name) + @"' IN ('', IFNULL(t.given, ''))
+                  AND '" + EscapeSqlString(person.Surname) + @"' IN ('', IFNULL(t.surname, ''))
+                  AND '" + EscapeSqlString(person.BirthDate) + @"' IN ('', IFNULL(t.birthdate, ''))
+                  AND '" + EscapeSqlString(person.DeathDate) + @"' IN ('', IFNULL(t.deathdate, ''))
+                  AND '" + EscapeSqlString(person.BirthPlace) + @"' IN ('', IFNULL(t.birthplace, ''))
+                  AND '" + EscapeSqlString(person.DeathPlace) + @"' IN ('', IFNULL(t.deathplace, ''))
                 ORDER BY mg.sharedCentimorgans DESC";
 
                 return await dbConnection.QueryAsync<CommonAncestorMatchInfo>(q, testGuid);
@@ -128,10 +128,10 @@ namespace DatabaseCore
                 FROM MH_Match m
                 INNER JOIN MH_Ancestors a ON a.matchid = m.guid
                 WHERE m.testid = ?
-                  AND '" + EscapeSqlValue(person.Name) + @"' IN ('', IFNULL(a.given, ''))
-                  AND '" + EscapeSqlValue(person.Surname) + @"' IN ('', IFNULL(a.surname, ''))
-                  AND '" + EscapeSqlValue(person.BirthDate) + @"' IN ('', IFNULL(a.birthdate, ''))
-                  AND '" + EscapeSqlValue(person.DeathDate) + @"' IN ('', IFNULL(a.deathdate, ''))
+                  AND '" + EscapeSqlString(person.Name) + @"' IN ('', IFNULL(a.given, ''))
+                  AND '" + EscapeSqlString(person.Surname) + @"' IN ('', IFNULL(a.surname, ''))
+                  AND '" + EscapeSqlString(person.BirthDate) + @"' IN ('', IFNULL(a.birthdate, ''))
+                  AND '" + EscapeSqlString(person.DeathDate) + @"' IN ('', IFNULL(a.deathdate, ''))
                 ORDER BY m.totalCM DESC";
                 return await dbConnection.QueryAsync<CommonAncestorMatchInfo>(q, testGuid);
             }
@@ -157,10 +157,10 @@ namespace DatabaseCore
                 INNER JOIN DGTree dt ON dt.source='WikiTree' AND dt.treeid = gk.WTNameID
                 INNER JOIN DGIndividual di ON di.treeid = dt.Id AND di.source='WikiTree'
                 WHERE gm.kita = ?
-                  AND '" + EscapeSqlText(person.Name) + @"' IN ('', IFNULL(di.given, ''))
-                  AND '" + EscapeSqlText(person.Surname) + @"' IN ('', IFNULL(di.surname, ''))
-                  AND '" + EscapeSqlText(person.BirthDate) + @"' IN ('', IFNULL(di.birthdate, ''))
-                  AND '" + EscapeSqlText(person.DeathDate) + @"' IN ('', IFNULL(di.deathdate, ''))
+                  AND '" + EscapeSqlString(person.Name) + @"' IN ('', IFNULL(di.given, ''))
+                  AND '" + EscapeSqlString(person.Surname) + @"' IN ('', IFNULL(di.surname, ''))
+                  AND '" + EscapeSqlString(person.BirthDate) + @"' IN ('', IFNULL(di.birthdate, ''))
+                  AND '" + EscapeSqlString(person.DeathDate) + @"' IN ('', IFNULL(di.deathdate, ''))
                 GROUP BY gm.kitb
                 ORDER BY MAX(gm.shared) DESC";
                 return await dbConnection.QueryAsync<CommonAncestorMatchInfo>(q, testGuid);

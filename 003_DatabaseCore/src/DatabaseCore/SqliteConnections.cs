@@ -6,9 +6,6 @@ namespace DatabaseCore
 {
     public static class SqliteConnections
     {
-        private const int SQLITE_DBCONFIG_DQS_DML = 1013;
-        private const int SQLITE_DBCONFIG_DQS_DDL = 1014;
-
         public static SQLiteConnectionString For(string path, SQLiteOpenFlags flags, bool storeDateTimeAsTicks = true)
         {
             return new SQLiteConnectionString(
@@ -28,8 +25,8 @@ namespace DatabaseCore
         // Restore the legacy DQS_DML/DQS_DDL behavior so the existing queries continue to work.
         public static void AllowDoubleQuotedStrings(SQLiteConnection connection)
         {
-            raw.sqlite3_db_config(connection.Handle, SQLITE_DBCONFIG_DQS_DML, 1, out _);
-            raw.sqlite3_db_config(connection.Handle, SQLITE_DBCONFIG_DQS_DDL, 1, out _);
+            raw.sqlite3_db_config(connection.Handle, raw.SQLITE_DBCONFIG_DQS_DML, 1, out _);
+            raw.sqlite3_db_config(connection.Handle, raw.SQLITE_DBCONFIG_DQS_DDL, 1, out _);
         }
     }
 }

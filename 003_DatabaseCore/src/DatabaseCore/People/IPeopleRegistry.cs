@@ -82,7 +82,7 @@ namespace DatabaseCore.People
         public virtual Task<List<DNA_Person>> SearchPersons(string nameFilter) =>
             Task.FromResult(new List<DNA_Person>());
 
-        // GEDCOM-imported persons grouped by origin source name (#115).
+        // GEDCOM-imported persons grouped by origin source name.
         public virtual Task<List<PersonSourceCount>> GetGedcomPersonSources() =>
             Task.FromResult(new List<PersonSourceCount>());
         public virtual Task<List<DNA_Person>> GetPersonsBySource(string source) =>
@@ -105,15 +105,15 @@ namespace DatabaseCore.People
             throw NotYet(nameof(LinkMatchToPerson));
         public virtual Task UnlinkMatch(string personMatchGuid) =>
             throw NotYet(nameof(UnlinkMatch));
-        // Issue #613: ancestors of 'personGuid' gathered across their kits.
+        // Ancestors of 'personGuid' gathered across their kits.
         public virtual Task<List<PersonTreeEntry>> GetGatheredTreeForPerson(string personGuid, int generations) =>
             Task.FromResult(new List<PersonTreeEntry>());
         public virtual Task<PersonMatchFacts> GetMatchFactsForPerson(string personGuid) =>
             Task.FromResult(new PersonMatchFacts());
-        // Issue #649: all match edges for a person.
+        // All match edges for a person.
         public virtual Task<List<DNA_PersonMatch>> GetMatchesForPerson(string personGuid) =>
             Task.FromResult(new List<DNA_PersonMatch>());
-        // Issue #509: every linked match with the person it is bound to.
+        // Every linked match with the person it is bound to.
         public virtual Task<List<MatchPersonBindingRow>> GetMatchPersonBindings(string kitGuid) =>
             Task.FromResult(new List<MatchPersonBindingRow>());
         public virtual Task<Dictionary<string, string>> GetKitGuidToPersonNameMap() =>
@@ -185,7 +185,7 @@ namespace DatabaseCore.People
         public virtual Task<List<Kit_TreeAssignment>> GetAllTreeAssignments() =>
             Task.FromResult(new List<Kit_TreeAssignment>());
 
-        // Multi-tree assignments per kit (issue #139).
+        // Multi-tree assignments per kit.
         public virtual Task<List<Kit_EnrichmentTree>> GetEnrichmentTreesForKit(string kitGuid) =>
             Task.FromResult(new List<Kit_EnrichmentTree>());
         public virtual Task<int> AddEnrichmentTree(string kitGuid, string treeSource, int treeId, string? sourceKitGuid = null, string? notes = null) =>
@@ -195,7 +195,7 @@ namespace DatabaseCore.People
         public virtual Task RemoveEnrichmentTreesForKit(string kitGuid) =>
             throw NotYet(nameof(RemoveEnrichmentTreesForKit));
 
-        // Merge key aliases (issue #246)
+        // Merge key aliases
         public virtual Task<List<MergeKeyAlias>> GetAllMergeKeyAliases() =>
             Task.FromResult(new List<MergeKeyAlias>());
         public virtual Task SetMergeKeyAlias(string aliasMergeKey, string canonicalMergeKey, string? aliasDisplayName, string? canonicalDisplayName) =>
@@ -203,11 +203,11 @@ namespace DatabaseCore.People
         public virtual Task DeleteMergeKeyAlias(string aliasMergeKey) =>
             throw NotYet(nameof(DeleteMergeKeyAlias));
 
-        // Issue #646: drop every alias pointing at 'canonicalMergeKey'.
+        // Drop every alias pointing at 'canonicalMergeKey'.
         public virtual Task DeleteMergeKeyAliasesByCanonical(string canonicalMergeKey) =>
             throw NotYet(nameof(DeleteMergeKeyAliasesByCanonical));
 
-        // Questionable-merge pair exclusions (issue #262)
+        // Questionable-merge pair exclusions
         public virtual Task<HashSet<(string A, string B)>> GetAllQuestionablePairExclusions() =>
             Task.FromResult(new HashSet<(string, string)>());
         public virtual Task AddQuestionablePairExclusion(string keyA, string keyB) =>
@@ -215,7 +215,7 @@ namespace DatabaseCore.People
         public virtual Task RemoveQuestionablePairExclusion(string keyA, string keyB) =>
             throw NotYet(nameof(RemoveQuestionablePairExclusion));
 
-        // Kit→Tree assignment (issue #128).
+        // Kit→Tree assignment.
         public virtual Task RemoveTreeAssignment(string kitGuid) =>
             throw NotYet(nameof(RemoveTreeAssignment));
         public virtual Task OverrideMatchTree(string matchGuid, string company, int overrideTreeId, string? notes) =>
@@ -231,11 +231,11 @@ namespace DatabaseCore.People
         public virtual Task<List<MatchPersonBindingRow>> GetExplicitTreeBoundMatchBindings() =>
             Task.FromResult(new List<MatchPersonBindingRow>());
 
-        // Issue #509: every tree-bound match with its person binding.
+        // Every tree-bound match with its person binding.
         public virtual Task<List<MatchPersonBindingRow>> GetTreeBoundMatchBindings() =>
             Task.FromResult(new List<MatchPersonBindingRow>());
 
-        // Per-match exclusion (issue #178).
+        // Per-match exclusion.
         public virtual Task<HashSet<string>> GetExcludedMatchGuids(string kitGuid) =>
             Task.FromResult(new HashSet<string>());
         public virtual Task ExcludeMatch(string kitGuid, string matchGuid, string company, string? reason) =>
@@ -243,7 +243,7 @@ namespace DatabaseCore.People
         public virtual Task UnexcludeMatch(string kitGuid, string matchGuid) =>
             throw NotYet(nameof(UnexcludeMatch));
 
-        // Computed common ancestors store (issue #178).
+        // Computed common ancestors store.
         public virtual Task SaveComputedAncestors(List<Computed_CommonAncestors> ancestors) =>
             throw NotYet(nameof(SaveComputedAncestors));
         public virtual Task<List<Computed_CommonAncestors>> GetComputedAncestorsForKit(string kitGuid) =>
@@ -259,7 +259,7 @@ namespace DatabaseCore.People
         public virtual Task<List<Kit_TreeAssignment>> GetKitsNeedingComputation() =>
             Task.FromResult(new List<Kit_TreeAssignment>());
 
-        // WikiTree enrichment store (#313).
+        // WikiTree enrichment store.
         public virtual Task<List<DNA_Person>> GetPersonsPendingWikiTreeEnrichment(int staleAfterDays = 30) =>
             Task.FromResult(new List<DNA_Person>());
         public virtual Task SaveWikiTreeQueryStatus(DNA_WikiTreeQueryStatus status) =>
@@ -273,7 +273,7 @@ namespace DatabaseCore.People
         public virtual Task<List<PersonParentRelative>> GetParentRelativesForPersons(List<string> personGuids) =>
             Task.FromResult(new List<PersonParentRelative>());
 
-        // WikiTree anchor pipeline (#314).
+        // WikiTree anchor pipeline.
         public virtual Task<List<AnchorMatchSummary>> GetAnchorSummaryForKit(string testGuid) =>
             Task.FromResult(new List<AnchorMatchSummary>());
         public virtual Task ReplaceAnchorsForMatch(string testGuid, string matchGuid, List<Computed_WikiTreeAnchor> anchors) =>
@@ -281,7 +281,7 @@ namespace DatabaseCore.People
         public virtual Task<List<Computed_WikiTreeAnchor>> GetAnchorsForKit(string testGuid) =>
             Task.FromResult(new List<Computed_WikiTreeAnchor>());
 
-        // WikiTree clusters (#316).
+        // WikiTree clusters.
         public virtual Task ReplaceClustersForKit(string testGuid, List<(Computed_WikiTreeCluster Cluster, List<Computed_WikiTreeClusterMember> Members)> clusters) =>
             throw NotYet(nameof(ReplaceClustersForKit));
         public virtual Task<List<Computed_WikiTreeCluster>> GetClustersForKit(string testGuid) =>
@@ -289,7 +289,7 @@ namespace DatabaseCore.People
         public virtual Task<List<Computed_WikiTreeClusterMember>> GetClusterMembers(int clusterId) =>
             Task.FromResult(new List<Computed_WikiTreeClusterMember>());
 
-        // WikiTree merge-key assignments (#317).
+        // WikiTree merge-key assignments.
         public virtual Task<WikiTreeMergeKeyAssignment?> GetWikiTreeAssignmentByMergeKey(string mergeKey) =>
             Task.FromResult<WikiTreeMergeKeyAssignment?>(null);
         public virtual Task<List<WikiTreeMergeKeyAssignment>> GetAllWikiTreeAssignments() =>
@@ -319,7 +319,7 @@ namespace DatabaseCore.People
         public virtual Task DeleteAnchorFetchesForAnchor(string anchorWikiTreeId) =>
             throw NotYet(nameof(DeleteAnchorFetchesForAnchor));
 
-        // WikiTree mappings review (#333).
+        // WikiTree mappings review.
         public virtual Task<List<WikiTreeMappingDisplayItem>> GetAllWikiTreeMappings(string? statusFilter) =>
             Task.FromResult(new List<WikiTreeMappingDisplayItem>());
         public virtual Task ConfirmWikiTreeCandidate(int candidateId) =>
@@ -336,7 +336,7 @@ namespace DatabaseCore.People
         public virtual Task<List<Computed_WikiTreeCommonAncestors>> GetWikiTreeAncestorsForKit(string kitGuid) =>
             Task.FromResult(new List<Computed_WikiTreeCommonAncestors>());
 
-        // Merge / undo of merged persons (#321).
+        // Merge / undo of merged persons.
         public virtual Task<string?> GetPersonStoreProblem() =>
             Task.FromResult<string?>(null);
         public virtual Task<List<PersonMergeRecord>> GetMergeHistory(string personGuid) =>
@@ -345,7 +345,7 @@ namespace DatabaseCore.People
             throw NotYet(nameof(UndoMerge));
     }
 
-    // An ancestor of a person (issue #613), identified by its Ahnentafel 'Number'.
+    // An ancestor of a person, identified by its Ahnentafel 'Number'.
     public class PersonTreeEntry
     {
         public long Number { get; set; }

@@ -21,8 +21,7 @@ namespace DatabaseCore
         public async Task <List<Ancestry_matchGroups>> GetAncestryICWTodo(string guid, decimal minCm, decimal maxCm)
         {
             string strSql = "select * from Ancestry_matchGroups mg where testGuid = ? and ifnull(icwRunDate,'2018-01-01') <= '2018-01-01' and sharedCentimorgans >= ? and sharedCentimorgans <= ? order by sharedCentimorgans desc";
-            var list = await dbConnection.QueryAsync<Ancestry_matchGroups>(strSql, guid, minCm, maxCm);
-            return list;
+            return await dbConnection.QueryAsync<Ancestry_matchGroups>(strSql, guid, minCm, maxCm);
         }
         public async Task UpdateAncestryICW(int id)
         {

@@ -545,8 +545,7 @@ namespace DatabaseCore
             try
             {
                 string sQuery = "select * from MeAnd23W_Relatives where psid=?";
-                var l = await dbConnection.QueryAsync<MeAnd23W_Relatives>(sQuery, psid);
-                return l;
+                return await dbConnection.QueryAsync<MeAnd23W_Relatives>(sQuery, psid);
             }
             catch (OperationCanceledException) { throw; }
             catch { return new List<MeAnd23W_Relatives>(); }

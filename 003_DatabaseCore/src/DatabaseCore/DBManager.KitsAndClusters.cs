@@ -18,9 +18,7 @@ namespace DatabaseCore
                         group by surname
                         having count(*) > 1
                         order by 2 desc, 1 desc, 3";
-                var table = await dbConnection.QueryAsync<GWDSurname>(sql);
-
-                return table;
+                return await dbConnection.QueryAsync<GWDSurname>(sql);
             }
             catch (OperationCanceledException) { throw; }
             catch
@@ -39,8 +37,7 @@ namespace DatabaseCore
                         ifnull(birthplace,'') as BirthLocation , ifnull(deathplace,'') as DeathLocation , 'U' as Sex from Ancestry_matchTrees";
                 sql += " where surname = ?";
 
-                var table = await dbConnection.QueryAsync<GWDPerson>(sql, surname);
-                return table;
+                return await dbConnection.QueryAsync<GWDPerson>(sql, surname);
             }
             catch (OperationCanceledException) { throw; }
             catch
@@ -54,9 +51,7 @@ namespace DatabaseCore
             try
             {
                 string sql = @"select Id, Company as company, guid, name, id2, id3, created_date from DNA_Kits order by Company, name";
-                var table = await dbConnection.QueryAsync<DNA_Kits>(sql);
-
-                return table;
+                return await dbConnection.QueryAsync<DNA_Kits>(sql);
             }
             catch (OperationCanceledException) { throw; }
             catch
@@ -311,9 +306,7 @@ namespace DatabaseCore
                 }
 
                 args.Add(guid);
-                var table = await dbConnection.QueryAsync<CL_Match>(sql, args.ToArray());
-
-                return table;
+                return await dbConnection.QueryAsync<CL_Match>(sql, args.ToArray());
             }
             catch (OperationCanceledException) { throw; }
             catch
@@ -401,9 +394,7 @@ namespace DatabaseCore
                         break;
                 }
 
-                var table = await dbConnection.QueryAsync<CL_Ancestor>(sql, guid);
-
-                return table;
+                return await dbConnection.QueryAsync<CL_Ancestor>(sql, guid);
             }
             catch (OperationCanceledException) { throw; }
             catch
@@ -528,9 +519,7 @@ namespace DatabaseCore
             try
             {
                 string sql = @"select Id, Company, guid, name, id2, id3, '1/1/2018' as created_date from DNA_Kits where upper(Company) in ('GENESIS','GEDMATCH','FTDNA','23ANDME', 'MYHERITAGE') and ifnull(guid,'') <> '' order by Company, name";
-                var table = await dbConnection.QueryAsync<DNA_Kits>(sql);
-
-                return table;
+                return await dbConnection.QueryAsync<DNA_Kits>(sql);
             }
             catch (OperationCanceledException) { throw; }
             catch
@@ -576,9 +565,7 @@ namespace DatabaseCore
                         break;
                 }
 
-                var table = await dbConnection.QueryAsync<CMA_Match>(sql, guid);
-
-                return table;
+                return await dbConnection.QueryAsync<CMA_Match>(sql, guid);
             }
             catch (OperationCanceledException) { throw; }
             catch

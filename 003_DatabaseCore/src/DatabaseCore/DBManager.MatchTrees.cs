@@ -447,8 +447,7 @@ namespace DatabaseCore
         public async Task<List<Ancestry_matchTrees>> GetMatchTreeData()
         {
             string q = "select * from Ancestry_matchTrees";
-            var list = await dbConnection.QueryAsync<Ancestry_matchTrees>(q);
-            return list;
+            return await dbConnection.QueryAsync<Ancestry_matchTrees>(q);
         }
 
         /// <summary>

@@ -184,9 +184,7 @@ namespace DatabaseCore
         public async Task<List<MeAnd23W_Matches>> GetMatchData()
         {
             var query = "select * from MeAnd23W_Matches";
-            var list = await dbConnection.QueryAsync<MeAnd23W_Matches>(query);
-
-            return list;
+            return await dbConnection.QueryAsync<MeAnd23W_Matches>(query);
         }
 
         public async Task AddMatchItem(MeAnd23W_Matches obj)
@@ -244,9 +242,7 @@ namespace DatabaseCore
                 args = new object[] { psid, shareId, psid, shareId };
             }
 
-            var list = (await dbConnection.QueryAsync<MeAnd23W_Shares>(query, args)).ToList();
-
-            return list;
+            return (await dbConnection.QueryAsync<MeAnd23W_Shares>(query, args)).ToList();
         }
 
 
@@ -568,8 +564,7 @@ namespace DatabaseCore
             try
             {
                 var query = "select * from DNA_Schedule";
-                var ret = await dbConnection.QueryAsync<DNA_Schedule>(query);
-                return ret;
+                return await dbConnection.QueryAsync<DNA_Schedule>(query);
             }
             catch (OperationCanceledException) { throw; }
             catch
@@ -593,8 +588,7 @@ namespace DatabaseCore
             try
             {
                 var query = "select * from Gather_History order by requestDate desc";
-                var ret = await dbConnection.QueryAsync<Gather_History>(query);
-                return ret;
+                return await dbConnection.QueryAsync<Gather_History>(query);
             }
             catch (OperationCanceledException) { throw; }
             catch
@@ -612,8 +606,7 @@ namespace DatabaseCore
                                 max(metricMatchCount) as MatchCount, max(metricICWCount) as ICWCount, max(metricChromoCount) as ChromoCount,
                                 max(metricTreeCount) as TreeCount
                                 from Gather_History group by company, kitIdentifier, kitDescription, userID";
-                var ret = await dbConnection.QueryAsync<Gather_History_Summary>(query);
-                return ret;
+                return await dbConnection.QueryAsync<Gather_History_Summary>(query);
             }
             catch (OperationCanceledException) { throw; }
             catch
@@ -665,8 +658,7 @@ namespace DatabaseCore
             {
                 var query = @"select k.company as Company, k.name as KitName, k.guid as kitIdentifier
                             from DNA_Kits k";
-                var ret = await dbConnection.QueryAsync<KSKit>(query);
-                return ret;
+                return await dbConnection.QueryAsync<KSKit>(query);
             }
             catch (OperationCanceledException) { throw; }
             catch

@@ -1,7 +1,7 @@
 namespace CyraRix;
 
 /// <summary>
-/// Slot keys the parsers populate on <see cref="ParsedCapture.Endpoints"/>.
+/// Values the parsers give <see cref="ParsedCapture.EndpointKind"/>.
 /// Constant strings (rather than enums) keep CapturedResponse JSON readable on disk.
 /// </summary>
 public static class EndpointKinds

@@ -19,7 +19,7 @@ public sealed class AncestryParser : IVendorParser
     private readonly Dictionary<string, string> regionNames = new(StringComparer.Ordinal);
     private readonly Dictionary<string, string> paternalParent = new(StringComparer.OrdinalIgnoreCase);
     // Latest body per kit.
-    private readonly Dictionary<string, (int Version, JObject Parent1)> painters = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (int Version, JObject ChromosomeData)> painters = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> kin = new(DefaultKinship);
     private readonly Dictionary<string, string> tagLabels = new();
     private static readonly Regex PainterPath = new(
@@ -72,9 +72,9 @@ public sealed class AncestryParser : IVendorParser
             JToken item = root["item"];
             var kit = (string?)item?["sampleId"];
             var guid = kit is { Length: > 0 } ? kit : m.Groups["kit"].Value;
-            JToken? cd = item?["chromosomeData"];
-            if (cd?.Type == JTokenType.String) cd = JToken.Parse((string)cd);
-            if (cd is not JObject data) return null;
+            JToken? chromosomeData = item?["chromosomeData"];
+            if (chromosomeData?.Type == JTokenType.String) chromosomeData = JToken.Parse((string)chromosomeData);
+            if (chromosomeData is not JObject data) return null;
             painters[guid] = ((int?)item?["version"] ?? 0, data);
             return PainterCapture(guid);
         }
@@ -303,17 +303,17 @@ public sealed class AncestryParser : IVendorParser
             rows.Add(group);
 
             // Account management private tags on this match
-            if (m["tags"] is JContainer mtc && tagLabels.Count > 0)
-                foreach (JToken et in mtc)
+            if (m["tags"] is JContainer matchTags && tagLabels.Count > 0)
+                foreach (JToken tag in matchTags)
                 {
-                    var et_key = et is JProperty pn ? pn.Name : et.ToString();
-                    if (!tagLabels.TryGetValue(et_key, out var pstname)) continue;
+                    var tagId = tag is JProperty property ? property.Name : tag.ToString();
+                    if (!tagLabels.TryGetValue(tagId, out var tagName)) continue;
                     rows.Add(new DatabaseCore.DNA_Tag
                     {
                         company = "Ancestry",
                         testguid = testGuid,
                         matchguid = group.matchGuid,
-                        name = pstname,
+                        name = tagName,
                         created_date = DateTime.Now.ToString("yyyy-MM-dd")
                     });
                 }
@@ -835,31 +835,31 @@ public sealed class AncestryParser : IVendorParser
         // complete resource (object keyed by tag GUID) or a keyed array, and
         // remember the id→name catalogue for tagIds on every matchList page.
         JToken root = JToken.Parse(body);
-        if (root is JObject og)
+        if (root is JObject tagsById)
         {
-            foreach (JProperty og_prop in og.Properties())
+            foreach (JProperty tag in tagsById.Properties())
             {
-                string? og_label;
-                if (og_prop.Value.Type != JTokenType.String)
+                string? label;
+                if (tag.Value.Type != JTokenType.String)
                 {
-                    og_label = og_prop.Value is JObject og_obj ? Str(og_obj["label"]) : null;
+                    label = tag.Value is JObject tagObject ? Str(tagObject["label"]) : null;
                 }
-                else og_label = (string?)og_prop.Value;
+                else label = (string?)tag.Value;
 
-                if (!string.IsNullOrEmpty(og_label))
+                if (!string.IsNullOrEmpty(label))
                 {
-                    tagLabels[og_prop.Name] = og_label;
+                    tagLabels[tag.Name] = label;
                 }
             }
         }
-        else if (root is JArray og_arr)
+        else if (root is JArray tagList)
         {
-            foreach (JToken og_item in og_arr)
+            foreach (JToken item in tagList)
             {
-                var og_id = Str(og_item.SelectToken("tagId"));
-                if (og_id is not { Length: > 0 }) continue;
-                var og_label = Str(og_item.SelectToken("label"));
-                if (og_label is { Length: > 0 }) tagLabels[og_id] = og_label;
+                var tagId = Str(item.SelectToken("tagId"));
+                if (tagId is not { Length: > 0 }) continue;
+                var label = Str(item.SelectToken("label"));
+                if (label is { Length: > 0 }) tagLabels[tagId] = label;
             }
         }
 
@@ -886,8 +886,7 @@ public sealed class AncestryParser : IVendorParser
     {
         if (string.IsNullOrWhiteSpace(code)) return string.Empty;
         if (kin.TryGetValue(code, out var phrase)) return phrase;
-        var parsed = ParseKinshipCode(code);
-        return parsed == code ? code : parsed;
+        return ParseKinshipCode(code);
     }
 
     private static string? Str(JToken? t) => t is not null && t.Type != JTokenType.Null ? (string)t! : null;

@@ -345,13 +345,13 @@ public sealed class TwentyThreeAndMeParser : IVendorParser
 
 				// Keep only the part after the last colon.
 				var colon = haploID.LastIndexOf(':');
-				var haplo2 = colon >= 0 ? haploID[(colon + 1)..] : haploID;
+				var haplogroup = colon >= 0 ? haploID[(colon + 1)..] : haploID;
 
-				if (userID.Contains("mthaplo")) mtDna = haplo2;
-				else if (userID.Contains("yhaplo")) yDna = haplo2;
+				if (userID.Contains("mthaplo")) mtDna = haplogroup;
+				else if (userID.Contains("yhaplo")) yDna = haplogroup;
 
 				if (!string.IsNullOrEmpty(group.Key))
-					rows.Add(new MeAnd23W_Haplo { haplogroup_name = haplo2, you_id = group.Key, user_id = userID, created_date = createdDate });
+					rows.Add(new MeAnd23W_Haplo { haplogroup_name = haplogroup, you_id = group.Key, user_id = userID, created_date = createdDate });
 			}
 			if ((mtDna.Length > 0 || yDna.Length > 0) && group.Key.Length > 0)
 				rows.Add(new HaplogroupUpdate(psid, group.Key, mtDna, yDna));

@@ -59,14 +59,12 @@ namespace DatabaseCore
         public async Task<List<FTDNA_ICW>> Todo_ICW2(string resultId1)
         {
             string sQuery = "select fi.* from ftdna_icw2 fi left join ftdna_chromo2 fi2 on fi.ekit1 = fi2.ekit1 and fi.ekit2 = fi2.ekit2 where fi2.id is null and fi.ekit1=?";
-            var l = await dbConnection.QueryAsync<FTDNA_ICW>(sQuery, resultId1);
-            return l.ToList();
+            return (await dbConnection.QueryAsync<FTDNA_ICW>(sQuery, resultId1)).ToList();
         }
         public async Task<List<FTDNA_Matches>> Todo_ICW(string resultId1)
         {
             string sQuery = "select distinct fm.* from FTDNA_Matches fm where (fm.icw_date is null or fm.icw_date=0 or (fm.icw_date >= '2018-02-06' and fm.icw_date <= '2018-02-10')) and fm.resultId1=?";
-            var l = await dbConnection.QueryAsync<FTDNA_Matches>(sQuery, resultId1);
-            return l.ToList();
+            return (await dbConnection.QueryAsync<FTDNA_Matches>(sQuery, resultId1)).ToList();
         }
         #endregion
         //_____________________________________________________________________________________________
@@ -74,8 +72,7 @@ namespace DatabaseCore
         public async Task<List<FTDNA_Matches>> Todo_FTDNA_Tree(string resultId1)
         {
             string sQuery = "select fm.* from FTDNA_Matches fm left join FTDNA_Tree ft on replace(fm.familyTreeUrl,'https://www.familytreedna.com/my/family-tree/Share?k=','')=ft.personKitNum where ft.treeid is null and familyTreeUrl is not null and familyTreeUrl <>'' and fm.resultId1=? order by totalCM desc";
-            var l = await dbConnection.QueryAsync<FTDNA_Matches>(sQuery, resultId1);
-            return l.ToList();
+            return (await dbConnection.QueryAsync<FTDNA_Matches>(sQuery, resultId1)).ToList();
         }
         #endregion
         //_____________________________________________________________________________________________
@@ -118,8 +115,7 @@ namespace DatabaseCore
         public async Task<List<FTDNA_Matches>> Todo_Chromo(string resultId1)
         {
             string sQuery = "select fm.* from FTDNA_Matches fm left join FTDNA_Chromo fc on fm.resultId1 = fc.resultid1 and fm.resultId2 = fc.resultid2 where fc.resultId1 is null and fm.resultId1=?";
-            var l = await dbConnection.QueryAsync<FTDNA_Matches>(sQuery, resultId1);
-            return l.ToList();
+            return (await dbConnection.QueryAsync<FTDNA_Matches>(sQuery, resultId1)).ToList();
         }
 
         #endregion
@@ -143,8 +139,7 @@ namespace DatabaseCore
         public async Task<List<FTDNA_Matches>> GetFTDNA_Matches(string resultId1)
         {
             string sQuery = "select fm.* from FTDNA_Matches fm INNER join DGTree ft on ft.source='FTDNA' and Replace(fm.familyTreeUrl,'https://tree.familytreedna.com/?sharedView=' ,'') = ft.treeid where fm.resultId1=?";
-            var l = await dbConnection.QueryAsync<FTDNA_Matches>(sQuery, resultId1);
-            return l.ToList();
+            return (await dbConnection.QueryAsync<FTDNA_Matches>(sQuery, resultId1)).ToList();
         }
 
 
@@ -152,15 +147,13 @@ namespace DatabaseCore
         {
 
             string sQuery = "select fm.* from FTDNA_Matches2 fm INNER join DGTree ft on ft.source='FTDNA' and Replace(fm.familyTreeUrl,'https://tree.familytreedna.com/?sharedView=' ,'') = ft.treeid where fm.eKit1=?";
-            var l = await dbConnection.QueryAsync<FTDNA_Matches2>(sQuery, eKit1);
-            return l.ToList();
+            return (await dbConnection.QueryAsync<FTDNA_Matches2>(sQuery, eKit1)).ToList();
         }
 
         public async Task<List<FTDNA_Matches>> Todo_FTDNA_Family(string resultId1)
         {
             string sQuery = "select fm.* from FTDNA_Matches fm where fm.resultId1=?";
-            var l = await dbConnection.QueryAsync<FTDNA_Matches>(sQuery, resultId1);
-            return l.ToList();
+            return (await dbConnection.QueryAsync<FTDNA_Matches>(sQuery, resultId1)).ToList();
         }
         #endregion
 
@@ -353,12 +346,12 @@ namespace DatabaseCore
         {
             string eKit = guid;
             string sQuery = "select replace(guid,'%3D%3D','==') as guid from DNA_Kits where Company = 'FTDNA' and id2 = ? limit 1";
-            var XXX = await dbConnection.QueryAsync<DNA_Kits>(sQuery, guid);
+            var kits = await dbConnection.QueryAsync<DNA_Kits>(sQuery, guid);
             try
             {
-                if (XXX != null && XXX.Count > 0)
+                if (kits != null && kits.Count > 0)
                 {
-                    eKit = XXX[0].guid;
+                    eKit = kits[0].guid;
                 }
             }
             catch (OperationCanceledException) { throw; }

@@ -15,28 +15,28 @@ namespace DatabaseCore
 
             if (string.Equals(company, "Ancestry", StringComparison.OrdinalIgnoreCase))
             {
-                var tmp = await dbConnection.QueryAsync<Ancestry_matchTrees>(
+                var rows = await dbConnection.QueryAsync<Ancestry_matchTrees>(
                     "SELECT DISTINCT t.matchid FROM Ancestry_matchTrees t " +
                     "INNER JOIN Ancestry_matchGroups g ON t.matchid = g.matchGuid " +
                     "WHERE g.testguid = ?", kitGuid.ToUpper());
-                guids.AddRange(tmp.Select(x => x.matchid ?? "").Where(x => !string.IsNullOrEmpty(x)));
+                guids.AddRange(rows.Select(x => x.matchid ?? "").Where(x => !string.IsNullOrEmpty(x)));
             }
             else if (string.Equals(company, "FTDNA", StringComparison.OrdinalIgnoreCase))
             {
-                var tmp = await dbConnection.QueryAsync<DGTree>(
+                var rows = await dbConnection.QueryAsync<DGTree>(
                     "SELECT DISTINCT dt.matchID FROM DGTree dt " +
                     "INNER JOIN FTDNA_Matches2 fm ON dt.matchID = fm.eKit2 " +
                     "WHERE dt.source = 'FTDNA' AND fm.eKit1 = ?", kitGuid);
-                guids.AddRange(tmp.Select(x => x.matchID ?? "").Where(x => !string.IsNullOrEmpty(x)));
+                guids.AddRange(rows.Select(x => x.matchID ?? "").Where(x => !string.IsNullOrEmpty(x)));
             }
             else if (string.Equals(company, "MyHeritage", StringComparison.OrdinalIgnoreCase))
             {
-                var tmp = await dbConnection.QueryAsync<MH_Ancestors>(
+                var rows = await dbConnection.QueryAsync<MH_Ancestors>(
                     "SELECT DISTINCT a.matchid FROM MH_Ancestors a " +
                     "INNER JOIN MH_Match m ON a.matchid = m.guid " +
                     "INNER JOIN DNA_Kits dk ON m.kitId = dk.Id " +
                     "WHERE dk.guid = ?", kitGuid);
-                guids.AddRange(tmp.Select(x => x.matchid ?? "").Where(x => !string.IsNullOrEmpty(x)));
+                guids.AddRange(rows.Select(x => x.matchid ?? "").Where(x => !string.IsNullOrEmpty(x)));
             }
 
             return guids;

@@ -570,11 +570,8 @@ namespace DatabaseCore
         {
             try
             {
-                var v1 = icw.id1;
-                var v2 = icw.id2;
-
                 var selectString = "select COUNT(*) from MH_ICW where id1=? and id2=? limit 1";
-                var found = await dbConnection.ExecuteScalarAsync<int>(selectString, v1, v2);
+                var found = await dbConnection.ExecuteScalarAsync<int>(selectString, icw.id1, icw.id2);
                 if (found > 0)
                 {
                     //if record already exists then leave that record

@@ -175,8 +175,8 @@ namespace DatabaseCore
                 await dbConnection.ExecuteAsync("update DNA_Kits set guid = upper(guid) where company = 'Ancestry' and guid <> upper(guid)");
 
                 // Record that we have run this migration so the next launch's short-circuit fires.
-                string marker_val = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                await dbConnection.ExecuteAsync("insert into Settings (key, val) values ('GuidUpperMigration', '" + marker_val + "')");
+                string markerValue = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                await dbConnection.ExecuteAsync("insert into Settings (key, val) values ('GuidUpperMigration', '" + markerValue + "')");
             }
             catch (Exception ex)
             {

@@ -12,7 +12,7 @@ public class LibraryTests
     const string MhKit = "D-" + T;
 
     [Fact]
-    public async Task J1_InitDB_without_init_repairs_a_missing_critical_table()
+    public async Task InitDB_without_init_repairs_a_missing_critical_table()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -28,7 +28,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task J2_raw_SQL_passes_through()
+    public async Task raw_SQL_passes_through()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -41,7 +41,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task J3_logins_and_tags_keep_one_row_each()
+    public async Task logins_and_tags_keep_one_row_each()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -66,7 +66,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task J14_a_WikiTree_is_fresh_only_within_its_age()
+    public async Task a_WikiTree_is_fresh_only_within_its_age()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -81,7 +81,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task J16_GEDCOM_trees_and_their_people()
+    public async Task GEDCOM_trees_and_their_people()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -112,7 +112,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task J20_tree_assignment_overrides_and_computed_ancestors()
+    public async Task tree_assignment_overrides_and_computed_ancestors()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -145,7 +145,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task J21_the_people_registry_works_through_GatherPeopleRegistry()
+    public async Task the_people_registry_works_through_GatherPeopleRegistry()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -168,7 +168,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task J24_GF_Sync_hands_out_unsynced_rows_once()
+    public async Task GF_Sync_hands_out_unsynced_rows_once()
     {
         using var dir = new TempDir();
         await AlnoTroWriterTests.Write(dir, MyHeritage, Ancestry, Ftdna);
@@ -202,7 +202,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task J26_clearing_a_kits_data_leaves_other_kits()
+    public async Task clearing_a_kits_data_leaves_other_kits()
     {
         using var dir = new TempDir();
         await AlnoTroWriterTests.Write(dir, MyHeritage, Ftdna, Ancestry);
@@ -230,7 +230,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task J27_both_CSV_exporters_write_a_header_and_the_rows()
+    public async Task both_CSV_exporters_write_a_header_and_the_rows()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -265,7 +265,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task J28_maintenance_checks_and_reopens()
+    public async Task maintenance_checks_and_reopens()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -288,7 +288,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public void J29_names_are_cleaned_and_split()
+    public void names_are_cleaned_and_split()
     {
         Assert.False(NameNormalizer.HasLetter("1850 -"));
         Assert.Equal("William", NameNormalizer.CleanGiven("William \"Bill\" (Ancestor #: 12)"));
@@ -301,7 +301,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public void J30_double_metaphone_keys_surname_variants_alike()
+    public void double_metaphone_keys_surname_variants_alike()
     {
         Assert.Equal(DoubleMetaphone.Compute("Smith").Primary, DoubleMetaphone.Compute("Smyth").Primary);
         Assert.True(DoubleMetaphone.AreLikelyVariants("Schmidt", "Smith"));

@@ -28,7 +28,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task raw_SQL_passes_through()
+    public async Task Raw_SQL_passes_through()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -41,7 +41,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task logins_and_tags_keep_one_row_each()
+    public async Task Logins_and_tags_keep_one_row_each()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -66,7 +66,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task a_WikiTree_is_fresh_only_within_its_age()
+    public async Task A_WikiTree_is_fresh_only_within_its_age()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -112,7 +112,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task tree_assignment_overrides_and_computed_ancestors()
+    public async Task Tree_assignment_overrides_and_computed_ancestors()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -145,7 +145,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task the_people_registry_works_through_GatherPeopleRegistry()
+    public async Task The_people_registry_works_through_GatherPeopleRegistry()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -202,7 +202,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task clearing_a_kits_data_leaves_other_kits()
+    public async Task Clearing_a_kits_data_leaves_other_kits()
     {
         using var dir = new TempDir();
         await AlnoTroWriterTests.Write(dir, MyHeritage, Ftdna, Ancestry);
@@ -230,7 +230,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task both_CSV_exporters_write_a_header_and_the_rows()
+    public async Task Both_CSV_exporters_write_a_header_and_the_rows()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -265,7 +265,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public async Task maintenance_checks_and_reopens()
+    public async Task Maintenance_checks_and_reopens()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);
@@ -288,7 +288,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public void names_are_cleaned_and_split()
+    public void Names_are_cleaned_and_split()
     {
         Assert.False(NameNormalizer.HasLetter("1850 -"));
         Assert.Equal("William", NameNormalizer.CleanGiven("William \"Bill\" (Ancestor #: 12)"));
@@ -301,7 +301,7 @@ public class LibraryTests
     }
 
     [Fact]
-    public void double_metaphone_keys_surname_variants_alike()
+    public void Double_metaphone_keys_surname_variants_alike()
     {
         Assert.Equal(DoubleMetaphone.Compute("Smith").Primary, DoubleMetaphone.Compute("Smyth").Primary);
         Assert.True(DoubleMetaphone.AreLikelyVariants("Schmidt", "Smith"));

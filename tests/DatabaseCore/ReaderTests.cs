@@ -32,7 +32,7 @@ public class ReaderTests(FilledDatabase filled) : IClassFixture<FilledDatabase>
     const string MhKit = "D-" + T;
 
     [Fact]
-    public async Task kit_summaries_count_each_vendors_rows()
+    public async Task Kit_summaries_count_each_vendors_rows()
     {
         var summaries = await db.GetAllKitSummaries();
         Assert.Equal(new[] { "0123456789abcdef", "12345", "AB123", "BC1", "D-" + T, "ENC1", T }.Order(), summaries.Keys.Order());
@@ -46,7 +46,7 @@ public class ReaderTests(FilledDatabase filled) : IClassFixture<FilledDatabase>
     }
 
     [Fact]
-    public async Task cluster_CMA_and_centromic_readers_answer_per_company()
+    public async Task Cluster_CMA_and_centromic_readers_answer_per_company()
     {
         Assert.Equal(("B", 1, 2), (await db.LoadSurname(T)).Select(s => (s.LastName, s.Files, s.People)).Single());
         Assert.Equal(new[] { "A", "F" }, (await db.LoadSurnamePeople("B")).Select(p => p.FirstName).Order());
@@ -87,7 +87,7 @@ public class ReaderTests(FilledDatabase filled) : IClassFixture<FilledDatabase>
     }
 
     [Fact]
-    public async Task kit_search_lists()
+    public async Task Kit_search_lists()
     {
         Assert.Equal(new[] { ("B", 2), ("C", 1) }, (await db.KSLoadSurnames("Ancestry", T)).Select(s => (s.Surname, s.NameCount)));
         Assert.Equal(new[] { "A", "F" }, (await db.KSLoadNames("Ancestry", T, "B")).Select(n => n.Name));
@@ -107,7 +107,7 @@ public class ReaderTests(FilledDatabase filled) : IClassFixture<FilledDatabase>
     }
 
     [Fact]
-    public async Task common_ancestor_and_tree_lookups()
+    public async Task Common_ancestor_and_tree_lookups()
     {
         Assert.Equal(new[] { M }, await db.GetMatchGuidsWithTreeDataForKit(T, "Ancestry"));
         var usable = Assert.Single(await db.GetAncestryMatchesWithUsableTrees(T));
@@ -129,7 +129,7 @@ public class ReaderTests(FilledDatabase filled) : IClassFixture<FilledDatabase>
     }
 
     [Fact]
-    public async Task match_rows_for_import_need_a_name()
+    public async Task Match_rows_for_import_need_a_name()
     {
         Assert.Equal(("E2", "John Smith", "ENC1"), (await db.GetFtdnaMatchesForImport()).Select(r => (r.MatchGuid, r.DisplayName, r.TestKitGuid)).Single());
         Assert.Equal("John Smith", Assert.Single(await db.GetMyHeritageMatchesForImport()).DisplayName);
@@ -139,7 +139,7 @@ public class ReaderTests(FilledDatabase filled) : IClassFixture<FilledDatabase>
     }
 
     [Fact]
-    public async Task need_to_fetch_checks_follow_the_run_dates()
+    public async Task Need_to_fetch_checks_follow_the_run_dates()
     {
         Assert.False(await db.AncestryNeedTree(M));
         Assert.True(await db.AncestryNeedTree(M, forceRefresh: true));
@@ -151,7 +151,7 @@ public class ReaderTests(FilledDatabase filled) : IClassFixture<FilledDatabase>
     }
 
     [Fact]
-    public async Task table_dumps_return_every_row()
+    public async Task Table_dumps_return_every_row()
     {
         Assert.Single(await db.SPMHMatch());
         Assert.Equal(2, (await db.SPMHICW()).Count);

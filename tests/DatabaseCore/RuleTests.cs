@@ -88,7 +88,7 @@ public class RuleTests
     }
 
     [Fact]
-    public async Task gather_history_and_its_summary()
+    public async Task Gather_history_and_its_summary()
     {
         using var dir = new TempDir();
         await AlnoTroWriterTests.Write(dir, Ancestry);
@@ -111,7 +111,7 @@ public class RuleTests
     }
 
     [Fact]
-    public async Task names_with_quotes_are_escaped_into_the_SQL()
+    public async Task Names_with_quotes_are_escaped_into_the_SQL()
     {
         using var dir = new TempDir();
         var db = await InitDbTests.Open(dir);

@@ -57,11 +57,6 @@ namespace DatabaseCore
         }
 
         /// <summary>
-        /// Escape a string for inline SQL ('' for single quotes).
-        /// </summary>
-        private static string SqlLit(string? v) => (v ?? string.Empty).Replace("'", "''");
-
-        /// <summary>
         /// WHERE-clause fragment that excludes placeholder / non-identifying
         /// given names: empty, a literal '?', or PRIVATE / LIVING / UNKNOWN,
         /// optionally wrapped in '&lt;...&gt;' tags.
@@ -79,7 +74,7 @@ namespace DatabaseCore
         /// IS NULL for an absent value, otherwise a plain string comparison.
         /// </summary>
         private static string DateEq(string col, string val, bool isNull) =>
-            isNull ? $"{col} IS NULL" : $"{col} = '{SqlLit(val)}'";
+            isNull ? $"{col} IS NULL" : $"{col} = '{EscapeSqlString(val)}'";
 
         public async Task<List<KSSurname>> KSLoadSurnames(string Company, string KitIdentifier)
         {
@@ -92,7 +87,7 @@ namespace DatabaseCore
                         sql = $"select t.Surname, count(distinct upper(t.Given)) as NameCount, count(distinct m.matchTreeId) as TreeCount " +
                               $" from Ancestry_matchGroups m " +
                               $" join Ancestry_matchTrees t on t.matchid = m.matchGuid " +
-                              $" where ifnull(t.Surname, ' ') > ' ' and m.testguid = '{SqlLit(KitIdentifier)}'" +
+                              $" where ifnull(t.Surname, ' ') > ' ' and m.testguid = '{EscapeSqlString(KitIdentifier)}'" +
                               $"{PersonNameFilter("t.Given")}" +
                               $" group by upper(t.Surname) " +
                               $"ORDER BY NameCount DESC, TreeCount DESC";
@@ -103,7 +98,7 @@ namespace DatabaseCore
                               $"from FTDNA_Matches2 fm " +
                               $"inner join DGTree dt on dt.matchID = fm.eKit2 " +
                               $"inner join DGIndividual di on di.treeid = dt.id " +
-                              $"where ifnull(di.surname, ' ') > ' ' and fm.ekit1 = '{SqlLit(KitIdentifier)}'" +
+                              $"where ifnull(di.surname, ' ') > ' ' and fm.ekit1 = '{EscapeSqlString(KitIdentifier)}'" +
                               $"{PersonNameFilter("di.given")}" +
                               $" group by upper(di.surname) " +
                               $"ORDER BY NameCount DESC, TreeCount DESC";
@@ -114,7 +109,7 @@ namespace DatabaseCore
                               $" from MH_Match m" +
                               $" INNER JOIN MH_Tree t on m.tree_url = t.treeurl" +
                               $" INNER JOIN MH_Ancestors a on t.id = a.treeid" +
-                              $" where ifnull(a.surname, ' ') > ' ' and m.testid = '{SqlLit(KitIdentifier)}'" +
+                              $" where ifnull(a.surname, ' ') > ' ' and m.testid = '{EscapeSqlString(KitIdentifier)}'" +
                               $"{PersonNameFilter("a.given")}" +
                               $" group by upper(a.surname) " +
                               $"ORDER BY NameCount DESC, TreeCount DESC";
@@ -128,7 +123,7 @@ namespace DatabaseCore
                               $"inner join GM_Kit k on k.kit_num = m.kitb " +
                               $"inner join DGTree dt on dt.matchID = k.WTNameID and dt.source = 'WikiTree' " +
                               $"inner join DGIndividual di on di.treeid = dt.Id and di.source = 'WikiTree' " +
-                              $"where ifnull(di.surname, ' ') > ' ' and m.kita = '{SqlLit(KitIdentifier)}'" +
+                              $"where ifnull(di.surname, ' ') > ' ' and m.kita = '{EscapeSqlString(KitIdentifier)}'" +
                               $"{PersonNameFilter("di.given")}" +
                               $" group by upper(di.surname) " +
                               $"ORDER BY NameCount DESC, TreeCount DESC";
@@ -160,7 +155,7 @@ namespace DatabaseCore
                     case "Ancestry":
                         sql = $"select t.BirthPlace, t.DeathPlace, t.BirthDate, t.DeathDate, t.birthdt1 as BirthDT, t.DeathDate as DeathDT, t.Given as Name, " +
                               $"t.Surname, count(distinct m.matchTreeId) as TreeCount, min(m.matchTreeId) as TreeLink " +
-                              $" from Ancestry_matchGroups m join Ancestry_matchTrees t on t.matchid = m.matchGuid where m.testguid = '{SqlLit(KitIdentifier)}' and upper(t.Surname) = '{Surname.ToUpper().Replace("'", "''")}' " +
+                              $" from Ancestry_matchGroups m join Ancestry_matchTrees t on t.matchid = m.matchGuid where m.testguid = '{EscapeSqlString(KitIdentifier)}' and upper(t.Surname) = '{Surname.ToUpper().Replace("'", "''")}' " +
                               $"{PersonNameFilter("t.Given")}" +
                               $" group by {NormGiven("t.Given")}, {NormSurname("t.Surname")}, t.BirthDate, t.DeathDate";
                         return await dbConnection.QueryAsync<KSName>(sql);
@@ -169,7 +164,7 @@ namespace DatabaseCore
                               $"di.surname as Surname, count(distinct dt.id) as TreeCount, min(dt.treeid) as TreeLink  " +
                               $"from FTDNA_Matches2 fm " +
                               $"inner join DGTree dt on dt.matchID = fm.eKit2 " +
-                              $"inner join DGIndividual di on di.treeid = dt.id where fm.ekit1 = '{SqlLit(KitIdentifier)}' and upper(di.surname) = '{Surname.ToUpper().Replace("'", "''")}'" +
+                              $"inner join DGIndividual di on di.treeid = dt.id where fm.ekit1 = '{EscapeSqlString(KitIdentifier)}' and upper(di.surname) = '{Surname.ToUpper().Replace("'", "''")}'" +
                               $"{PersonNameFilter("di.given")}" +
                               $" group by {NormGiven("di.given")}, {NormSurname("di.surname")}, di.birthdate, di.deathdate";
 
@@ -179,7 +174,7 @@ namespace DatabaseCore
                               $"a.surname as Surname, count(distinct a.TreeId) as TreeCount, min(t.treeurl) as TreeLink  " +
                               $" from MH_Match m" +
                               $" INNER JOIN MH_Tree t on m.tree_url = t.treeurl" +
-                              $" INNER JOIN MH_Ancestors a on t.id = a.treeid where m.testid = '{SqlLit(KitIdentifier)}' and upper(a.surname) = '{Surname.ToUpper().Replace("'", "''")}' " +
+                              $" INNER JOIN MH_Ancestors a on t.id = a.treeid where m.testid = '{EscapeSqlString(KitIdentifier)}' and upper(a.surname) = '{Surname.ToUpper().Replace("'", "''")}' " +
                               $"{PersonNameFilter("a.given")}" +
                               $" group by {NormGiven("a.given")}, {NormSurname("a.surname")}, a.birthdate, a.deathdate";
 
@@ -192,7 +187,7 @@ namespace DatabaseCore
                               $"from GM_Match m " +
                               $"inner join GM_Kit k on k.kit_num = m.kitb " +
                               $"inner join DGTree dt on dt.matchID = k.WTNameID and dt.source = 'WikiTree' " +
-                              $"inner join DGIndividual di on di.treeid = dt.Id and di.source = 'WikiTree' where m.kita = '{SqlLit(KitIdentifier)}' and upper(di.surname) = '{Surname.ToUpper().Replace("'", "''")}'" +
+                              $"inner join DGIndividual di on di.treeid = dt.Id and di.source = 'WikiTree' where m.kita = '{EscapeSqlString(KitIdentifier)}' and upper(di.surname) = '{Surname.ToUpper().Replace("'", "''")}'" +
                               $"{PersonNameFilter("di.given")}" +
                               $" group by {NormGiven("di.given")}, {NormSurname("di.surname")}, di.birthdate, di.deathdate";
 
@@ -224,7 +219,7 @@ namespace DatabaseCore
                         // an ancestor is identified by first + surname + birth and death date + place.
                         sql = $"select t.BirthPlace, t.DeathPlace, t.BirthDate, t.DeathDate, t.Given as Name, " +
                               $"t.Surname, count(distinct m.matchTreeId) as TreeCount, min(m.matchTreeId) as TreeLink " +
-                              $" from Ancestry_matchGroups m join Ancestry_matchTrees t on t.matchid = m.matchGuid where m.testguid = '{SqlLit(KitIdentifier)}'" +
+                              $" from Ancestry_matchGroups m join Ancestry_matchTrees t on t.matchid = m.matchGuid where m.testguid = '{EscapeSqlString(KitIdentifier)}'" +
                               $"{PersonNameFilter("t.Given")}" +
                               $" group by {NormGiven("t.Given")}, {NormSurname("t.Surname")}, t.BirthDate, t.DeathDate, t.BirthPlace, t.DeathPlace";
                         return await dbConnection.QueryAsync<KSName>(sql);
@@ -233,7 +228,7 @@ namespace DatabaseCore
                               $"di.surname as Surname, count(distinct dt.id) as TreeCount, min(dt.treeid) as TreeLink  " +
                               $"from FTDNA_Matches2 fm " +
                               $"inner join DGTree dt on dt.matchID = fm.eKit2 " +
-                              $"inner join DGIndividual di on di.treeid = dt.id where ifnull(di.surname, ' ') > ' ' and fm.ekit1 = '{SqlLit(KitIdentifier)}'" +
+                              $"inner join DGIndividual di on di.treeid = dt.id where ifnull(di.surname, ' ') > ' ' and fm.ekit1 = '{EscapeSqlString(KitIdentifier)}'" +
                               $"{PersonNameFilter("di.given")}" +
                               $" group by {NormGiven("di.given")}, {NormSurname("di.surname")}, di.birthdate, di.deathdate, di.birthplace, di.deathplace";
 
@@ -243,7 +238,7 @@ namespace DatabaseCore
                               $"a.surname as Surname, count(distinct a.TreeId) as TreeCount, min(t.treeurl) as TreeLink  " +
                               $" from MH_Match m" +
                               $" INNER JOIN MH_Tree t on m.tree_url = t.treeurl" +
-                              $" INNER JOIN MH_Ancestors a on t.id = a.treeid where ifnull(a.surname, ' ') > ' ' and m.testid = '{SqlLit(KitIdentifier)}'" +
+                              $" INNER JOIN MH_Ancestors a on t.id = a.treeid where ifnull(a.surname, ' ') > ' ' and m.testid = '{EscapeSqlString(KitIdentifier)}'" +
                               $"{PersonNameFilter("a.given")}" +
                               $" group by {NormGiven("a.given")}, {NormSurname("a.surname")}, a.birthdate, a.deathdate, a.birthplace, a.deathplace";
 
@@ -256,7 +251,7 @@ namespace DatabaseCore
                               $"from GM_Match m " +
                               $"inner join GM_Kit k on k.kit_num = m.kitb " +
                               $"inner join DGTree dt on dt.matchID = k.WTNameID and dt.source = 'WikiTree' " +
-                              $"inner join DGIndividual di on di.treeid = dt.Id and di.source = 'WikiTree' where ifnull(di.surname, ' ') > ' ' and m.kita = '{SqlLit(KitIdentifier)}'" +
+                              $"inner join DGIndividual di on di.treeid = dt.Id and di.source = 'WikiTree' where ifnull(di.surname, ' ') > ' ' and m.kita = '{EscapeSqlString(KitIdentifier)}'" +
                               $"{PersonNameFilter("di.given")}" +
                               $" group by {NormGiven("di.given")}, {NormSurname("di.surname")}, di.birthdate, di.deathdate, di.birthplace, di.deathplace";
 
@@ -306,15 +301,15 @@ namespace DatabaseCore
                         sql = $"select printf('%.1f', sharedCentimorgans) as cM, 'Ancestor: ' || ifnull(t.Given,' ') || ' ' || ifnull(t.Surname,' ') as TreeName, " +
                               $"'Match: ' || ifnull(coalesce(mp.matchName, m.matchTestDisplayName), ' ') as MatchName, count(distinct t.Id) as NodeCount, 'https://www.ancestry.com/discoveryui-matches/compare/' || m.testGuid || '/with/' || m.matchGuid as MatchLink, " +
                               $"m.matchTreeId as TreeLink from Ancestry_matchGroups m join Ancestry_matchTrees t on t.matchid = m.matchGuid " +
-                              $"left join Ancestry_MatchProfile mp on mp.matchGuid = m.matchGuid where m.testguid = '{SqlLit(KitIdentifier)}' and {NormSurname("t.Surname")} = {NormSurname($"'{SqlLit(surname)}'")} and {NormGiven("t.Given")} = {NormGiven($"'{SqlLit(name)}'")} " +
+                              $"left join Ancestry_MatchProfile mp on mp.matchGuid = m.matchGuid where m.testguid = '{EscapeSqlString(KitIdentifier)}' and {NormSurname("t.Surname")} = {NormSurname($"'{EscapeSqlString(surname)}'")} and {NormGiven("t.Given")} = {NormGiven($"'{EscapeSqlString(name)}'")} " +
                               $"and {DateEq("t.Birthdate", birthDate, birthIsNull)} and {DateEq("t.Deathdate", deathDate, deathIsNull)} group by m.matchTreeId, m.testGuid, m.matchGuid order by count(distinct t.Id) desc";
 
                         return await dbConnection.QueryAsync<KSTree>(sql);
                     case "FTDNA":
                         sql = $"select printf('%.1f', fm.totalCM) as cM, 'Ancestor: ' || ifnull(di.given,' ') || ' ' || ifnull(di.surname,' ') as TreeName, " +
                               $"'Match: ' || ifnull(fm.Name, ' ') as MatchName, count(distinct di.Id) as NodeCount, dt.treeurl as TreeLink, '' as MatchLink " +
-                              $"from FTDNA_Matches2 fm join DGTree dt on dt.matchID = fm.eKit2 join DGIndividual di on di.treeid = dt.id where fm.eKit1 = '{SqlLit(KitIdentifier)}' " +
-                              $"and {NormSurname("di.surname")} = {NormSurname($"'{SqlLit(surname)}'")} and {NormGiven("di.given")} = {NormGiven($"'{SqlLit(name)}'")} and {DateEq("di.birthdate", birthDate, birthIsNull)} " +
+                              $"from FTDNA_Matches2 fm join DGTree dt on dt.matchID = fm.eKit2 join DGIndividual di on di.treeid = dt.id where fm.eKit1 = '{EscapeSqlString(KitIdentifier)}' " +
+                              $"and {NormSurname("di.surname")} = {NormSurname($"'{EscapeSqlString(surname)}'")} and {NormGiven("di.given")} = {NormGiven($"'{EscapeSqlString(name)}'")} and {DateEq("di.birthdate", birthDate, birthIsNull)} " +
                               $"and {DateEq("di.deathdate", deathDate, deathIsNull)} group by fm.eKit2, dt.id order by count(distinct di.Id) desc";
 
                         return await dbConnection.QueryAsync<KSTree>(sql);
@@ -322,8 +317,8 @@ namespace DatabaseCore
                         // Use the row's own m.match_detail_url as the match link.
                         sql = $"select printf('%.1f', m.totalCM) as cM, 'Ancestor: ' || ifnull(a.given,' ') || ' ' || ifnull(a.surname,' ') as TreeName, " +
                               $"'Match: ' || ifnull(m.name, ' ') as MatchName, count(distinct a.Id) as NodeCount, ifnull(m.match_detail_url, '') as MatchLink, t.treeurl as TreeLink from MH_Match m " +
-                              $"inner join MH_Tree t on m.tree_url = t.treeurl inner join MH_Ancestors a on a.treeid = t.Id where m.testid = '{SqlLit(KitIdentifier)}' " +
-                              $"and {NormSurname("a.surname")} = {NormSurname($"'{SqlLit(surname)}'")} and {NormGiven("a.given")} = {NormGiven($"'{SqlLit(name)}'")} and {DateEq("a.birthdate", birthDate, birthIsNull)} " +
+                              $"inner join MH_Tree t on m.tree_url = t.treeurl inner join MH_Ancestors a on a.treeid = t.Id where m.testid = '{EscapeSqlString(KitIdentifier)}' " +
+                              $"and {NormSurname("a.surname")} = {NormSurname($"'{EscapeSqlString(surname)}'")} and {NormGiven("a.given")} = {NormGiven($"'{EscapeSqlString(name)}'")} and {DateEq("a.birthdate", birthDate, birthIsNull)} " +
                               $"and {DateEq("a.deathdate", deathDate, deathIsNull)} group by m.guid, t.treeurl order by count(distinct a.Id) desc";
 
                         return await dbConnection.QueryAsync<KSTree>(sql);
@@ -332,7 +327,7 @@ namespace DatabaseCore
                               $"'Match: ' || ifnull(nullif(k.name,''), m.kitb) as MatchName, count(distinct di.Id) as NodeCount, " +
                               $"('https://www.wikitree.com/wiki/' || dt.matchID) as MatchLink, dt.treeurl as TreeLink " +
                               $"from GM_Match m inner join GM_Kit k on k.kit_num = m.kitb inner join DGTree dt on dt.matchID = k.WTNameID and dt.source = 'WikiTree' inner join DGIndividual di on di.treeid = dt.Id and di.source = 'WikiTree' " +
-                              $"where m.kita = '{SqlLit(KitIdentifier)}' and {NormSurname("di.surname")} = {NormSurname($"'{SqlLit(surname)}'")} and {NormGiven("di.given")} = {NormGiven($"'{SqlLit(name)}'")} " +
+                              $"where m.kita = '{EscapeSqlString(KitIdentifier)}' and {NormSurname("di.surname")} = {NormSurname($"'{EscapeSqlString(surname)}'")} and {NormGiven("di.given")} = {NormGiven($"'{EscapeSqlString(name)}'")} " +
                               $"and {DateEq("di.birthdate", birthDate, birthIsNull)} and {DateEq("di.deathdate", deathDate, deathIsNull)} " +
                               $"group by m.kitb, dt.Id order by count(distinct di.Id) desc";
 

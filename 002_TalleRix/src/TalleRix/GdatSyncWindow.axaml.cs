@@ -23,6 +23,7 @@ public partial class GdatSyncWindow : Window
     private readonly string clientDbPath;
     private readonly GdatSyncService sync = new GdatSyncService();
     private List<KitChoice> kitChoices = new List<KitChoice>();
+    private string? loadedPath;   // the path whose profiles are listed
 
     public GdatSyncWindow() : this(new AppSettings(), "") { }
 
@@ -32,13 +33,13 @@ public partial class GdatSyncWindow : Window
         this.clientDbPath = clientDbPath;
         InitializeComponent();
         GdatPathBox.Text = settings.GdatDbPath;
-        GdatPathBox.LostFocus += async (_, _) => await LoadProfilesAsync();
+        GdatPathBox.LostFocus += async (_, _) => { if (GdatPathBox.Text?.Trim() != loadedPath) await LoadProfilesAsync(); };
         Loaded += async (_, _) => await LoadProfilesAsync();
     }
 
     private async Task LoadProfilesAsync()
     {
-        var path = GdatPathBox.Text?.Trim();
+        var path = loadedPath = GdatPathBox.Text?.Trim();
         if (string.IsNullOrEmpty(path) || !File.Exists(path))
         {
             ProfileCombo.ItemsSource = null;
@@ -56,6 +57,8 @@ public partial class GdatSyncWindow : Window
         {
             Log("Could not read GDAT file: " + ex.Message);
             Log("If this file is Xojo-encrypted, export a decrypted copy from GDAT first.");
+            ProfileCombo.ItemsSource = null;
+            await LoadKitsAsync();
         }
     }
 
@@ -157,10 +160,10 @@ public partial class GdatSyncWindow : Window
             Width = 380, Height = 140, WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Content = new StackPanel { Margin = new Avalonia.Thickness(16), Spacing = 12, Children = { nameBox, create } }
         };
-        create.Click += (_, _) => dialog.Close();
-        await dialog.ShowDialog(this);
+        create.Click += (_, _) => dialog.Close(true);
+        var created = await dialog.ShowDialog<bool>(this);
         var name = nameBox.Text?.Trim() ?? "";
-        if (name.Length == 0) return;
+        if (!created || name.Length == 0) return;
         try
         {
             var id = await sync.CreateProfileAsync(path, name);

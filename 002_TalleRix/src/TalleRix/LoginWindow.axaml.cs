@@ -39,7 +39,7 @@ public partial class LoginWindow : Window
 
     private async void PasswordBox_KeyDown(object? sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        if (e.Key == Key.Enter && SignInButton.IsEnabled)   // not while a sign-in is pending
         {
             e.Handled = true;
             await SignInAsync();

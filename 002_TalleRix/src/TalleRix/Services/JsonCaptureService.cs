@@ -28,6 +28,7 @@ public sealed class JsonCaptureService : IDisposable
     private readonly ConcurrentDictionary<UrlRequest, MemoryStream> bodies = new();
     private readonly ConcurrentDictionary<UrlRequest, int> statusCodes = new();   // recorded at ResponseStarted so it can be reported later
     private readonly ConcurrentDictionary<UrlRequest, string> requestBodies = new();   // what was sent, for the requests whose URL is asked for
+    private readonly ConcurrentDictionary<UrlRequest, byte> cutByPause = new();   // responses that lost bytes to a pause: never reported
 
     public JsonCaptureService(INetwork network)
     {
@@ -88,7 +89,13 @@ public sealed class JsonCaptureService : IDisposable
 
     private void OnResponseBytesReceived(object? sender, ResponseBytesReceivedEventArgs e)
     {
-        if (IsPaused || e.Data is not { Length: > 0 }) return;
+        if (e.Data is not { Length: > 0 }) return;
+        if (IsPaused)
+        {
+            cutByPause[e.UrlRequest] = 0;
+            return;
+        }
+        if (cutByPause.ContainsKey(e.UrlRequest)) return;
 
         // Only JSON responses, or those whose URL is asked for, are read into memory.
         if (!IsJsonMimeType(e.MimeType) && ForceCaptureUrl?.Invoke(e.UrlRequest.Url) != true) return;
@@ -106,6 +113,7 @@ public sealed class JsonCaptureService : IDisposable
     {
         statusCodes.TryRemove(e.UrlRequest, out var status);
         requestBodies.TryRemove(e.UrlRequest, out var requestBody);
+        var cut = cutByPause.TryRemove(e.UrlRequest, out _);
 
         // Absent when the response was not selected for capture.
         if (!bodies.TryRemove(e.UrlRequest, out var body)) return;
@@ -116,6 +124,7 @@ public sealed class JsonCaptureService : IDisposable
             data = body.ToArray();
             body.Dispose();
         }
+        if (cut || IsPaused) return;
 
         // A body that reached the cap was cut short.
         var truncated = data.Length >= MaxBodyBytes;
@@ -158,6 +167,7 @@ public sealed class JsonCaptureService : IDisposable
     {
         statusCodes.TryRemove(e.UrlRequest, out _);
         requestBodies.TryRemove(e.UrlRequest, out _);
+        cutByPause.TryRemove(e.UrlRequest, out _);
         if (bodies.TryRemove(e.UrlRequest, out var body))
         {
             lock (body) body.Dispose();
@@ -176,6 +186,7 @@ public sealed class JsonCaptureService : IDisposable
         bodies.Clear();
         statusCodes.Clear();
         requestBodies.Clear();
+        cutByPause.Clear();
     }
 
     // A failure reported once is a clue; reported on every request it is noise, so once per type.

@@ -19,8 +19,8 @@ namespace DatabaseCore
             {
                 filter = "join Ancestry_matchTrees t on t.matchid = m.matchGuid where m.testguid = ? and ? in ('', replace(upper(t.Surname),'''','')) and ? in ('', replace(upper(t.Given),'.','')) group by m.matchTreeId, m.testGuid, m.matchGuid order by count(distinct t.Id) desc";
                 args.Add(guid);
-                args.Add((surname ?? string.Empty).ToUpper());
-                args.Add((given ?? string.Empty).ToUpper());
+                args.Add((surname ?? string.Empty).ToUpper().Replace("'", ""));
+                args.Add((given ?? string.Empty).ToUpper().Replace(".", ""));
             }
             else
             {

@@ -160,13 +160,13 @@ namespace DatabaseCore
             catch (System.OperationCanceledException) { throw; }
             catch (Exception ex)
             {
-                // Same guard as the integrity check: a lock is not damage.
+                // A lock is not damage, but the damage found is still there: not ok.
                 if (IsTransientLock(ex))
                 {
                     AppInsightsLogger.LogWarning(AppInsightsLogger.ServiceArea.Database,
                         "REINDEX skipped — database busy/locked: " + ex.Message,
                         "Database.ReindexBusy");
-                    return (true, DbBusyMessage);
+                    return (false, DbBusyMessage);
                 }
                 AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.Database,
                     "REINDEX could not repair the database", "Database.IntegrityUnrepaired");

@@ -16,7 +16,7 @@ namespace DatabaseCore
             {
                 string strSql = "select COUNT(*) from FTDNA_Kit where username=? and password=? limit 1";
 
-                int intRows = await dbConnection.ExecuteScalarAsync<int>(strSql, username, password);
+                int intRows = await dbConnection.ExecuteScalarAsync<int>(strSql, obj.username, obj.password);
                 if (intRows > 0)
                 {
                     // kit exists don't update
@@ -65,7 +65,7 @@ namespace DatabaseCore
                     }
                     try
                     {
-                        obj.icw_date = list[0].icw_date;
+                        obj.icw_tree = list[0].icw_tree;
 
                     }
                     catch
@@ -116,7 +116,7 @@ namespace DatabaseCore
                     }
                     try
                     {
-                        obj.icw_date = list[0].icw_date;
+                        obj.icw_tree = list[0].icw_tree;
 
                     }
                     catch

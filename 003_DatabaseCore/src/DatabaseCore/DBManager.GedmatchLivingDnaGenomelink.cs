@@ -150,8 +150,8 @@ namespace DatabaseCore
 
             try
             {
-                await dbConnection.ExecuteAsync("DELETE FROM GM_CommonAncestor WHERE kita = ?", kita);
                 await dbConnection.ExecuteAsync("BEGIN TRANSACTION");
+                await dbConnection.ExecuteAsync("DELETE FROM GM_CommonAncestor WHERE kita = ?", kita);
                 foreach (var ancestor in ancestors)
                 {
                     await dbConnection.ExecuteAsync(
@@ -187,8 +187,8 @@ namespace DatabaseCore
 
             try
             {
-                await dbConnection.ExecuteAsync("DELETE FROM GM_CommonLocation WHERE kita = ?", kita);
                 await dbConnection.ExecuteAsync("BEGIN TRANSACTION");
+                await dbConnection.ExecuteAsync("DELETE FROM GM_CommonLocation WHERE kita = ?", kita);
                 foreach (var location in locations)
                 {
                     await dbConnection.ExecuteAsync(
@@ -223,8 +223,8 @@ namespace DatabaseCore
 
             try
             {
-                await dbConnection.ExecuteAsync("DELETE FROM GM_TriangulatedSegment WHERE kita = ?", kita);
                 await dbConnection.ExecuteAsync("BEGIN TRANSACTION");
+                await dbConnection.ExecuteAsync("DELETE FROM GM_TriangulatedSegment WHERE kita = ?", kita);
                 foreach (var segment in segments)
                 {
                     await dbConnection.ExecuteAsync(
@@ -262,7 +262,7 @@ namespace DatabaseCore
             }
             catch (Exception ex)
             {
-                return false;
+                throw;
             }
         }
 
@@ -358,7 +358,7 @@ namespace DatabaseCore
             }
             catch (Exception ex)
             {
-                return false;
+                throw;
             }
         }
 
@@ -462,6 +462,7 @@ namespace DatabaseCore
             catch (Exception ex)
             {
                 AppInsightsLogger.LogError(ex, AppInsightsLogger.ServiceArea.DatabaseOperation, ex.Message);
+                throw;
             }
         }
     }

@@ -596,16 +596,21 @@ namespace DatabaseCore
                         break;
 
                     case "FTDNA":
+                        await dbConnection.ExecuteAsync("DELETE FROM FTDNA_ICW2 WHERE eKitKit = ?", kitIdentifier);
                         await dbConnection.ExecuteAsync("DELETE FROM FTDNA_Chromo2 WHERE eKit1 = ?", kitIdentifier);
                         await dbConnection.ExecuteAsync("DELETE FROM FTDNA_Matches2 WHERE eKit1 = ?", kitIdentifier);
                         break;
 
                     case "MyHeritage":
+                        await dbConnection.ExecuteAsync("DELETE FROM MH_ICW WHERE id1 IN (SELECT matchid FROM MH_Match WHERE testid = ?)", kitIdentifier);
                         await dbConnection.ExecuteAsync("DELETE FROM MH_Chromo WHERE guid1 = ?", kitIdentifier);
                         await dbConnection.ExecuteAsync("DELETE FROM MH_Match WHERE testid = ?", kitIdentifier);
                         break;
 
                     case "23andMe":
+                        // An ICW is keyed to the match's ehid, which another kit may share.
+                        await dbConnection.ExecuteAsync("DELETE FROM MeAnd23W_ICW WHERE id1 IN (SELECT ehid FROM MeAnd23W_Relatives WHERE psid = ?1)" +
+                            " AND id1 NOT IN (SELECT ehid FROM MeAnd23W_Relatives WHERE psid <> ?1 AND ehid IS NOT NULL)", kitIdentifier);
                         await dbConnection.ExecuteAsync("DELETE FROM MeAnd23W_FIANew WHERE ShareID = ?", kitIdentifier);
                         await dbConnection.ExecuteAsync("DELETE FROM MeAnd23W_Relatives WHERE psid = ?", kitIdentifier);
                         break;
@@ -621,6 +626,7 @@ namespace DatabaseCore
                         break;
 
                     case "Genomelink":
+                        await dbConnection.ExecuteAsync("DELETE FROM Genomelink_ICW WHERE ownerUserId = CAST(? AS INTEGER)", kitIdentifier);
                         await dbConnection.ExecuteAsync("DELETE FROM Genomelink_Matches WHERE ownerUserId = CAST(? AS INTEGER)", kitIdentifier);
                         break;
                 }

@@ -15,10 +15,11 @@ namespace DatabaseCore
             {
                 string sql = @"select surname as LastName, count(distinct matchid) as Files, count(*) as People from Ancestry_matchTrees
                         where surname is not null
+                        and (?1 = '' or matchid in (select matchGuid from Ancestry_matchGroups where testguid = upper(?1) and sharedCentimorgans >= ?2 and sharedCentimorgans < ?3))
                         group by surname
                         having count(*) > 1
                         order by 2 desc, 1 desc, 3";
-                return await dbConnection.QueryAsync<GWDSurname>(sql);
+                return await dbConnection.QueryAsync<GWDSurname>(sql, guid ?? "", minCm, maxCm);
             }
             catch (OperationCanceledException) { throw; }
             catch
@@ -364,7 +365,7 @@ namespace DatabaseCore
                                     , birthplace as BirthPlace, deathplace as DeathPlace, fatherId as FatherId, motherId as MotherId, personId as PersonId
                                     , relid as RelId 
                                     from Ancestry_matchTrees t join ancestry_matchgroups m on m.matchGuid = t.matchid left join Ancestry_MatchProfile mp on mp.matchGuid = m.matchGuid where
-                                    m.testguid=upper(?) and sharedCentimorgans >= " + minCm + " and sharedCentimorgans < " + maxCm; ;
+                                    m.testguid=upper(?) and sharedCentimorgans >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and sharedCentimorgans < " + maxCm.ToString(CultureInfo.InvariantCulture); ;
                         break;
 
                     case "FTDNA":
@@ -372,7 +373,7 @@ namespace DatabaseCore
                               ", BirthPlace, DeathPlace, fatherId as FatherId, motherId as MotherId, personId as PersonId"+
                               " from DGIndividual i inner join dgtree t on i.treeid=t.id inner join FTDNA_Matches2 m on m.ekit2 = t.matchid"+
                               " where ifnull(surname, ' ') > ' ' and m.ekit1=?" +
-                              " and totalCMf >= " + minCm + " and totalCMf < " + maxCm;
+                              " and totalCMf >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and totalCMf < " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
 
                     case "Gedmatch":
@@ -384,13 +385,14 @@ namespace DatabaseCore
                                     inner join gm_kit k on k.kit_num=m.kitb
                                     inner join dgtree t on t.source='WikiTree' and t.treeid=k.WTNameID
                                     inner join DGIndividual i on t.id = i.treeid
-                                    where m.kita=? and shared >= " + minCm + " and shared < " + maxCm;
+                                    where m.kita=? and shared >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and shared < " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
 
                     case "MyHeritage":
                         sql = "select m.matchid as MatchID, a.surname as Surname, ifnull(a.given, ' ') as Given, birthdate as BirthDate, deathdate as DeathDate"+
                               ", birthplace as BirthPlace, deathplace as DeathPlace, fatherId as FatherId, motherId as MotherId, personId as PersonId " +
-                              " from MH_Match m join MH_Tree t on t.treeurl = m.tree_url join MH_Ancestors a on a.treeid=t.id where m.testid = ?";
+                              " from MH_Match m join MH_Tree t on t.treeurl = m.tree_url join MH_Ancestors a on a.treeid=t.id where m.testid = ?" +
+                              " and m.totalCM >= " + minCm.ToString(CultureInfo.InvariantCulture) + " and m.totalCM < " + maxCm.ToString(CultureInfo.InvariantCulture);
                         break;
                 }
 

@@ -92,7 +92,7 @@ namespace DatabaseCore
                 throw;
             }
             catch
-            { return 0; }
+            { throw; }
             //do the insert
             await dbConnection.InsertAsync(di);
             //read the newly created record
@@ -133,7 +133,7 @@ namespace DatabaseCore
                 throw;
             }
             catch
-            { return 0; }
+            { throw; }
             //do the insert
             await dbConnection.InsertAsync(dt);
             //read the newly created record
@@ -369,7 +369,7 @@ namespace DatabaseCore
                 throw;
             }
             catch
-            { return 0; }
+            { throw; }
             //do the insert
             await dbConnection.InsertAsync(dk);
             //read the newly created record

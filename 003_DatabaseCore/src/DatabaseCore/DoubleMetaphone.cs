@@ -403,7 +403,7 @@ namespace DatabaseCore
                         break;
 
                     case 'M':
-                        if ((Substring(s, current + 1, 3) == "UMB" && (current + 1 == length - 2 || Substring(s, current + 2, 2) == "ER"))
+                        if ((Substring(s, current - 1, 3) == "UMB" && (current + 1 == length - 1 || Substring(s, current + 2, 2) == "ER"))
                             || CharAt(s, current + 1) == 'M')
                         {
                             Append(primary, alternate, 'M');

@@ -34,6 +34,7 @@ namespace DatabaseCore
             catch (Exception e)
             {
                 var msg = e.Message;
+                throw;
             }
         }
 
@@ -48,7 +49,7 @@ namespace DatabaseCore
                 sqlCmd2.CommandText = sqlQuery;
 
                 //reading the data from the db and loading it into a datareader
-                SQLiteDataReader dr = sqlCmd2.ExecuteReader();
+                using SQLiteDataReader dr = sqlCmd2.ExecuteReader();
 
                 //getting the table schema from the datareader, to fetch the column names, to be put in CSV file as header, if required
                 DataTable dtSchemaTable = dr.GetSchemaTable();

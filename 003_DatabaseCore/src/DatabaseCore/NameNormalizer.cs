@@ -99,7 +99,7 @@ namespace DatabaseCore
                 {
                     primary = cleaned;
                 }
-                else if (!alternates.Contains(cleaned, StringComparer.OrdinalIgnoreCase))
+                else if (!cleaned.Equals(primary, StringComparison.OrdinalIgnoreCase) && !alternates.Contains(cleaned, StringComparer.OrdinalIgnoreCase))
                 {
                     alternates.Add(cleaned);
                 }

@@ -193,14 +193,15 @@ public sealed class MyHeritageParser : IVendorParser
                 continue;
             }
 
-            // last_name is derived by stripping first_name out of name.
+            // last_name is derived by stripping first_name out of name, once.
             if (match.name.StartsWith("<private>"))
             {
                 match.first_name = "<private>";
             }
+            var firstAt = string.IsNullOrEmpty(match.first_name) ? -1 : match.name.IndexOf(match.first_name, StringComparison.Ordinal);
             match.last_name = string.IsNullOrEmpty(match.first_name)
                 ? string.Empty
-                : match.name.Replace(match.first_name, "").Trim();
+                : (firstAt < 0 ? match.name : match.name.Remove(firstAt, match.first_name.Length)).Trim();
             if (!string.IsNullOrEmpty(match.last_name) && match.last_name.StartsWith('"'))
             {
                 var index = match.last_name[1..].IndexOf('"') + 2;

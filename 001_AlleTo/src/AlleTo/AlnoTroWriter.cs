@@ -698,5 +698,6 @@ public sealed class AlnoTroWriter : IAsyncDisposable
     {
         queue.Writer.TryComplete();
         if (consumer != null) await consumer;
+        if (db != null) await Task.Run(db.CloseDB);
     }
 }

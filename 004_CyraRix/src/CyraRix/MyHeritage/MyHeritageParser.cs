@@ -198,7 +198,7 @@ public sealed class MyHeritageParser : IVendorParser
             {
                 match.first_name = "<private>";
             }
-            var firstAt = string.IsNullOrEmpty(match.first_name) ? -1 : match.name.IndexOf(match.first_name, StringComparison.Ordinal);
+            var firstAt = match.name.IndexOf(match.first_name, StringComparison.Ordinal);
             match.last_name = string.IsNullOrEmpty(match.first_name)
                 ? string.Empty
                 : (firstAt < 0 ? match.name : match.name.Remove(firstAt, match.first_name.Length)).Trim();
